@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System;
+using Quaviren.Windowing;
+using static Quaviren.WindowingEX.TaskbarEX;
+using System.Linq;
+
+namespace Quaviren.Desktops.Windows;
+
+// The taskbars each desktop shows, captured while that desktop is current.
+// The capture is keyed by the desktop it came from — one snapshot of an arbitrary
+// "current" taskbar would be billed to whichever desktop *looked* current whenever the
+// capture ran off that desktop, overwriting a real capture of it permanently.
+internal sealed class DesktopTaskbars
+{
+	private readonly SlionsVirtualDesktops _desktops;
+	private readonly Dictionary<DesktopId, IReadOnlyList<TaskbarCapture>> _capturesByDesktop = new();
+	private IReadOnlyList<TaskbarCapture> _mostRecent = Array.Empty<TaskbarCapture>();
+
+	public DesktopTaskbars(SlionsVirtualDesktops desktops)
+	{
+		_desktops = desktops;
+		// Capturing at construction leaves the most recent capture non-empty once any taskbar is
+		// visible.
+		CaptureCurrent();
+	}
+
+	// Captures the visible taskbars as the current desktop's.
+	public void CaptureCurrent()
+	{
+		// Query the desktop first: the work below runs for tens of milliseconds, and
+		// the desktop must not be read at the end of those.
+		var current = _desktops.CurrentDesktopId();
+		var captures = Taskbar.Visible()
+			.Select(static it => it.Capture())
+			.ToList();
+		// Indexing replaces any earlier capture for the same desktop, so each desktop keeps only
+		// its latest snapshot.
+		_capturesByDesktop[current] = captures;
+		// Updated on every capture, so desktops never captured fall back to whatever was captured
+		// last.
+		_mostRecent = captures;
+	}
+
+	// A desktop without its own capture inherits the most recent one.
+	public IReadOnlyList<TaskbarCapture> For(DesktopId desktop) =>
+		_capturesByDesktop.GetValueOrDefault(desktop, _mostRecent);
+}

@@ -1,0 +1,83 @@
+using Quaviren.Composition;
+using Quaviren.Composition.Rasterization;
+using Quaviren.Foundation.Appearance;
+using Quaviren.Geometry;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using SkiaSharp;
+using Vortice.DirectComposition;
+using VorticeEX.DirectCompositionEX;
+
+namespace Quaviren.Overlay.Composition.Chrome;
+
+/// <summary>
+/// Draws an outline ring around a preview of the screen rectangle it was built for, on its own
+/// composition visual.
+/// </summary>
+internal sealed class PreviewFrame : IDisposable
+{
+    private static readonly Colour OutlineColour = new(0xFF, 0xFF, 0xFF, 0xCC);
+    private const double Thickness = 2;
+    /// <summary>
+    /// Thickness plus one pixel: the room a caller leaves around the content so the stroke is not
+    /// clipped.
+    /// </summary>
+    public const double OutlineRoom = Thickness + 1;
+
+    private readonly CompositionContentFactory _contentFactory;
+    private readonly ScreenRect _source;
+    private readonly double _cornerRadius;
+    private readonly IDCompositionVisual _visual;
+
+    public PreviewFrame(CompositionContentFactory contentFactory, ScreenRect source, double cornerRadius, CompositionDevice compositionDevice)
+    {
+        _contentFactory = contentFactory;
+        _source = source;
+        _cornerRadius = cornerRadius;
+        _visual = compositionDevice.CreateVisual();
+    }
+
+    public Vortice.DirectComposition.IDCompositionVisual Visual => _visual;
+
+    /// <summary>
+    /// The key holds size and rounded radius, so outlines of equal size and radius can share one
+    /// cached rendering. For example, 300 by 200 with radius 8 gives "previewframe:300x200:r8".
+    /// </summary>
+    private string OutlineKey(PixelSize size) => $"previewframe:{size.Width}x{size.Height}:r{_cornerRadius:0}";
+
+    private PremultipliedBgraPixelBuffer RenderOutline(PixelSize contentSize, int ring)
+    {
+        var (contentWidth, contentHeight) = contentSize;
+        // The buffer grows by the ring on every side. For example, content of 300 by 200 with a
+        // ring of 3 gives 306 by 206.
+        var framedSize = new PixelSize(contentWidth + 2 * ring, contentHeight + 2 * ring);
+        return VectorRasterizer.Rasterize(framedSize, canvas =>
+        {
+            var width = contentWidth + 2 * ring;
+            var height = contentHeight + 2 * ring;
+            // With even-odd fill, the rounded content rect cuts a hole in the outer rect, so only
+            // the band around the content gets painted.
+            using var ring2 = new SKPath { FillType = SKPathFillType.EvenOdd };
+            ring2.AddRect(new SKRect(0, 0, width, height));
+            ring2.AddRoundRect(
+                new SKRoundRect(SKRect.Create(ring, ring, contentWidth, contentHeight),
+                    (float)_cornerRadius));
+            using var clear = SkiaPaint.Fill(SKColors.Black);
+            canvas.DrawPath(ring2, clear);
+            using var outline = SkiaPaint.Stroke(OutlineColour, Thickness);
+            // The stroke is centred on its path, so the rect is pushed out by half the thickness
+            // and the radius grows by the same amount. That way the whole stroke lies outside the
+            // content and follows its curve.
+            canvas.DrawRoundRect(
+                new SKRoundRect(
+                    SKRect.Create((float)(ring - Thickness / 2), (float)(ring - Thickness / 2),
+                        (float)(contentWidth + Thickness), (float)(contentHeight + Thickness)),
+                    (float)(_cornerRadius + Thickness / 2)),
+                outline);
+        });
+    }
+
+    public void Dispose()
+    {
+        _visual.Dispose();
+    }
+}

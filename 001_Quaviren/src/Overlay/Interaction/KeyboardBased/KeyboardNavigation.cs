@@ -1,0 +1,62 @@
+using System.Linq;
+using Quaviren.Composition.Mirrors.Desktops;
+using Quaviren.Geometry;
+
+namespace Quaviren.Overlay.Interaction.KeyboardBased;
+
+// Client-area navigation across the grid: type-ahead search, clearing the focus, and switching to the
+// focused desktop. Keeps the focus index and the focus-ring drawing together; independent of the
+// composition. Uses the controller only to switch and close.
+internal sealed class KeyboardNavigation
+{
+    private readonly IKeyboardNavigableGrid _keyboardNavigableGrid;
+    private readonly GridShape _gridShape;
+    private readonly bool _wrap;
+    private readonly OverlayController _controller;
+    private int? _focusedIndex;
+
+    public KeyboardNavigation(IKeyboardNavigableGrid keyboardNavigableGrid, GridShape gridShape, bool wrap, OverlayController controller)
+    {
+        _keyboardNavigableGrid = keyboardNavigableGrid;
+        _gridShape = gridShape;
+        _wrap = wrap;
+        _controller = controller;
+    }
+
+    /// <summary>
+    /// The first preview in grid order whose label matches wins; no match drops the focus rather
+    /// than keeping a stale one.
+    /// </summary>
+    public void FocusFirstMatching(string query)
+    {
+        var match = _keyboardNavigableGrid.PreviewsByGridIndex.FirstOrDefault(preview =>
+            preview.Desktop.Label.Matches(query));
+        if (match is null)
+            ClearFocus();
+        else
+            Focus(match.Desktop.ZeroBasedIndex);
+    }
+
+    public void ClearFocus()
+    {
+        _focusedIndex = null;
+        _keyboardNavigableGrid.HideFocus();
+    }
+
+    /// <summary>
+    /// Does nothing when nothing is focused, so Enter with no focus is still reported handled but
+    /// switches nowhere.
+    /// </summary>
+    public void SwitchToFocused()
+    {
+        if (_focusedIndex is { } index) _controller.SwitchToAndClose(_keyboardNavigableGrid.PreviewsByGridIndex[index].Desktop);
+    }
+
+    private void Focus(int index)
+    {
+        // The index is stored before the ring is drawn, so SwitchToFocused always targets the
+        // desktop the ring shows.
+        _focusedIndex = index;
+        _keyboardNavigableGrid.ShowFocus(_keyboardNavigableGrid.PreviewsByGridIndex[index]);
+    }
+}

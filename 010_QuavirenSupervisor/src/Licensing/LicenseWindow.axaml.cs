@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+
+namespace Quaviren.Supervisor.Licensing;
+
+public partial class LicenseWindow;
