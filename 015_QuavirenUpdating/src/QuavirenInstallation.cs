@@ -1,0 +1,43 @@
+namespace Quaviren.Updating;
+
+/// <summary>
+/// The installed layout (design §6.1): the launcher at the root, every version in its own
+/// <c>app\{version}</c> folder, and the <c>current</c> junction pointing at the live one. The app
+/// and its applier sit side by side in the version folder.
+/// </summary>
+public sealed class QuavirenInstallation
+{
+    private const string VersionsFolderName = "app";
+    private const string CurrentLinkName = "current";
+
+    private readonly string _root;
+
+    private QuavirenInstallation(string root) => _root = root;
+
+    /// <summary>
+    /// The installation the running component belongs to, whether it runs from the root (the
+    /// launcher), through <c>current</c>, or from a version folder under <c>app</c>.
+    /// </summary>
+    public static QuavirenInstallation OfRunningComponent()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        if (directory.Name.Equals(CurrentLinkName, StringComparison.OrdinalIgnoreCase) && directory.Parent is { } aboveCurrent)
+            return new QuavirenInstallation(aboveCurrent.FullName);
+        if (directory.Parent is { } versions && versions.Name.Equals(VersionsFolderName, StringComparison.OrdinalIgnoreCase) && versions.Parent is { } aboveVersions)
+            return new QuavirenInstallation(aboveVersions.FullName);
+        return new QuavirenInstallation(directory.FullName);
+    }
+
+    public string CurrentLink => Path.Combine(_root, CurrentLinkName);
+
+    public string VersionsDirectory => Path.Combine(_root, VersionsFolderName);
+
+    public string VersionDirectory(QuavirenVersion version) => Path.Combine(VersionsDirectory, version.Text);
+
+    /// <summary>The product's entry point, the supervisor, as <c>current</c> resolves it.</summary>
+    public string App => Path.Combine(CurrentLink, "Quaviren.Supervisor" + ExecutableExtension);
+
+    public string Applier => Path.Combine(CurrentLink, "Quaviren.UpdateApplier" + ExecutableExtension);
+
+    private static string ExecutableExtension => OperatingSystem.IsWindows() ? ".exe" : "";
+}
