@@ -1,6 +1,7 @@
 namespace Quaviren.Windowing;
 
 using System;
+using Quaviren.WindowsSubstrate.Abstractions.WindowClientAreaSpace;
 using Vanara.PInvoke;
 
 public readonly record struct WindowMessage(WindowMessageKind Kind, WindowClientAreaPoint At)

@@ -42,7 +42,7 @@ public readonly record struct WindowMouseMessage(WindowMouseMessageKind Kind, Wi
 
     private static WindowMouseMessage? Wheel(HWND window, nint wParam, nint lParam) {
         // The wheel delta is the signed high word of wParam. A positive delta means rotation away
-        // from the user and is reported as WheelUp.
+        // from the user and is reported as WheelForward.
         short delta = (short)((wParam.ToInt64() >> 16) & 0xFFFF);
         if (delta == 0) return null;
         var (screenX, screenY) = UnpackedWords(lParam);
@@ -50,7 +50,7 @@ public readonly record struct WindowMouseMessage(WindowMouseMessageKind Kind, Wi
         // ScreenToClient rewrites screen in place, so from here on it holds client coordinates.
         User32.ScreenToClient(window, ref screen);
         return new WindowMouseMessage(
-            delta > 0 ? WindowMouseMessageKind.WheelUp : WindowMouseMessageKind.WheelDown,
+            delta > 0 ? WindowMouseMessageKind.WheelForward : WindowMouseMessageKind.WheelBack,
             new WindowClientAreaPoint(new Pixels(screen.X), new Pixels(screen.Y)));
     }
 

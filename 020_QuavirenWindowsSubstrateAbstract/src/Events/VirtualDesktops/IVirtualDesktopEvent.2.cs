@@ -6,10 +6,8 @@ namespace Quaviren.WindowsSubstrate.Abstractions.Events.VirtualDesktops;
 /// <summary>
 /// Event about one virtual desktop, identified by Desktop.
 /// </summary>
-public interface IVirtualDesktopEvent : ITevent
+public partial interface IVirtualDesktopEvent : ITevent
 {
-    DesktopId Desktop { get; }
-
     /// <summary>
     /// Each nested interface reports a change to exactly one desktop property, carrying its new
     /// value.

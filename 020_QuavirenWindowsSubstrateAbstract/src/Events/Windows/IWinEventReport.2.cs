@@ -7,7 +7,7 @@ namespace Quaviren.WindowsSubstrate.Abstractions.Events.Windows;
 /// Window event raised from system window notifications; the nested interfaces each carry one
 /// changed property.
 /// </summary>
-public interface IWinEventReport : IWindowEventBase
+public partial interface IWinEventReport : IWindowEventBase
 {
     public interface PropertyUpdated : IWinEventReport
     {

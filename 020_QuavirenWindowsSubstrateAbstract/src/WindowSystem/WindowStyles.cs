@@ -1,4 +1,4 @@
-namespace Quaviren.Windowing;
+namespace Quaviren.WindowsSubstrate.Abstractions.WindowSystem;
 
 using Vanara.PInvoke;
 
