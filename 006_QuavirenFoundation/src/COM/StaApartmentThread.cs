@@ -30,14 +30,15 @@ public sealed class StaApartmentThread : IApartmentThread, IDisposable
     public StaApartmentThread()
     {
         _thread = new Thread(PumpUntilStopped) { IsBackground = true, Name = "STA apartment" };
-        _thread.SetApartmentState(ApartmentState.STA);
+        // Try: where there is no COM (Linux), the thread pumps its queue without an apartment.
+        _thread.TrySetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 
     public T Run<T>(Func<T> work)
     {
         var result = default(T)!;
-        Run(() => result = work());
+        Run(() => { result = work(); });
 
         return result;
     }

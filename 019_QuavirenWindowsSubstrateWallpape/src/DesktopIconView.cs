@@ -1,4 +1,4 @@
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// Wraps the <c>SHELLDLL_DefView</c> window — the shell item view that owns the

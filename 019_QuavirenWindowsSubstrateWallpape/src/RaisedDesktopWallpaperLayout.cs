@@ -1,7 +1,7 @@
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
 
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// Windows 11 24H2 and later. The icon view (<c>SHELLDLL_DefView</c>) now lives

@@ -1,4 +1,4 @@
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.Abstractions.WallpaperDisplayTakeover;
 
 #nullable enable
 
@@ -16,9 +16,9 @@ public abstract record WallpaperMountAttempt
     }
 
     /// <summary>
-    /// A usable <see cref="WallpaperMount"/> was created.
+    /// A usable <see cref="IWallpaperMount"/> was created.
     /// </summary>
-    public sealed record Mounted(WallpaperMount Mount) : WallpaperMountAttempt;
+    public sealed record Mounted(IWallpaperMount Mount) : WallpaperMountAttempt;
 
     /// <summary>
     /// No supported desktop implementation was detected.

@@ -1,7 +1,7 @@
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
 
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// The desktop host window ("Progman"). It accepts the undocumented message

@@ -1,4 +1,4 @@
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// One of the undocumented ways Windows exposes for drawing behind the desktop icons.

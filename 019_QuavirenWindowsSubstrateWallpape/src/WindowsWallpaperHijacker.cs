@@ -1,8 +1,10 @@
 using System;
+using Quaviren.WindowsSubstrate.Abstractions.WallpaperDisplayTakeover;
+using Vanara.PInvoke;
 
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
-public static class WindowsWallpaperHijacker {
+public sealed class WindowsWallpaperHijacker : IWallpaperDisplayTakeover {
     // Tried in order; the first layout whose markers all match is mounted.
     // Keep new/rarer layouts at the front and the most common one last as a
     // fallback — this list is expected to grow as new Windows desktop layouts
@@ -16,8 +18,9 @@ public static class WindowsWallpaperHijacker {
     /// Attempts to mount a wallpaper takeover onto the current desktop, trying
     /// every known Windows wallpaper-host layout in turn.
     /// </summary>
-    public static WallpaperMountAttempt TryMount(WallpaperContentWindow content,
+    public WallpaperMountAttempt TryMount(HWND contentWindow,
             Action<string>? diagnostics = null) {
+        var content = new WallpaperContentWindow(contentWindow);
         // Every layout is tested against this one Progman snapshot, so a missing Progman ends the
         // attempt before any layout is checked.
         ProgramManagerWindow progman = ProgramManagerWindow.Current();

@@ -1,7 +1,7 @@
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
 
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// The <c>WorkerW</c> that Progman creates for wallpaper drawing. On classic

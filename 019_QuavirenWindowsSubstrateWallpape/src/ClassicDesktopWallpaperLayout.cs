@@ -1,4 +1,4 @@
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// The pre-monolithic desktop stack (Windows 8/10/11 through 23H2). We ask Progman

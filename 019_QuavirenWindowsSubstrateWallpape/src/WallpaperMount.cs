@@ -1,7 +1,8 @@
+using Quaviren.WindowsSubstrate.Abstractions.WallpaperDisplayTakeover;
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
 
-namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
+namespace Quaviren.WindowsSubstrate.WallpaperDisplayTakeover;
 
 /// <summary>
 /// One live desktop-wallpaper attachment: owns the layout that knows how to stack the
@@ -10,7 +11,7 @@ namespace Quaviren.UndocumentedDependencies.User32.WallpaperDisplayTakeover;
 /// the stacking when the host's children are reordered. Disposing restores the target
 /// window to the state captured when it was first wrapped.
 /// </summary>
-public sealed class WallpaperMount : IDisposable
+public sealed class WallpaperMount : IWallpaperMount
 {
     /// <summary>
     /// Not readonly: a re-attach replaces it with a freshly found Progman after Explorer restarts.
