@@ -5,6 +5,6 @@ namespace Quaviren.Foundation;
 /// </summary>
 public static class UserData
 {
-    public static string Folder { get; } = Path.Combine(
+    public static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quaviren", "UserData");
 }

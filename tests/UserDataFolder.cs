@@ -1,4 +1,4 @@
-namespace Quaviren.Tests.Updating;
+namespace Quaviren.Tests;
 
 /// <summary>Points this process's per-user data folder at a fresh temporary one for a test's length.</summary>
 internal sealed class UserDataFolder : IDisposable
