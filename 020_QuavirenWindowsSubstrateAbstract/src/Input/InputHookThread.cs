@@ -52,7 +52,7 @@ public sealed class InputHookThread : IDisposable
         // Overwritten by the lambda before Run returns, so the default is never handed back unless
         // the work throws.
         T result = default!;
-        Run(() => result = work());
+        Run(() => { result = work(); });
         return result;
     }
 

@@ -33,6 +33,9 @@ internal sealed class HostWindow(nint handle, string className, string title, ui
     internal RECT NormalRect;
 
     internal bool RestoreToMaximized;
+
+    /// <summary>Snapped by the shell (Win+arrow) into part of its monitor; <see cref="NormalRect"/> keeps the rectangle it restores to.</summary>
+    internal bool Arranged;
     internal readonly Dictionary<string, nint> Props = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The virtual desktop the window was placed on (meaningful for desktop-managed top-level windows).</summary>
@@ -85,6 +88,8 @@ internal static class Wm
     internal const uint Destroy = 0x0002;
     internal const uint Close = 0x0010;
     internal const uint Quit = 0x0012;
+    internal const uint SysColorChange = 0x0015;
+    internal const uint SettingChange = 0x001A;
     internal const uint CancelMode = 0x001F;
     internal const uint DisplayChange = 0x007E;
     internal const uint KeyDown = 0x0100;

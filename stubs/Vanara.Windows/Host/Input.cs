@@ -327,6 +327,7 @@ public sealed partial class DesktopHost
             _keys[0x10] = _keys[0xA0] || _keys[0xA1];
             _keys[0x11] = _keys[0xA2] || _keys[0xA3];
             _keys[0x12] = _keys[0xA4] || _keys[0xA5];
+            if (!key.Up && ShellSnapLocked(virtualKey)) return;
             if (Foreground is not { } foreground || !IsOwn(foreground) || LiveQueueLocked(foreground.ThreadId) is not { } queue) return;
             var target = queue.Focus ?? queue.Active ?? foreground;
             var lParam = (nint)(1 | (key.Up ? (3u << 30) : wasDown ? (1u << 30) : 0u) | (flags.HasFlag(User32.LLKHF.LLKHF_EXTENDED) ? 1u << 24 : 0u) | (altDown ? 1u << 29 : 0u));

@@ -23,6 +23,9 @@ public sealed partial class DesktopHost
     }
 
     private const int TaskbarHeight = 48;
+
+    /// <summary>Every display of this desktop runs at 100 % scaling.</summary>
+    private const uint MonitorDpi = 96;
     private const string DefaultWallpaper = @"C:\Windows\Web\Wallpaper\Windows\img0.jpg";
     private readonly List<MonitorState> _monitors = [];
     private int _nextMonitorSerial = 1;
@@ -99,14 +102,9 @@ public sealed partial class DesktopHost
 
     private void BroadcastDisplayChange()
     {
-        HostWindow[] targets;
         nint size;
-        lock (Sync)
-        {
-            targets = [.. Root.Children.Where(IsOwn)];
-            size = Pack(_monitors[0].Bounds.Width, _monitors[0].Bounds.Height);
-        }
-        foreach (var window in targets) Notify(window, Wm.DisplayChange, 32, size);
+        lock (Sync) size = Pack(_monitors[0].Bounds.Width, _monitors[0].Bounds.Height);
+        Broadcast(Wm.DisplayChange, 32, size);
     }
 
     // ---------------------------------------------------------------- shell layout
@@ -257,6 +255,23 @@ public sealed partial class DesktopHost
             if (Foreground is not { } window || IsShell(window) || !IsSeen(window) || window.IsMinimized) return false;
             var rect = ScreenRectOf(window);
             return _monitors.Any(it => rect.left <= it.Bounds.left && rect.top <= it.Bounds.top && rect.right >= it.Bounds.right && rect.bottom >= it.Bounds.bottom);
+        }
+    }
+
+    /// <summary>SPI_GETWORKAREA: the primary monitor's work area.</summary>
+    internal RECT PrimaryWorkArea()
+    {
+        lock (Sync) return _monitors[0].Work;
+    }
+
+    /// <summary>GetDpiForMonitor: the effective DPI of a monitor; false for a handle that names none.</summary>
+    internal bool EffectiveDpi(nint handle, out uint dpi)
+    {
+        lock (Sync)
+        {
+            var known = _monitors.Any(it => it.Handle == handle);
+            dpi = known ? MonitorDpi : 0;
+            return known;
         }
     }
 

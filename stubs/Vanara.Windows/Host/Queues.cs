@@ -115,6 +115,14 @@ public sealed partial class DesktopHost
                 CallLocked(queue, () => CallProcedure(window, message, wParam, lParam));
     }
 
+    /// <summary>A system broadcast (WM_DISPLAYCHANGE, WM_SETTINGCHANGE...): every top-level window of this process gets it, hidden ones too.</summary>
+    internal void Broadcast(uint message, nint wParam, nint lParam)
+    {
+        HostWindow[] targets;
+        lock (Sync) targets = [.. Root.Children.Where(IsOwn)];
+        foreach (var window in targets) Notify(window, message, wParam, lParam);
+    }
+
     /// <summary>SendMessage(Timeout): same thread calls the procedure, another thread gets it through its queue.</summary>
     internal nint Send(HWND hwnd, uint message, nint wParam, nint lParam, uint timeoutMilliseconds, out bool delivered)
     {

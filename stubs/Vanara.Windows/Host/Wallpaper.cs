@@ -1,5 +1,7 @@
 // Stand-in for the shell's desktop wallpaper settings (what IDesktopWallpaper reads and writes):
-// per-monitor picture paths, the fit, the background colour and whether the picture is shown.
+// per-monitor picture paths, the fit, the background colour and whether the picture is shown. Each change
+// made through IDesktopWallpaper is broadcast as Windows does: WM_SETTINGCHANGE (SPI_SETDESKWALLPAPER) for
+// the picture, its fit and its visibility, WM_SYSCOLORCHANGE for the colour.
 using Vanara.PInvoke;
 
 namespace Vanara.Windows.Host;
@@ -9,6 +11,7 @@ public sealed partial class DesktopHost
     private COLORREF _background;
     private bool _wallpaperEnabled = true;
     private Shell32.DESKTOP_WALLPAPER_POSITION _wallpaperPosition = Shell32.DESKTOP_WALLPAPER_POSITION.DWPOS_FILL;
+    private const nint SpiSetDeskWallpaper = 0x0014;
 
     /// <summary>Sets the picture of one monitor (by device path) or, with a null id, of every monitor; false for an unknown monitor.</summary>
     internal bool SetWallpaperLocked(string? monitorId, string path)
@@ -28,7 +31,10 @@ public sealed partial class DesktopHost
 
     internal bool SetWallpaper(string? monitorId, string path)
     {
-        lock (Sync) return SetWallpaperLocked(monitorId, path);
+        bool changed;
+        lock (Sync) changed = SetWallpaperLocked(monitorId, path);
+        if (changed) Broadcast(Wm.SettingChange, SpiSetDeskWallpaper, 0);
+        return changed;
     }
 
     /// <summary>A monitor's picture; with a null id the picture all monitors share, or "" when they differ.</summary>
@@ -68,6 +74,7 @@ public sealed partial class DesktopHost
                 _background = value;
                 DesktopLog.Write($"desktop background colour changed: #{value.R:X2}{value.G:X2}{value.B:X2}");
             }
+            Broadcast(Wm.SysColorChange, 0, 0);
         }
     }
 
@@ -84,6 +91,7 @@ public sealed partial class DesktopHost
                 _wallpaperPosition = value;
                 DesktopLog.Write($"wallpaper position changed: {value.ToString().Replace("DWPOS_", "").ToLowerInvariant()}");
             }
+            Broadcast(Wm.SettingChange, SpiSetDeskWallpaper, 0);
         }
     }
 
@@ -95,5 +103,6 @@ public sealed partial class DesktopHost
             _wallpaperEnabled = enable;
             DesktopLog.Write(enable ? "wallpaper shown" : "wallpaper hidden: solid background colour");
         }
+        Broadcast(Wm.SettingChange, SpiSetDeskWallpaper, 0);
     }
 }

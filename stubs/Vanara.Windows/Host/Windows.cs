@@ -228,7 +228,8 @@ public sealed partial class DesktopHost
     {
         if (window.IsMinimized) return;
         window.RestoreToMaximized = window.IsMaximized;
-        if (!window.IsMaximized) window.NormalRect = window.Rect;
+        if (!window.IsMaximized && !window.Arranged) window.NormalRect = window.Rect;
+        window.Arranged = false;
         window.Style = (window.Style | Ws.Minimize) & ~Ws.Maximize;
         window.Rect = IsTopLevel(window) ? MinimizedRect : window.Rect;
         RaiseLocked(User32.EventConstant.EVENT_SYSTEM_MINIMIZESTART, window);
@@ -237,7 +238,8 @@ public sealed partial class DesktopHost
     private void MaximizeLocked(HostWindow window)
     {
         if (window.IsMinimized) RaiseLocked(User32.EventConstant.EVENT_SYSTEM_MINIMIZEEND, window);
-        else if (!window.IsMaximized) window.NormalRect = window.Rect;
+        else if (!window.IsMaximized && !window.Arranged) window.NormalRect = window.Rect;
+        window.Arranged = false;
         window.Style = (window.Style | Ws.Maximize) & ~Ws.Minimize;
         window.Rect = IsTopLevel(window)
             ? MonitorNearest(window.NormalRect).Work
@@ -248,6 +250,7 @@ public sealed partial class DesktopHost
     {
         if (window.IsMinimized) RaiseLocked(User32.EventConstant.EVENT_SYSTEM_MINIMIZEEND, window);
         window.Style &= ~(Ws.Minimize | Ws.Maximize);
+        window.Arranged = false;
         window.Rect = window.NormalRect;
     }
 
@@ -330,6 +333,7 @@ public sealed partial class DesktopHost
                 if ((flags & NoMove) == 0) rect = new RECT(x, y, x + rect.Width, y + rect.Height);
                 if ((flags & NoSize) == 0) rect = new RECT(rect.left, rect.top, rect.left + Math.Max(0, cx), rect.top + Math.Max(0, cy));
                 window.Rect = rect;
+                window.Arranged = false;
                 if (!window.IsMinimized && !window.IsMaximized) window.NormalRect = rect;
             }
             if ((flags & ShowWindow) != 0) window.Style |= Ws.Visible;
@@ -352,7 +356,7 @@ public sealed partial class DesktopHost
             showCommand = window.IsMinimized ? ShowWindowCommand.SW_SHOWMINIMIZED
                 : window.IsMaximized ? ShowWindowCommand.SW_SHOWMAXIMIZED
                 : ShowWindowCommand.SW_SHOWNORMAL;
-            normal = window.IsMinimized || window.IsMaximized ? window.NormalRect : window.Rect;
+            normal = window.IsMinimized || window.IsMaximized || window.Arranged ? window.NormalRect : window.Rect;
             if (UsesWorkspaceCoordinates(window))
             {
                 var work = _monitors[0].Work;
@@ -375,6 +379,7 @@ public sealed partial class DesktopHost
             }
             var before = Snapshot(window);
             window.NormalRect = normal;
+            window.Arranged = false;
             var activate = false;
             switch (showCommand)
             {

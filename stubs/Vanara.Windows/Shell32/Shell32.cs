@@ -99,6 +99,8 @@ public static partial class Shell32
     public enum QUERY_USER_NOTIFICATION_STATE
     {
         QUNS_BUSY = 2,
+        QUNS_RUNNING_D3D_FULL_SCREEN = 3,
+        QUNS_PRESENTATION_MODE = 4,
         QUNS_ACCEPTS_NOTIFICATIONS = 5,
     }
 

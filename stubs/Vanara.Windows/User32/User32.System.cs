@@ -1,5 +1,6 @@
-// Stand-in for Vanara.PInvoke.User32's system functions (user32.dll): metrics and monitors of the
-// in-memory display, MessageBox (written to standard error, answered with its default button), GetDC.
+// Stand-in for Vanara.PInvoke.User32's system functions (user32.dll): metrics, parameters and monitors of
+// the in-memory display, MessageBox (written to standard error, answered with its default button), GetDC.
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Vanara.Windows.Host;
 
@@ -8,6 +9,26 @@ namespace Vanara.PInvoke;
 public static partial class User32
 {
     public static int GetSystemMetrics(SystemMetric nIndex) => Host.SystemMetric((int)nIndex);
+
+    /// <summary>SPI_GETWORKAREA (a <see cref="RECT"/>: the primary monitor's work area) and SPI_GETDROPSHADOW (a bool).</summary>
+    public static bool SystemParametersInfo<T>(SPI uiAction, out T pvParam) where T : struct
+    {
+        pvParam = default;
+        switch (uiAction)
+        {
+            case SPI.SPI_GETWORKAREA when typeof(T) == typeof(RECT):
+                var work = Host.PrimaryWorkArea();
+                pvParam = Unsafe.As<RECT, T>(ref work);
+                return true;
+            case SPI.SPI_GETDROPSHADOW when typeof(T) == typeof(bool):
+                var shadows = Host.ShowsDropShadows;
+                pvParam = Unsafe.As<bool, T>(ref shadows);
+                return true;
+            default:
+                Marshal.SetLastPInvokeError(87);
+                return false;
+        }
+    }
 
     public static bool EnumDisplayMonitors(HDC hdc, [In, Optional] PRECT? lprcClip, MonitorEnumProc lpfnEnum, IntPtr dwData)
     {

@@ -274,6 +274,8 @@ public static partial class User32
         WM_DESTROY = 0x0002,
         WM_CLOSE = 0x0010,
         WM_QUIT = 0x0012,
+        WM_SYSCOLORCHANGE = 0x0015,
+        WM_SETTINGCHANGE = 0x001A,
         WM_CANCELMODE = 0x001F,
         WM_DISPLAYCHANGE = 0x007E,
         WM_KEYDOWN = 0x0100,
@@ -330,6 +332,14 @@ public static partial class User32
         VK_RCONTROL = 0xA3,
         VK_LMENU = 0xA4,
         VK_RMENU = 0xA5,
+    }
+
+    public enum SPI : uint
+    {
+        SPI_SETDESKWALLPAPER = 0x0014,
+        SPI_SETWORKAREA = 0x002F,
+        SPI_GETWORKAREA = 0x0030,
+        SPI_GETDROPSHADOW = 0x1024,
     }
 
     public enum SystemMetric

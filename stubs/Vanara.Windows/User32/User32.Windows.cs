@@ -75,6 +75,9 @@ public static partial class User32
         lock (Host.Sync) return Host.FindOrFail(hWnd) is { IsMaximized: true };
     }
 
+    /// <summary>Whether the shell snapped the window (Win+arrow) and it has not been placed otherwise since.</summary>
+    public static bool IsWindowArranged(HWND hwnd) => Host.IsArranged(hwnd);
+
     public static int GetWindowLong(HWND hWnd, WindowLongFlags nIndex) => Host.GetLong(hWnd, (int)nIndex);
 
     public static int SetWindowLong(HWND hWnd, WindowLongFlags nIndex, int dwNewLong) => Host.SetLong(hWnd, (int)nIndex, dwNewLong);

@@ -32,4 +32,10 @@ public static class User32Undocumented {
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool SetWindowCompositionAttribute(HWND hwnd, ref WINDOWCOMPOSITIONATTRIBDATA data);
+
+    /// <summary>
+    /// Reads the z-order band (ZBID_*) the window was created in; false when it cannot be read.
+    /// </summary>
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool GetWindowBand(HWND hWnd, out uint pdwBand);
 }

@@ -1,18 +1,24 @@
 using System.Runtime.InteropServices;
-using Quaviren.Appearance;
-using Quaviren.Foundation;
+using Quaviren.Events;
+using Quaviren.Foundation.Appearance;
+using Quaviren.Foundation.Infrastructure;
+using Quaviren.WindowsSubstrate.Abstractions.Events.MachineBackgrounds;
+using Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds;
+using Quaviren.WindowsSubstrate.Messaging;
 using Microsoft.Win32;
 using Vanara.PInvoke;
 using static Vanara.PInvoke.Shell32;
 
-namespace Quaviren.Desktops.Backgrounds.Wallpapers;
+namespace Quaviren.WindowsSubstrate.MachineBackgrounds;
 
 /// <summary>
 /// How Windows records and shows the desktop background - the one place the wallpaper
-/// registry value and the shell's desktop wallpaper COM interface appear.
+/// registry value and the shell's desktop wallpaper COM interface appear. Every change to the
+/// background, made here or by the user, is published as <see cref="MachineBackgroundEvent.Changed"/>
+/// when the shell broadcasts it.
 /// </summary>
-[Foundation.AntiCorruptionLayer]
-internal static class DesktopWallpaper
+[AntiCorruptionLayer]
+public sealed class ShellComMachineBackgroundSystem : IMachineBackgroundSystem
 {
     /// <summary>
     /// Where Windows keeps the desktop background mode - BackgroundType counts 0 picture,
@@ -26,39 +32,47 @@ internal static class DesktopWallpaper
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
                      @"Web\Wallpaper\Windows\img0.jpg");
 
+    private readonly EventBus _eventBus;
+    private readonly BroadcastReceiverWindow _broadcasts;
+
+    public ShellComMachineBackgroundSystem(EventBus eventBus)
+    {
+        _eventBus = eventBus;
+        _broadcasts = new BroadcastReceiverWindow(OnBroadcast);
+    }
+
+    public void Dispose() => _broadcasts.Dispose();
+
+    /// <summary>
+    /// The shell announces a new picture, fit or picture visibility with WM_SETTINGCHANGE for
+    /// SPI_SETDESKWALLPAPER, and a new background colour with WM_SYSCOLORCHANGE.
+    /// </summary>
+    private void OnBroadcast(uint message, nint wParam, nint lParam)
+    {
+        var pictureChanged = message == (uint)User32.WindowMessage.WM_SETTINGCHANGE && wParam == (nint)User32.SPI.SPI_SETDESKWALLPAPER;
+        if (pictureChanged || message == (uint)User32.WindowMessage.WM_SYSCOLORCHANGE)
+            _eventBus.Publish(new MachineBackgroundEvent.Changed());
+    }
+
     /// <summary>
     /// The machine-wide background as Windows holds it at this moment: the colour, the fit,
     /// the mode, and the picture unless the mode is solid colour.
     /// </summary>
-    public static MachineWallpaper ReadMachineWallpaper() =>
+    public MachineWallpaper ReadMachineWallpaper() =>
         WithWallpaper(wallpaper =>
         {
             BackgroundMode mode = ReadMode();
             // In solid colour mode the picture is left null even when Windows still holds one, so
-            // Combine shows the colour alone.
-            string image = mode == BackgroundMode.SolidColour ? null : MachineImagePath(wallpaper);
-            return new MachineWallpaper(BackgroundColour(wallpaper), Fit(wallpaper.GetPosition()), image, mode);
+            // the colour shows alone.
+            string? image = mode == BackgroundMode.SolidColour ? null : MachineImagePath(wallpaper);
+            return new MachineWallpaper(new MachineBackground(mode, Fit(wallpaper.GetPosition()), BackgroundColour(wallpaper)), image!);
         });
-
-    /// <summary>
-    /// The background one desktop is shown: in picture mode its own picture wins; without
-    /// one, the machine's default picture; the machine colour and fit apply either way.
-    /// </summary>
-    public static DesktopBackground Combine(string ownImagePath, MachineWallpaper machine)
-    {
-        // In slideshow or Spotlight mode a desktop's own picture is ignored and the machine
-        // picture is used.
-        string image = machine.Mode == BackgroundMode.Picture ? ownImagePath : null;
-        image ??= machine.DefaultImagePath;
-        WallpaperImage picture = image is null ? null : new WallpaperImage(image, machine.Fit);
-        return new DesktopBackground(machine.Colour, picture);
-    }
 
     /// <summary>
     /// Enters picture mode by assigning a picture to every monitor - the given one, else the
     /// machine's current picture, else Windows' own default picture - and records the mode.
     /// </summary>
-    public static void EnterPictureMode(string picturePath)
+    public void EnterPictureMode(string? picturePath)
     {
         WithWallpaper(wallpaper =>
         {
@@ -78,7 +92,7 @@ internal static class DesktopWallpaper
     /// Enters solid colour mode: sets the background colour, turns the picture off, and
     /// records the mode.
     /// </summary>
-    public static void EnterSolidColourMode(Colour colour)
+    public void EnterSolidColourMode(Colour colour)
     {
         WithWallpaper(wallpaper =>
         {
@@ -92,7 +106,7 @@ internal static class DesktopWallpaper
     /// <summary>
     /// Sets how the picture is fitted to the screen.
     /// </summary>
-    public static void SetFit(WallpaperFit fit) =>
+    public void SetFit(WallpaperFit fit) =>
         WithWallpaper(wallpaper => wallpaper.SetPosition(PositionOf(fit)));
 
     /// <summary>
@@ -102,7 +116,7 @@ internal static class DesktopWallpaper
     private static BackgroundMode ReadMode()
     {
         // A missing key or value reads as 0, which is picture mode.
-        object value = Registry.GetValue(WallpapersKey, BackgroundTypeValue, 0);
+        object? value = Registry.GetValue(WallpapersKey, BackgroundTypeValue, 0);
         // Only a boxed int matches these patterns, which is how a DWORD value reads; any other
         // kind falls through to picture.
         return value is 1 ? BackgroundMode.SolidColour :
@@ -132,11 +146,11 @@ internal static class DesktopWallpaper
         // The COM object is released even when the callback throws, so no shell wallpaper object
         // outlives the call.
         try { return use(wallpaper); }
-        finally { Marshal.FinalReleaseComObject(wallpaper); }
+        finally { if (Marshal.IsComObject(wallpaper)) Marshal.FinalReleaseComObject(wallpaper); }
     }
 
     private static void WithWallpaper(Action<IDesktopWallpaper> use) =>
-        WithWallpaper(wallpaper => { use(wallpaper); return (object)null; });
+        WithWallpaper(wallpaper => { use(wallpaper); return (object?)null; });
 
     private static Colour BackgroundColour(IDesktopWallpaper wallpaper)
     {
@@ -148,7 +162,7 @@ internal static class DesktopWallpaper
     /// The machine-wide picture's path - the machine-wide slot, falling back to the first
     /// monitor's own picture, or null when neither has one.
     /// </summary>
-    private static string MachineImagePath(IDesktopWallpaper wallpaper)
+    private static string? MachineImagePath(IDesktopWallpaper wallpaper)
     {
         wallpaper.GetWallpaper(null, out string image);
         // An empty machine-wide slot usually means each monitor has its own picture; the first

@@ -1,45 +1,46 @@
 using System.Runtime.InteropServices;
-using Quaviren.Desktops.Grid;
-using Quaviren.Foundation;
-using Quaviren.Windowing;
+using Quaviren.Events;
+using Quaviren.Foundation.COM;
+using Quaviren.Foundation.Infrastructure;
+using Quaviren.WindowsSubstrate.Abstractions.Events.VirtualDesktops;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
 using Vanara.PInvoke;
 using WindowsDesktop;
 
-namespace Quaviren.Desktops;
+namespace Quaviren.WindowsSubstrate.VirtualDesktops;
 
-/// Wraps the VirtualDesktop library's virtual desktops in this program's own desktop ids and events.
+/// Wraps the VirtualDesktop library's virtual desktops in this program's own desktop ids and publishes their
+/// changes as <see cref="IVirtualDesktopEvent"/>s on the event bus.
 [AntiCorruptionLayer]
-internal sealed class SlionsVirtualDesktops : IDisposable
+public sealed class SlionsVirtualDesktops : IVirtualDesktops
 {
 	/// <summary>
 	/// The HRESULT the desktop manager returns for a window it knows no desktop for.
 	/// </summary>
 	private const int TYPE_E_ELEMENTNOTFOUND = unchecked((int)0x8002802B);
+    private readonly IApartmentThread _apartmentThread;
     private readonly VirtualDesktopCapabilities _capabilities;
+    private readonly EventBus _eventBus;
     private readonly Vanara.PInvoke.Shell32.IVirtualDesktopManager _desktopManager;
 
-    public event Action<DesktopId> CurrentChanged;
-    public event Action SetChanged;
-    public event Action<DesktopId, string> WallpaperChanged;
-    public event Action<DesktopId, string> Renamed;
-    public event Action OrderChanged;
-
-    public SlionsVirtualDesktops(VirtualDesktopCapabilities capabilities)
+    public SlionsVirtualDesktops(IApartmentThread apartmentThread, VirtualDesktopCapabilities capabilities, EventBus eventBus)
     {
+        _apartmentThread = apartmentThread;
         _capabilities = capabilities;
+        _eventBus = eventBus;
         // Subscribes on the apartment thread, the same thread every other call into the library
         // uses.
-        App.ApartmentThread.Run(SubscribeToDesktopSystemNotifications);
-        this._desktopManager = App.ApartmentThread.Run(
+        _apartmentThread.Run(SubscribeToDesktopSystemNotifications);
+        this._desktopManager = _apartmentThread.Run(
             () => (Vanara.PInvoke.Shell32.IVirtualDesktopManager)new Vanara.PInvoke.Shell32.VirtualDesktopManager());
     }
 
 	/// Translates the library's virtual-desktop events into ours:
 	///
-	/// *	current desktop changed → <see cref="CurrentChanged"/>
-	/// *	desktop created or destroyed → <see cref="SetChanged"/>
-	/// *	desktop moved → <see cref="OrderChanged"/>
-	/// * 	desktop rename/wallpaper → <see cref="Renamed"/>/<see cref="WallpaperChanged"/>
+	/// *	current desktop changed → <see cref="IVirtualDesktopEvent.BecameCurrent"/>
+	/// *	desktop created or destroyed → <see cref="IVirtualDesktopEvent.Created"/>/<see cref="IVirtualDesktopEvent.Destroyed"/>
+	/// *	desktop moved → <see cref="IVirtualDesktopEvent.Reordered"/>
+	/// * 	desktop rename/wallpaper → <see cref="IVirtualDesktopEvent.Renamed"/>/<see cref="IVirtualDesktopEvent.WallpaperChanged"/>
 	private void SubscribeToDesktopSystemNotifications()
 	{
 		VirtualDesktop.CurrentChanged += this.OnSlionsCurrentChanged;
@@ -63,26 +64,26 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 
 	public DesktopId CurrentDesktopId() =>
 		new DesktopId(
-			App.ApartmentThread.Run(() =>
+			_apartmentThread.Run(() =>
 				VirtualDesktop
 					.Current
 					.Id));
 
 	public IReadOnlyList<ObservedDesktop> ObserveDesktops() =>
-		App.ApartmentThread.Run(() =>
+		_apartmentThread.Run(() =>
 			VirtualDesktop.GetDesktops()
 				.Select( it => new ObservedDesktop(
 					new DesktopId(it.Id),
 					it.Name,
-					it.WallpaperPath is { Length: > 0 } wallpaper ? wallpaper : null))
+					it.WallpaperPath is { Length: > 0 } wallpaper ? wallpaper : null!))
 						.ToList());
 
 	/// Guards the memoized desktop order, which is read and invalidated from several threads.
 	private readonly Lock _cacheLock = new();
 
-	private IReadOnlyList<DesktopId> _orderedIds;
+	private IReadOnlyList<DesktopId>? _orderedIds;
 
-	private Dictionary<DesktopId, int> _positionById;
+	private Dictionary<DesktopId, int>? _positionById;
 
 	/// The one place the desktop order is read from the system, so every reader shares a cached answer.
 	private (IReadOnlyList<DesktopId> Ids, IReadOnlyDictionary<DesktopId, int> PositionById) CachedOrder()
@@ -94,7 +95,7 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 				return (ids, positions);
 			}
 		}
-		var enumerated = App.ApartmentThread.Run(ReadDesktopIdsFromSystem);
+		var enumerated = _apartmentThread.Run(ReadDesktopIdsFromSystem);
 		lock (this._cacheLock)
 		{
 			if (this._orderedIds is { } ids && this._positionById is { } positions)
@@ -127,24 +128,24 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 	}
 
 	public string WallpaperPath(DesktopId desktop) =>
-		App.ApartmentThread.Run(() =>
+		_apartmentThread.Run(() =>
 			VirtualDesktop
 				.FromId(desktop.Value)
 				?.WallpaperPath is { Length: > 0 } path
 				? path
-				: null
+				: null!
 		);
 
 	/// <summary>
 	/// DesktopId.None when the system knows no desktop for the window; other COM failures
 	/// propagate.
 	/// </summary>
-	public DesktopId DesktopOf(IWindow window) =>
-		App.ApartmentThread.Run(() =>
+	public DesktopId DesktopOf(HWND window) =>
+		_apartmentThread.Run(() =>
 		{
 			try
 			{
-				return new DesktopId(this._desktopManager.GetWindowDesktopId(window.Handle));
+				return new DesktopId(this._desktopManager.GetWindowDesktopId(window));
 			}
 			catch (COMException exception) when (exception.HResult == TYPE_E_ELEMENTNOTFOUND)
 			{
@@ -153,12 +154,12 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 		});
 
 	public void Switch(DesktopId desktop) =>
-		App.ApartmentThread.Run(
+		_apartmentThread.Run(
 			() => LiveDesktop(desktop).Switch());
 
-	public void Move(IWindow window, DesktopId desktop) =>
-		App.ApartmentThread.Run(() =>
-			VirtualDesktop.MoveToDesktop((nint)window.Handle, LiveDesktop(desktop)));
+	public void Move(HWND window, DesktopId desktop) =>
+		_apartmentThread.Run(() =>
+			VirtualDesktop.MoveToDesktop((nint)window, LiveDesktop(desktop)));
 
 	public void Rename(DesktopId desktop, string name)
 	{
@@ -168,8 +169,11 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 			return;
 		}
 
-		App.ApartmentThread.Run(() => LiveDesktop(desktop).Name = name);
+		_apartmentThread.Run(() => LiveDesktop(desktop).Name = name);
 	}
+
+	public void SetWallpaper(DesktopId desktop, string picturePath) =>
+		SetWallpaperPathOnExistingDesktops([(desktop, picturePath)]);
 
 	public IReadOnlyList<(DesktopId Id, string Path)> SetWallpaperPathOnExistingDesktops(
 		IReadOnlyList<(DesktopId Id, string Path)> pictures)
@@ -180,7 +184,7 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 			return [];
 		}
 
-		var applied = App.ApartmentThread.Run(() =>
+		return _apartmentThread.Run(() =>
 		{
 			var applied = new List<(DesktopId Id, string Path)>();
 			foreach (var (desktopId, path) in pictures)
@@ -196,16 +200,9 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 				applied.Add((desktopId, path));
 			}
 
+			// Each applied picture is published by the library's own wallpaper notification.
 			return applied;
 		});
-
-		// Raises the events after leaving the apartment thread, so handlers do not run on it.
-		foreach (var (desktop, path) in applied)
-		{
-			WallpaperChanged?.Invoke(desktop, path);
-		}
-
-		return applied;
 	}
 
 	public void SetWallpaperOnAllDesktops(string path)
@@ -215,29 +212,24 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 			return;
 		}
 
-		App.ApartmentThread.Run(() => VirtualDesktop.UpdateWallpaperForAllDesktops(path));
-
-		// One event per desktop in the cached order, all with the same path.
-		foreach (var desktop in OrderedDesktopIds())
-		{
-			WallpaperChanged?.Invoke(desktop, path);
-		}
+		// The library notifies each desktop's new picture, which publishes one event per desktop.
+		_apartmentThread.Run(() => VirtualDesktop.UpdateWallpaperForAllDesktops(path));
 	}
 
-	public void Move(IEnumerable<IWindow> windows, DesktopId desktop) =>
-		App.ApartmentThread.Run(() =>
+	public void Move(IEnumerable<HWND> windows, DesktopId desktop) =>
+		_apartmentThread.Run(() =>
 		{
 			// Resolves the target once; throws before any window moves if it is gone.
 			var liveDesktop = LiveDesktop(desktop);
 			foreach (var window in windows)
 			{
-				VirtualDesktop.MoveToDesktop((nint)window.Handle, liveDesktop);
+				VirtualDesktop.MoveToDesktop((nint)window, liveDesktop);
 			}
 		});
 
 	public void Create()
 	{
-		App.ApartmentThread.Run(VirtualDesktop.Create);
+		_apartmentThread.Run(VirtualDesktop.Create);
 		// Invalidates here as well as in the Created handler, so a read right after this call does
 		// not return the old order.
 		InvalidateCache();
@@ -245,7 +237,7 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 
 	public void Remove(DesktopId desktop)
 	{
-		App.ApartmentThread.Run(() => LiveDesktop(desktop).Remove());
+		_apartmentThread.Run(() => LiveDesktop(desktop).Remove());
 		InvalidateCache();
 	}
 
@@ -255,44 +247,44 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 		??
 		throw new System.InvalidOperationException($"Virtual desktop {desktop.Value} no longer exists.");
 
-	private void OnSlionsCurrentChanged(object _, VirtualDesktopChangedEventArgs e)
+	private void OnSlionsCurrentChanged(object? _, VirtualDesktopChangedEventArgs e)
 	{
-		CurrentChanged?.Invoke(new DesktopId(e.NewDesktop.Id));
+		_eventBus.Publish(new VirtualDesktopEvent.BecameCurrent(new DesktopId(e.NewDesktop.Id)));
 	}
 
-	private void OnSlionsDesktopCreated(object sender, VirtualDesktop e)
-	{
-		InvalidateCache();
-		SetChanged?.Invoke();
-	}
-
-	private void OnSlionsDesktopDestroyed(object sender, VirtualDesktopDestroyEventArgs e)
+	private void OnSlionsDesktopCreated(object? sender, VirtualDesktop e)
 	{
 		InvalidateCache();
-		SetChanged?.Invoke();
+		_eventBus.Publish(new VirtualDesktopEvent.Created(new DesktopId(e.Id)));
 	}
 
-	private void OnSlionsDesktopMoved(object sender, VirtualDesktopMovedEventArgs e)
+	private void OnSlionsDesktopDestroyed(object? sender, VirtualDesktopDestroyEventArgs e)
 	{
 		InvalidateCache();
-		OrderChanged?.Invoke();
+		_eventBus.Publish(new VirtualDesktopEvent.Destroyed(new DesktopId(e.Destroyed.Id)));
 	}
 
-	private void OnSlionsRenamed(object sender, VirtualDesktopRenamedEventArgs e) =>
-		Renamed?.Invoke(new DesktopId(e.Desktop.Id), e.Name);
+	private void OnSlionsDesktopMoved(object? sender, VirtualDesktopMovedEventArgs e)
+	{
+		InvalidateCache();
+		_eventBus.Publish(new VirtualDesktopEvent.Reordered(new DesktopId(e.Desktop.Id)));
+	}
+
+	private void OnSlionsRenamed(object? sender, VirtualDesktopRenamedEventArgs e) =>
+		_eventBus.Publish(new VirtualDesktopEvent.Renamed(new DesktopId(e.Desktop.Id), e.Name));
 
 	/// <summary>
 	/// An empty wallpaper path is reported as null, matching ObserveDesktops and WallpaperPath.
 	/// </summary>
-	private void OnSlionsWallpaperChanged(object sender, VirtualDesktopWallpaperChangedEventArgs e) =>
-		WallpaperChanged?.Invoke(new DesktopId(e.Desktop.Id), e.Path is { Length: > 0 } path ? path : null);
+	private void OnSlionsWallpaperChanged(object? sender, VirtualDesktopWallpaperChangedEventArgs e) =>
+		_eventBus.Publish(new VirtualDesktopEvent.WallpaperChanged(new DesktopId(e.Desktop.Id), e.Path is { Length: > 0 } path ? path : null!));
 
 	/// Unsubscribes from the library's events and releases the desktop manager.
 	public void Dispose()
 	{
 		// Unsubscribes on the apartment thread where the handlers were added, then releases the
 		// manager for good; later DesktopOf calls cannot use it.
-		App.ApartmentThread.Run(() =>
+		_apartmentThread.Run(() =>
 		{
 			VirtualDesktop.CurrentChanged -= this.OnSlionsCurrentChanged;
 			VirtualDesktop.Created -= this.OnSlionsDesktopCreated;
@@ -300,7 +292,8 @@ internal sealed class SlionsVirtualDesktops : IDisposable
 			VirtualDesktop.Moved -= this.OnSlionsDesktopMoved;
 			VirtualDesktop.WallpaperChanged -= this.OnSlionsWallpaperChanged;
 			VirtualDesktop.Renamed -= this.OnSlionsRenamed;
-			Marshal.FinalReleaseComObject(this._desktopManager);
+			// Only a runtime-callable wrapper has a COM reference to release.
+			if (Marshal.IsComObject(this._desktopManager)) Marshal.FinalReleaseComObject(this._desktopManager);
 		});
 	}
 }

@@ -1,21 +1,20 @@
-using Quaviren.Foundation;
-using Quaviren.Geometry.VirtualScreenSpace;
+using Quaviren.Foundation.Infrastructure;
 using Vanara.PInvoke;
 
-namespace Quaviren.Input;
+namespace Quaviren.WindowsSubstrate.Input;
 
-/// <summary>Reads the live cursor position.</summary>
-public static class MouseCursor
+public sealed partial class Win32InputState
 {
-    public static ScreenPoint Position
+    /// <summary>Reads the live cursor position.</summary>
+    public POINT CursorPosition()
     {
         // Coordinates come in virtual-screen space, so they can be negative on monitors left of or
         // above the primary one.
-        get { var cursor = Native.CursorPosition(); return new ScreenPoint(cursor.X, cursor.Y); }
+        var cursor = CursorNative.CursorPosition(); return cursor;
     }
 
     [AntiCorruptionLayer]
-    private static class Native
+    private static class CursorNative
     {
         /// <summary>
         /// The result of GetCursorPos is not checked; on failure the returned point is whatever the
