@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Compze.Abstractions.Tessaging.Public;
-using Quaviren.Geometry.VanaraEX.PInvokeEX;
 using Compze.Contracts;
 using Quaviren.WindowsShellFacade.Events;
 using Quaviren.Events;
@@ -8,7 +7,7 @@ using Compze.Internals.Logging;
 using Compze.Internals.SystemCE.LinqCE;
 using Quaviren.Foundation;
 using Quaviren.Foundation.Infrastructure;
-using Quaviren.Foundation.VanaraEX.PInvokeEX;
+using User32EX = Quaviren.Foundation.VanaraEX.PInvokeEX.User32EX;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using Quaviren.WindowsSubstrate.Abstractions.WindowSystem;
 
@@ -44,6 +43,11 @@ public class WindowHandle : IEquatable<WindowHandle>
     public bool Equals(WindowHandle? other) => Hwnd.Equals((object?)other?.Hwnd);
 
     public override bool Equals(object? obj) => Equals(obj as WindowHandle);
+
+    /// <summary>
+    /// Hashes the handle value, like Equals, so wrappers for one HWND find each other as dictionary and set keys.
+    /// </summary>
+    public override int GetHashCode() => Hwnd.GetHashCode();
 
     /// <summary>
     /// object.Equals treats two nulls as equal and a single null as unequal before calling the
@@ -102,7 +106,7 @@ public class WindowHandle : IEquatable<WindowHandle>
     /// <summary>Whether the Desktop Window Manager has cloaked the window, e.g. because it is on another virtual desktop.</summary>
     public bool IsCloaked => WindowSystem.IsCloaked(Hwnd);
 
-    public ScreenRect FrameBounds => WindowSystem.GetExtendedFrameBounds(Hwnd).ToScreenRect();
+    public ScreenRect FrameBounds => ScreenRect.From(WindowSystem.GetExtendedFrameBounds(Hwnd));
 
     public void Cloak() => WindowSystem.SetCloak(Hwnd, true);
     public void Uncloak() => WindowSystem.SetCloak(Hwnd, false);    
@@ -251,7 +255,7 @@ public class WindowHandle : IEquatable<WindowHandle>
         get
         {
             TAssertions.True(PipeAssert._assert(GetRect(out var rect)));
-            return rect.ToScreenRect();
+            return ScreenRect.From(rect);
         }
     }
     bool GetRect(out RECT rect) => WindowSystem.GetWindowRect(Hwnd, out rect);
@@ -260,7 +264,7 @@ public class WindowHandle : IEquatable<WindowHandle>
     {
         if (GetRect(out var rect))
         {
-            bounds = rect.ToScreenRect();
+            bounds = ScreenRect.From(rect);
             return true;
         }
         else

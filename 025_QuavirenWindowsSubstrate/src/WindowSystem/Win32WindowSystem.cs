@@ -192,7 +192,19 @@ public sealed class Win32WindowSystem : IWindowSystem
 
     // ---------------------------------------------------------------- bands
 
-    public bool TryGetWindowBand(HWND window, out uint band) => User32Undocumented.GetWindowBand(window, out band);
+    /// <summary>The export is undocumented: where user32 lacks it, the band cannot be read.</summary>
+    public bool TryGetWindowBand(HWND window, out uint band)
+    {
+        try
+        {
+            return User32Undocumented.GetWindowBand(window, out band);
+        }
+        catch (Exception exception) when (exception is EntryPointNotFoundException or DllNotFoundException)
+        {
+            band = 0;
+            return false;
+        }
+    }
 
     // ---------------------------------------------------------------- closing
 

@@ -40,13 +40,13 @@ namespace Quaviren.Core.Windows.Owned
             HWND created = default;
             created = fabric.CreateMessageReceivingWindow(
                 className: ClassName,
-                style:     Styles,
+                styles:    Styles,
                 parent:    parent?.Hwnd ?? HWND.NULL,
                 x: x, y: y, width: width, height: height,
-                dispatch: message =>
+                onMouseMessage: message =>
                     _windows.TryGetValue(created, out var window) &&
                     window.HandleMessage(message));
-            return new OwnedWindowHandle(created, adoptedBy: fabric);
+            return new OwnedWindowHandle(created, fabric);
         }
     }
 }

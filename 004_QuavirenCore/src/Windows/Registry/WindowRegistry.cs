@@ -171,7 +171,7 @@ public sealed class WindowRegistry(
 
     // the kind check keeps shell windows such as taskbars out of the managed set
     private bool ShouldBeManaged(WindowHandle handle, DesktopAffinity? affinity)
-        => affinity is not null && !nonManagedQuavirenWindows.Contains(handle) && handle.Kind == WindowKind.ApplicationView;
+        => affinity is not null && !nonManagedQuavirenWindows.Contains(handle) && handle.Kind == WindowKind.UnknownPotentiallyApplication;
 
     /// <summary>
     /// Own helper windows win over everything else, so a registered handle is never managed even if
@@ -182,7 +182,7 @@ public sealed class WindowRegistry(
         if (nonManagedQuavirenWindows.Contains(handle)) return new NonManagedQuavirenWindow(handle, this);
         if (ShouldBeManaged(handle, affinity)) return new ManagedWindow(handle, affinity!, this);
         // Any window of shell kind is treated as a taskbar here.
-        return handle.Kind == WindowKind.Shell ? new Taskbar(handle, this) : new RegistryWindow(handle, this);
+        return handle.Kind == WindowKind.Taskbar ? new Taskbar(handle, this) : new RegistryWindow(handle, this);
     }
 
     private void Refresh()

@@ -8,7 +8,7 @@ namespace Quaviren.WindowsSubstrate.Abstractions.Events.Windows;
 // Defined here so any window transcription sensor speaks the same language.
 public partial interface IWinEventReport : IWindowEventBase, ITevent
 {
-    public interface Created : IWinEventReport;
+    public interface Created : IWinEventReport, PropertyUpdated.Bounds;
     public interface Destroyed : IWinEventReport;
     /// <summary>
     /// Cloaked and Uncloaked share PropertyUpdated.IsCloaked, so a consumer can handle both through

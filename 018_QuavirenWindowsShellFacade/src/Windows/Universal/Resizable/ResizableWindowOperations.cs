@@ -1,6 +1,7 @@
 using System;
 using Quaviren.WindowsShellFacade.Windows.Infrastructure;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.WindowsShellFacade.Windows.Universal.Resizable;
 
