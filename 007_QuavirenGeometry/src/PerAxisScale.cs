@@ -10,4 +10,7 @@ public readonly record struct PerAxisScale(double Horizontal, double Vertical)
     /// <summary>Componentwise: <paramref name="t"/> 0 gives <paramref name="a"/>, 1 gives <paramref name="b"/>.</summary>
     public static PerAxisScale Lerp(PerAxisScale a, PerAxisScale b, double t) =>
         new(a.Horizontal + (b.Horizontal - a.Horizontal) * t, a.Vertical + (b.Vertical - a.Vertical) * t);
+
+    /// <summary>This scale applied after <paramref name="other"/>: the factors multiply per axis.</summary>
+    public PerAxisScale CombinedWith(PerAxisScale other) => new(Horizontal * other.Horizontal, Vertical * other.Vertical);
 }

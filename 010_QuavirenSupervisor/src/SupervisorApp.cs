@@ -10,6 +10,7 @@ using Quaviren.Supervisor.Licensing;
 using Quaviren.Supervisor.Supervision;
 using Quaviren.Supervisor.Supervision.DisplayReconfiguration;
 using Quaviren.Supervisor.Tray;
+using Quaviren.Supervisor.Ui;
 using FluentAvalonia.Styling;
 
 namespace Quaviren.Supervisor;
@@ -63,7 +64,7 @@ internal sealed class SupervisorApp : Application
         // Any outcome other than these two cases leaves nothing running and nothing shutting down.
         switch (LicensingGate.DecideStartupLicensing(
             onActivated: OnLicenseActivated,
-            onClosedWithoutActivating: () => _desktop.Shutdown()))
+            onDeclined: () => _desktop.Shutdown()))
         {
             case StartupLicensing.Blocked blocked:
                 _licensingGate = blocked.Gate;
@@ -122,7 +123,7 @@ internal sealed class SupervisorApp : Application
     /// Tells a tester what is and is not collected, once, as the application starts. Marked as shown
     /// before the notice is posted to the UI thread.
     /// </summary>
-    private static void ShowReportingNoticeOnFirstRun()
+    internal static void ShowReportingNoticeOnFirstRun()
     {
         if (ErrorReportingConsent.Current.DisclosureHasBeenShown)
             return;

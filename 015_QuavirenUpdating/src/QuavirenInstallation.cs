@@ -2,13 +2,14 @@ namespace Quaviren.Updating;
 
 /// <summary>
 /// The installed layout (design §6.1): the launcher at the root, every version in its own
-/// <c>app\{version}</c> folder, and the <c>current</c> junction pointing at the live one. The app
-/// and its applier sit side by side in the version folder.
+/// <c>app\{version}</c> folder with the programs in its <c>Supervisor</c> folder, and the
+/// <c>current</c> junction pointing at the live version. The app and its applier sit side by side.
 /// </summary>
 public sealed class QuavirenInstallation
 {
     private const string VersionsFolderName = "app";
     private const string CurrentLinkName = "current";
+    private const string ProgramsFolderName = "Supervisor";
 
     private readonly string _root;
 
@@ -16,15 +17,18 @@ public sealed class QuavirenInstallation
 
     /// <summary>
     /// The installation the running component belongs to, whether it runs from the root (the
-    /// launcher), through <c>current</c>, or from a version folder under <c>app</c>.
+    /// launcher) or from a version's programs folder, through <c>current</c> or under <c>app</c>.
     /// </summary>
     public static QuavirenInstallation OfRunningComponent()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        if (directory.Name.Equals(CurrentLinkName, StringComparison.OrdinalIgnoreCase) && directory.Parent is { } aboveCurrent)
-            return new QuavirenInstallation(aboveCurrent.FullName);
-        if (directory.Parent is { } versions && versions.Name.Equals(VersionsFolderName, StringComparison.OrdinalIgnoreCase) && versions.Parent is { } aboveVersions)
-            return new QuavirenInstallation(aboveVersions.FullName);
+        if (directory.Name.Equals(ProgramsFolderName, StringComparison.OrdinalIgnoreCase) && directory.Parent is { } version)
+        {
+            if (version.Name.Equals(CurrentLinkName, StringComparison.OrdinalIgnoreCase) && version.Parent is { } aboveCurrent)
+                return new QuavirenInstallation(aboveCurrent.FullName);
+            if (version.Parent is { } versions && versions.Name.Equals(VersionsFolderName, StringComparison.OrdinalIgnoreCase) && versions.Parent is { } aboveVersions)
+                return new QuavirenInstallation(aboveVersions.FullName);
+        }
         return new QuavirenInstallation(directory.FullName);
     }
 
@@ -35,9 +39,9 @@ public sealed class QuavirenInstallation
     public string VersionDirectory(QuavirenVersion version) => Path.Combine(VersionsDirectory, version.Text);
 
     /// <summary>The product's entry point, the supervisor, as <c>current</c> resolves it.</summary>
-    public string App => Path.Combine(CurrentLink, "Quaviren.Supervisor" + ExecutableExtension);
+    public string App => Path.Combine(CurrentLink, ProgramsFolderName, "Quaviren.Supervisor" + ExecutableExtension);
 
-    public string Applier => Path.Combine(CurrentLink, "Quaviren.UpdateApplier" + ExecutableExtension);
+    public string Applier => Path.Combine(CurrentLink, ProgramsFolderName, "Quaviren.UpdateApplier" + ExecutableExtension);
 
     private static string ExecutableExtension => OperatingSystem.IsWindows() ? ".exe" : "";
 }

@@ -15,6 +15,9 @@ internal sealed class InstalledComponent : IDisposable
 
     public string VersionFolder(string version) => Directory.CreateDirectory(Path.Combine(Root, "app", version)).FullName;
 
+    /// <summary>A version's programs folder, where the supervisor and the applier sit.</summary>
+    public string ProgramsFolder(string version) => Directory.CreateDirectory(Path.Combine(VersionFolder(version), "Supervisor")).FullName;
+
     public void PointCurrentAt(string version) =>
         Directory.CreateSymbolicLink(Path.Combine(Root, "current"), VersionFolder(version));
 

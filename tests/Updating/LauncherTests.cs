@@ -7,7 +7,7 @@ public class LauncherTests
     {
         using var installation = new InstalledComponent();
         installation.PointCurrentAt("1.0.0");
-        var app = Path.Combine(installation.VersionFolder("1.0.0"), "Quaviren.Supervisor");
+        var app = Path.Combine(installation.ProgramsFolder("1.0.0"), "Quaviren.Supervisor");
         var started = Path.Combine(installation.Root, "started");
         File.WriteAllText(app, $"#!/bin/sh\necho started > '{started}'\n");
         File.SetUnixFileMode(app, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -15,7 +15,7 @@ public class LauncherTests
         var (exitCode, output) = installation.Run("Quaviren.Launcher", installation.Root);
 
         Assert.True(exitCode == 0, output);
-        Assert.Contains($"launcher  launching {Path.Combine(installation.Root, "current", "Quaviren.Supervisor")}", installation.UpdateLogText);
+        Assert.Contains($"launcher  launching {Path.Combine(installation.Root, "current", "Supervisor", "Quaviren.Supervisor")}", installation.UpdateLogText);
         SpinWait.SpinUntil(() => File.Exists(started), TimeSpan.FromSeconds(10));
         Assert.True(File.Exists(started));
     }

@@ -10,7 +10,7 @@ public class UpdateApplierTests
         using var installation = new InstalledComponent();
         installation.PointCurrentAt("1.0.0");
 
-        var (exitCode, output) = installation.Run("Quaviren.UpdateApplier", installation.VersionFolder("1.0.0"));
+        var (exitCode, output) = installation.Run("Quaviren.UpdateApplier", installation.ProgramsFolder("1.0.0"));
 
         Assert.True(exitCode == 0, output);
         Assert.Contains("no pending update", installation.UpdateLogText);
@@ -24,12 +24,12 @@ public class UpdateApplierTests
         Directory.CreateDirectory(installation.UpdateFolder);
         using (var package = ZipFile.Open(Path.Combine(installation.UpdateFolder, "package.zip"), ZipArchiveMode.Create))
         {
-            using (var writer = new StreamWriter(package.CreateEntry("Quaviren.Supervisor").Open())) writer.Write("app");
+            using (var writer = new StreamWriter(package.CreateEntry("Supervisor/Quaviren.Supervisor").Open())) writer.Write("app");
             using (var writer = new StreamWriter(package.CreateEntry("Quaviren.cat").Open())) writer.Write("not a signed catalog");
         }
         File.WriteAllText(Path.Combine(installation.UpdateFolder, "pending.json"), """{ "Version": "2.0.0" }""");
 
-        var (exitCode, output) = installation.Run("Quaviren.UpdateApplier", installation.VersionFolder("1.0.0"));
+        var (exitCode, output) = installation.Run("Quaviren.UpdateApplier", installation.ProgramsFolder("1.0.0"));
 
         Assert.True(exitCode == 2, output);
         Assert.Contains("REFUSED v2.0.0: ", installation.UpdateLogText);

@@ -32,7 +32,10 @@ public class QuavirenAvaloniaWindow : Window, IOwnedWindow, IWindow
         // The facade call comes first so the window is already being raised when Avalonia
         // activates it; Activate alone hands over keyboard focus but may not bring the window in
         // front of other applications.
-        WindowForegroundOperations.StartBringToForeground(OwnedWindowConversion.AsWindow(this));
+        // Only a window the platform made as a Win32 window has a handle for the facade; on another platform
+        // (X11, headless) Activate below is all there is.
+        if (TryGetPlatformHandle()?.HandleDescriptor == "HWND")
+            WindowForegroundOperations.StartBringToForeground(OwnedWindowConversion.AsWindow(this));
         // Activate also gives keyboard focus, which the foreground request on its own does not
         // promise.
         Activate();

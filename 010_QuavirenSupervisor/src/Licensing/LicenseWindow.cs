@@ -22,14 +22,22 @@ public partial class LicenseWindow : QuavirenAvaloniaWindow
     private readonly EntitlementEvaluator _evaluator;
 
     public LicenseWindow(Entitlement initialStatus)
+        : this(initialStatus, MachineGuid.OfThisMachine(), PolarLicenseGateway.For(PolarEnvironment.Active))
+    {
+    }
+
+    private LicenseWindow(Entitlement initialStatus, MachineGuid guid, PolarLicenseGateway gateway)
+        : this(initialStatus, gateway, MachineLicense.On(guid, gateway), MachineTrial.On(guid))
+    {
+    }
+
+    /// <summary>The window over the given licence server, licence and trial (the production ones above).</summary>
+    internal LicenseWindow(Entitlement initialStatus, PolarLicenseGateway gateway, MachineLicense license, MachineTrial trial)
     {
         InitializeComponent();
 
-        MachineGuid guid = MachineGuid.OfThisMachine();
-        _gateway = PolarLicenseGateway.For(PolarEnvironment.Active);
-
-        MachineLicense license = MachineLicense.On(guid, _gateway);
-        _evaluator = new EntitlementEvaluator(MachineTrial.On(guid), license);
+        _gateway = gateway;
+        _evaluator = new EntitlementEvaluator(trial, license);
 
         LicenseView.Manage(license);
         LicenseView.Activated += RefreshStatus;

@@ -35,8 +35,13 @@ internal sealed class LicensingGate : IDisposable
     {
         MachineGuid machine = MachineGuid.OfThisMachine();
         PolarLicenseGateway gateway = PolarLicenseGateway.For(PolarEnvironment.Active);
-        MachineLicense licenses = MachineLicense.On(machine, gateway);
-        EntitlementEvaluator evaluator = new(MachineTrial.On(machine), licenses);
+        return DecideStartupLicensing(onActivated, onDeclined, gateway, MachineLicense.On(machine, gateway), MachineTrial.On(machine));
+    }
+
+    /// <summary>The decision over the given licence server, licence and trial (the production ones above).</summary>
+    internal static StartupLicensing DecideStartupLicensing(Action onActivated, Action onDeclined, PolarLicenseGateway gateway, MachineLicense licenses, MachineTrial trial)
+    {
+        EntitlementEvaluator evaluator = new(trial, licenses);
 
         Entitlement entitlement = EvaluateOffTheUiThread(evaluator);
         Log.Info($"Startup entitlement: {entitlement.GetType().Name}.");

@@ -80,7 +80,7 @@ internal static class ConfiguredGridImposition
             return;
         }
 
-        if (background.Mode == BackgroundMode.SolidColor)
+        if (background.Mode == BackgroundMode.SolidColour)
         {
             machineBackground.EnterSolidColourMode(background.Colour);
         }

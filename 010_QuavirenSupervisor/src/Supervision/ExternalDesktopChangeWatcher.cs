@@ -3,7 +3,6 @@ using Compze.Threading;
 using Quaviren.Events;
 using Quaviren.WindowsSubstrate.Abstractions.Events.VirtualDesktops;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
-using Globals;
 using Avalonia.Threading;
 
 namespace Quaviren.Supervisor.Supervision;

@@ -1,6 +1,5 @@
 using Quaviren.Settings.Desktops;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
-using Globals;
 
 namespace Quaviren.Supervisor.Supervision;
 

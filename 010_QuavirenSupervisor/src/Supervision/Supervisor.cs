@@ -13,9 +13,10 @@ using Quaviren.Events;
 using Quaviren.Foundation;
 using Quaviren.Foundation.COM;
 using Quaviren.Foundation.Infrastructure;
-using Quaviren.Foundation.Platform;
 using Quaviren.Foundation.SystemEX.ThreadingEX.TasksEX;
+#if SETTINGS_EDITOR
 using Quaviren.Supervisor.Dev;
+#endif
 using Quaviren.Supervisor.Updating;
 using Quaviren.Telemetry;
 using Quaviren.Telemetry.ErrorReporting;
@@ -127,10 +128,12 @@ internal sealed class Supervisor : IDisposable
 
             // Developer settings run before the Windows-version and expiry checks, so they open
             // even on a build that would refuse to supervise.
+#if SETTINGS_EDITOR
             if (arguments.Contains("--settings"))
             {
                 return DevSettings.Run();
             }
+#endif
 
             // Checked before bootstrapping, so an unsupported Windows build never has its desktops
             // touched or a worker launched.
@@ -184,7 +187,7 @@ internal sealed class Supervisor : IDisposable
         // loop, the loop's test-and-clear already sees it and does not treat the exit as a restart
         // or crash.
         _monitor.Locked(() => _userChoseExit = true);
-        AskWorkerToExit(WorkerRequest.Exit);
+        AskWorkerToExit(WorkerRequest.QuitForGood);
         // Wake a failed-mode park so Exit is honored even if this runs there — not just while a
         // worker is alive to be asked above.
         _failedModeWakeup.Set();
@@ -198,7 +201,7 @@ internal sealed class Supervisor : IDisposable
         // Same ordering as in QuitForGood: the flag must be visible before the worker exits, or
         // the loop would supervise a fresh worker instead of applying the update.
         _monitor.Locked(() => _applyStagedUpdate = true);
-        AskWorkerToExit(WorkerRequest.Exit);
+        AskWorkerToExit(WorkerRequest.QuitForGood);
         _failedModeWakeup.Set();
     }
 

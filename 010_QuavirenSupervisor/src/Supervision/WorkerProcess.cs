@@ -23,6 +23,7 @@ internal sealed class WorkerProcess : IDisposable
     private readonly Process _process;
     private readonly WorkerJob _job;
     private readonly TimingMark _launchedAt;
+    private TimeSpan? _ranFor;
     private readonly int _processId;
     private readonly IMonitor _handleMonitor = IMonitor.New();
 
@@ -90,6 +91,7 @@ internal sealed class WorkerProcess : IDisposable
         // Blocks without a bound; a hung worker is ended from another thread by Kill or ForceKill,
         // which makes this return.
         _process.WaitForExit();
+        _ranFor = _launchedAt.Elapsed;
         var exitCode = _process.ExitCode;
 
         Log.Info($"Worker (pid {_processId}) exited with code {exitCode}.");
@@ -102,6 +104,10 @@ internal sealed class WorkerProcess : IDisposable
             _ => WorkerOutcome.Crashed,
         };
     }
+
+    /// <summary>How long the worker ran: from its launch to its exit once <see cref="AwaitOutcome"/> has seen it
+    /// exit, and so far until then.</summary>
+    public TimeSpan RanFor => _ranFor ?? _launchedAt.Elapsed;
 
     /// <summary>Kills the process, also killing anything it spawned. Idempotent and a no-op once disposed.</summary>
     public void Kill()

@@ -38,6 +38,9 @@ public sealed class TrayIcon : IDisposable
         };
     }
 
+    /// <summary>The menu the icon opens.</summary>
+    internal NativeMenu Menu => _menu;
+
     /// <summary>
     /// Offers a staged update: a menu item atop the menu, clicking which installs it. A re-offer rewords the
     /// item, never adds it twice.

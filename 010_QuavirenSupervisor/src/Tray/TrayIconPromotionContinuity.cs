@@ -28,12 +28,19 @@ internal sealed class TrayIconPromotionContinuity
     /// <summary>
     /// The version is read from this process's executable path when the instance is created.
     /// </summary>
-    private readonly QuavirenVersion _runningVersion = QuavirenVersion.OfExecutable(Environment.ProcessPath);
+    private readonly QuavirenVersion _runningVersion;
     private readonly bool _thisVersionAlreadyHadASetting;
 
     public TrayIconPromotionContinuity(INotifyIconSettings notifyIconSettings)
+        : this(notifyIconSettings, QuavirenVersion.OfExecutable(Environment.ProcessPath))
+    {
+    }
+
+    /// <summary>For a given running version (the public constructor reads this process's).</summary>
+    internal TrayIconPromotionContinuity(INotifyIconSettings notifyIconSettings, QuavirenVersion runningVersion)
     {
         _notifyIconSettings = notifyIconSettings;
+        _runningVersion = runningVersion;
         // Captured at construction, before any update-time entry could appear, so a setting
         // created later for this version still leads to inheritance.
         _thisVersionAlreadyHadASetting = SettingFor(_runningVersion) is not null;
@@ -60,7 +67,7 @@ internal sealed class TrayIconPromotionContinuity
     /// Takes the promotion of the nearest older installed version and applies it to this version's
     /// entry, waiting up to 15 seconds for that entry to appear.
     /// </summary>
-    private async Task InheritPreviousVersionsPromotion()
+    internal async Task InheritPreviousVersionsPromotion()
     {
         // The nearest older version present among the installed versions' settings.
         VersionedIconSetting? previous = MostRecentPreviousVersion();

@@ -34,7 +34,9 @@ internal sealed class TrayPresence : IDisposable
     private readonly StagedUpdateOffers _stagedUpdateOffers;
     private readonly AutoUpdater? _autoUpdater;
     private readonly Dispatcher _uiThread = Dispatcher.UIThread;
+#if SETTINGS_EDITOR
     private readonly SingleOpenWindow<SettingsWindow> _settingsWindow = new();
+#endif
     private readonly SingleOpenWindow<AboutWindow> _aboutWindow = new();
     private readonly SingleOpenWindow<LicenseWindow> _licenseWindow = new();
     private readonly SingleOpenWindow<ReportProblemWindow> _reportProblemWindow = new();
@@ -108,6 +110,7 @@ internal sealed class TrayPresence : IDisposable
 
     private void OpenSettings()
     {
+#if SETTINGS_EDITOR
         // The snapshot is taken before the window is created, and the save callback persists that
         // same object.
         var settingsSnapshot = SettingsStore.Load();
@@ -123,6 +126,7 @@ internal sealed class TrayPresence : IDisposable
                 _supervisor.RequestWorkerRestart();
             },
             _supervisor.RequestWorkerRestart));
+#endif
     }
 
     private void OnWorkerLaunched()
@@ -203,7 +207,9 @@ internal sealed class TrayPresence : IDisposable
         _desktopEventSubscription.Dispose();
         _autoUpdater?.Dispose();
         _stagedUpdateOffers.Dispose();
+#if SETTINGS_EDITOR
         _settingsWindow.Close();
+#endif
         _aboutWindow.Close();
         _licenseWindow.Close();
         _reportProblemWindow.Close();

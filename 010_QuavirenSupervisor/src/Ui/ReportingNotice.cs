@@ -1,6 +1,5 @@
 using Quaviren.AvaloniaEX.ControlsEX;
 using Quaviren.Foundation;
-using Globals;
 
 namespace Quaviren.Supervisor.Ui;
 
@@ -12,7 +11,7 @@ internal static class ReportingNotice
     /// </summary>
     public static void Show() => Notice.Ask(
         title: "Quaviren — Reporting",
-        question:
+        message:
             "Welcome to the Quaviren Beta!\r\n" +
             "\r\n" +
             "For your information:\r\n" +
@@ -22,8 +21,8 @@ internal static class ReportingNotice
             "If it still bothers you, you can toggle it off under Reporting in settings. Then nothing is sent on its own — after a crash, Quaviren asks you first.\r\n" +
             "\r\n" +
             "Will you also let us collect anonymous information about what features you use?",
-        yes: "Yes, sure",
-        no: "No",
-        doYes: () => UsageInformationConsent.Current.SetEnabled(true)
+        primaryLabel: "Yes, sure",
+        secondaryLabel: "No",
+        onPrimary: () => UsageInformationConsent.Current.SetEnabled(true)
     );
 }

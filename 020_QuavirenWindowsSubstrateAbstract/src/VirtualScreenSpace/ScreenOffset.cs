@@ -12,4 +12,7 @@ public readonly record struct ScreenOffset(double Right, double Down)
     public ScreenOffset Minus(ScreenOffset other) => new(Right - other.Right, Down - other.Down);
 
     public ScreenOffset Scaled(double factor) => new(Right * factor, Down * factor);
+
+    /// <summary>How far the offset carries, in pixels: (3, 4) is 5 long.</summary>
+    public double Length => Math.Sqrt(Right * Right + Down * Down);
 }

@@ -1,9 +1,8 @@
 using System.IO;
 using System.Net.Http;
 using Compze.Internals.Logging;
-using Quaviren.Updating;
 
-namespace Quaviren.Shell;
+namespace Quaviren.Updating;
 
 /// <summary>
 /// Checks the feed once a minute and stages newer builds. Staging never installs; the owner is told
@@ -13,7 +12,7 @@ public sealed class AutoUpdater : IDisposable
 {
     private static readonly ILogger Log = CompzeLogger.For<AutoUpdater>();
     private static readonly TimeSpan CheckInterval = TimeSpan.FromMinutes(1);
-    private static readonly Uri FeedUrl = new("https://downloads.example/");
+    public static readonly Uri FeedUrl = new("https://downloads.example/");
 
     private readonly HttpClient _http = new();
     private readonly CancellationTokenSource _stopping = new();
@@ -129,7 +128,7 @@ public sealed class AutoUpdater : IDisposable
     private static Version CurrentVersion()
     {
         // An unparsable version is treated as 0.0.0, so any feed version compares as newer.
-        return Version.TryParse(QuavirenAboutInformation.Version, out var version) ? version : new Version(0, 0, 0);
+        return Version.TryParse(QuavirenVersion.OfExecutable(Environment.ProcessPath!).Text, out var version) ? version : new Version(0, 0, 0);
     }
 
     public void Dispose()
