@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Quaviren.Foundation.Infrastructure;
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
@@ -14,14 +13,11 @@ namespace Quaviren.Foundation;
 [AntiCorruptionLayer]
 public static class UiAccess
 {
-    private const int TokenQuery = 0x0008;
-    private const int TokenUiAccessClass = 26;
-
     /// <summary>
-    /// Whether this process's access token carries UI access. A token that cannot be read carries none as far
-    /// as Quaviren is concerned, and off Windows there is no such token at all.
+    /// Whether this process's access token carries UI access. A token that cannot be opened carries none as
+    /// far as Quaviren is concerned.
     /// </summary>
-    public static bool IsGrantedToThisProcess => OperatingSystem.IsWindows() && TokenOfThisProcessHasUiAccess();
+    public static bool IsGrantedToThisProcess => TokenOfThisProcessHasUiAccess();
 
     /// <summary>
     /// Tells the user why the worker will not start, and gives the exit code that tells the supervisor not to
@@ -40,32 +36,14 @@ public static class UiAccess
 
     private static bool TokenOfThisProcessHasUiAccess()
     {
-        if (!OpenProcessToken(GetCurrentProcess(), TokenQuery, out var token))
+        if (!AdvApi32.OpenProcessToken(Kernel32.GetCurrentProcess(), AdvApi32.TokenAccess.TOKEN_QUERY, out var token))
         {
             return false;
         }
 
-        try
+        using (token)
         {
-            return GetTokenInformation(token, TokenUiAccessClass, out uint uiAccess, sizeof(uint), out _) && uiAccess != 0;
-        }
-        finally
-        {
-            CloseHandle(token);
+            return token.GetInfo<uint>(AdvApi32.TOKEN_INFORMATION_CLASS.TokenUIAccess) != 0;
         }
     }
-
-    // Vanara's AdvApi32 binding (Vanara.PInvoke.Security) is not among the packages this tree restores, so the
-    // three calls are bound here.
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool OpenProcessToken(IntPtr processHandle, int desiredAccess, out IntPtr tokenHandle);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool GetTokenInformation(IntPtr tokenHandle, int tokenInformationClass, out uint tokenInformation, int tokenInformationLength, out int returnLength);
-
-    [DllImport("kernel32.dll")]
-    private static extern IntPtr GetCurrentProcess();
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr handle);
 }
