@@ -6,19 +6,20 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Compze.Internals.Logging;
-using CommunityToolkit.Mvvm.ComponentModel;
+using Quaviren.Desktops.Grid;
+using Quaviren.Desktops.Windows;
 using Quaviren.Diagnostics;
-using Quaviren.Dev;
 using Quaviren.Foundation;
-using Quaviren.Interop;
-using Quaviren.Settings;
+using Quaviren.Input.Hotkeys;
 using Quaviren.Shell;
-using VorticeEX.DirectCompositionEX;
+using Quaviren.WindowsSubstrate.Abstractions.RemoteDesktop;
 
 namespace Quaviren;
 
 /// <summary>
-/// The shell process: the tray icon, the configurator window, the overlay host.
+/// The worker process: the desktops, the overlay, the gestures and the wallpaper, composed by
+/// <see cref="ApplicationBootstrapper"/>. The tray, the settings, the licence and updates belong to
+/// the supervisor that launches it.
 /// </summary>
 public class App : Application
 {
@@ -26,51 +27,6 @@ public class App : Application
 	private static ILogger Log => _log ??= CompzeLogger.For<App>();
 
 	public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
-	/// <summary>
-	/// The COM apartment thread the workforce runs on — the singleton every workforce worker shares. Installed by the composition root before anything
-	/// marshals onto it (<see cref="InstallApartmentThread"/>).
-	/// </summary>
-	internal static IApartmentThread ApartmentThread => _apartmentThread
-		?? throw new InvalidOperationException($"The application apartment isn't running. The composition root installs it via {nameof(App)}.{nameof(InstallApartmentThread)}() at startup, before " + $"anything marshals onto it.");
-
-	/// <summary>
-	/// The shared DirectComposition device the overlays draw with — one per process, installed by the composition root before anything composes
-	/// (<see cref="InstallCompositionDevice"/>).
-	/// </summary>
-	internal static CompositionDevice CompositionDevice => _compositionDevice
-		?? throw new InvalidOperationException($"The application composition device isn't installed. The composition root installs it via {nameof(App)}.{nameof(InstallCompositionDevice)}() at startup, " + $"before anything composes.");
-
-	/// <summary>
-	/// Installs the COM apartment thread every workforce worker marshals onto — the composition root's job, done once at startup before anything
-	/// marshals. Dispose it at shutdown to stop the thread and close out the apartment.
-	/// </summary>
-	internal static IDisposable InstallApartmentThread()
-	{
-		// Installs once; a second install fails this assertion until the previous installation is
-		// disposed.
-		Compze.Contracts.TAssertions.True(Compze.Contracts.PipeAssert._assert<bool>(_apartmentThread == null, "_apartmentThread is null"));
-		_apartmentThread = new StaApartmentThread();
-		return new Installation(_apartmentThread, () => _apartmentThread = null);
-	}
-
-	internal static IDisposable InstallCompositionDevice()
-	{
-		Compze.Contracts.TAssertions.True(Compze.Contracts.PipeAssert._assert<bool>(_compositionDevice == null, "_compositionDevice is null"));
-		_compositionDevice = new CompositionDevice();
-		return new Installation(_compositionDevice, () => _compositionDevice = null);
-	}
-
-	private sealed class Installation(IDisposable instance, Action clear) : IDisposable
-	{
-		public void Dispose()
-		{
-			// The instance is disposed before the static is cleared, so the accessor still returns
-			// it while disposal runs.
-			instance.Dispose();
-			clear();
-		}
-	}
 
 	public override void OnFrameworkInitializationCompleted()
 	{
@@ -84,19 +40,15 @@ public class App : Application
 
 		string[] args = _desktop.Args ?? [];
 		// Console echo is off only when running with --worker.
-		Quaviren.Diagnostics.Logging.Configure(echoToConsole: !args.Contains("--worker"));
+		Quaviren.Diagnostics.Logging.Configure(echoToConsole: !args.Contains(WorkerLaunchArguments.LaunchedBySupervisor));
 
-		// The developer tools return before crash reporting, stall diagnostics and settings load,
-		// so none of these run in those modes.
+		// The developer harness is composed by DevHarnessComponentRegistrar around DevHarness, which
+		// this build does not contain yet; it says so and ends rather than starting the worker in its
+		// place.
 		if (args.Contains("--harness"))
 		{
-			_devHarness = DevHarness.Open(args);
-			return;
-		}
-
-		if (args.Contains("--settings"))
-		{
-			_devSettings = DevSettings.Open();
+			Log.Warning("The dev harness (--harness) is not available in this build.");
+			Quit(WorkerRequest.QuitForGood);
 			return;
 		}
 
@@ -105,44 +57,67 @@ public class App : Application
 
 		Log.Info($"Quaviren worker starting (pid {Environment.ProcessId}, " +
 			$"uiAccess: {UiAccess.IsGrantedToThisProcess}, " +
-			$"remote session: {RemoteDesktopSession.IsActive}, " +
+			$"remote session: {IRemoteDesktopSession.Current.IsActive}, " +
 			$"args: [{string.Join(' ', args)}]).");
 
-		var settings = SettingsStore.Load();
-		_shell = new AppShell(
-			settings,
-			RequestRestart,
-			InstallStagedUpdate,
-			showResetNotice: args.Contains("--config-reset-notice"));
+		_application = ApplicationBootstrapper.Bootstrap(new QuavirenComponentRegistrar());
+		var globalHotkeys = _application.Resolve<GlobalHotkeys>();
+		// The supervisor asks the worker to quit or restart, and to leave its hotkeys alone while its
+		// settings editor captures a chord, over the worker request channel.
+		_requests = new WorkerRequestListener(
+			Quit,
+			suspended => Dispatcher.UIThread.Post(() => SuspendHotkeyInterception(globalHotkeys, suspended)));
+		// The system ending the session asks the lifetime to shut down; it then exits as a quit.
+		_desktop.ShutdownRequested += (_, _) => Log.Info("The system asks the worker to quit.");
+		Log.Info("Quaviren worker running.");
 	}
 
-	private void InstallStagedUpdate()
+	/// <summary>
+	/// While suspended, every chord reaches the focused window untouched; the supervisor's settings
+	/// editor is capturing one.
+	/// </summary>
+	private void SuspendHotkeyInterception(GlobalHotkeys globalHotkeys, bool suspended)
 	{
-		// Exit code 12 asks for the staged update to be installed, distinct from the restart
-		// codes.
-		Dispatcher.UIThread.Post(() => _desktop!.Shutdown(12));
+		if (suspended)
+		{
+			_hotkeyInterceptionSuspension ??= globalHotkeys.SuspendInterception();
+			return;
+		}
+		_hotkeyInterceptionSuspension?.Dispose();
+		_hotkeyInterceptionSuspension = null;
 	}
 
-	private void RequestRestart(bool showResetNotice)
+	/// <summary>
+	/// Ends the worker with the exit code that carries <paramref name="request"/> to the supervisor
+	/// (see <see cref="WorkerExitCode"/>). Posted rather than run inline, so shutdown waits until the
+	/// current UI work returns.
+	/// </summary>
+	internal void Quit(WorkerRequest request)
 	{
-		// Posted rather than called inline, so shutdown waits until the current UI work returns.
-		// Exit code 11 asks for a restart that shows the reset notice and 10 for a plain restart.
-		Dispatcher.UIThread.Post(() => _desktop!.Shutdown(showResetNotice ? 11 : 10));
+		var exitCode = request == WorkerRequest.Restart ? WorkerExitCode.Restart : WorkerExitCode.QuitForGood;
+		Log.Info($"Quaviren worker ending: {request} (exit code {exitCode}).");
+		Dispatcher.UIThread.Post(() => _desktop!.Shutdown(exitCode));
 	}
 
 	private void DisposeEverything()
 	{
 		using var disposing = Log.StartActivity("shutdown");
-		// Any of these may be null, depending on which mode started.
-		_shell?.Dispose();          // unsubscribe + dispose the workforce + close the tray
-		_devHarness?.Dispose();
-		_devSettings?.Dispose();
+		// No request is taken once the worker is on its way out.
+		_requests?.Dispose();
+		_requests = null;
+		_hotkeyInterceptionSuspension?.Dispose();
+		_hotkeyInterceptionSuspension = null;
+		if (_application is not { } application) return;
+		_application = null;
+		// The apartment cluster stops before the graph is disposed, grid first, so nothing queued
+		// on the apartment thread runs against disposed components.
+		ApplicationBootstrapper.ShutDownApartmentCluster(application.Resolve<DesktopGrid>(), application.Resolve<ForegroundSeizer>());
+		application.Dispose();
+		Log.Info("Quaviren worker stopped.");
 	}
 
 	private IClassicDesktopStyleApplicationLifetime? _desktop;
-	private AppShell? _shell;
-	private DevHarness? _devHarness;
-	private DevSettings? _devSettings;
-	private static StaApartmentThread? _apartmentThread;
-	private static CompositionDevice? _compositionDevice;
+	private ApplicationBootstrapper.BootstrappedApplication? _application;
+	private WorkerRequestListener? _requests;
+	private IDisposable? _hotkeyInterceptionSuspension;
 }

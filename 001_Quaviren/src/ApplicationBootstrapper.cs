@@ -12,7 +12,6 @@ using Quaviren.Core.Windows.Owned;
 using Quaviren.Core.Windows.Registry;
 using Quaviren.Desktops.Backgrounds;
 using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
-using Quaviren.Desktops.Desktop;
 using Quaviren.Desktops.Grid;
 using Quaviren.Desktops.Windows;
 using Quaviren.Events;

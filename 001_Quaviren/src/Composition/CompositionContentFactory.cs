@@ -2,39 +2,52 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Threading;
 using Compze.Internals.Logging;
-using Quaviren.Appearance;
-using Quaviren.Composition.Chrome;
 using Quaviren.Composition.Wallpapers;
+using Quaviren.Core.Threading;
 using Quaviren.Desktops.Backgrounds.Wallpapers;
-using Quaviren.Desktops.Windows;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Interop;
+using Quaviren.Foundation.Appearance;
+using Quaviren.FoundationEX.AppearanceEX;
+using Quaviren.Geometry;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using Vortice.DirectComposition;
 using VorticeEX.DirectCompositionEX;
 using IDisposable = System.IDisposable;
 
 namespace Quaviren.Composition;
 
-sealed class CompositionContentFactory : IDisposable
+public sealed class CompositionContentFactory : IDisposable
 {
     bool _disposed;
     static readonly Compze.Internals.Logging.ILevelLogger DebugLog = Compze.Internals.Logging.CompzeLogger.For<CompositionContentFactory>().Debug();
 
     readonly CompositionDevice               _compositionDevice;
+    readonly VirtualScreen                   _virtualScreen;
+    readonly WallpaperPixelDiskCache         _wallpaperPixels;
+    readonly IUiThread                       _uiThread;
     readonly Dictionary<Colour, IDCompositionSurface> _solidSurfaces  = new Dictionary<Colour, IDCompositionSurface>();
     readonly Dictionary<string, IDCompositionSurface>        _bitmapSurfaces = new Dictionary<string, IDCompositionSurface>();
     readonly Dictionary<WallpaperPlan, IDCompositionSurface> _wallpaperSurfaces = new Dictionary<WallpaperPlan, IDCompositionSurface>();
     readonly HashSet<WallpaperPlan> _wallpaperPrewarmsInFlight = new HashSet<WallpaperPlan>();
 
-    public CompositionContentFactory (CompositionDevice compositionDevice)
-        => _compositionDevice = compositionDevice;
+    public CompositionContentFactory (CompositionDevice compositionDevice, VirtualScreen virtualScreen, WallpaperPixelDiskCache wallpaperPixels, IUiThread uiThread)
+    {
+        _compositionDevice = compositionDevice;
+        _virtualScreen = virtualScreen;
+        _wallpaperPixels = wallpaperPixels;
+        _uiThread = uiThread;
+        // Once per session: entries no session touched for a month go, off the UI thread.
+        Task.Run(_wallpaperPixels.PruneEntriesUntouchedForAMonth);
+    }
 
-    public IDCompositionVisual CreateWallpaperImageVisual (WallpaperImage image, int width, int height, ScreenRect monitor, ScreenRect virtualScreen)
+    /// <summary>
+    /// The picture decoded at <paramref name="size"/> for the monitor at
+    /// <paramref name="monitorBounds"/>, over <paramref name="backgroundColour"/>.
+    /// </summary>
+    public IDCompositionVisual CreateWallpaperImageVisual (WallpaperImage image, Colour backgroundColour, PixelSize size, ScreenRect monitorBounds)
     {
         var visual  = _compositionDevice.CreateVisual();
-        var surface = WallpaperSurface(WallpaperImageDecoder.PlanFor(image, width, height, monitor, virtualScreen));
+        var surface = WallpaperSurface(WallpaperPlan.For(image, size, monitorBounds, _virtualScreen.Bounds, backgroundColour));
         visual.SetContent(surface);
         return visual;
     }
@@ -46,12 +59,12 @@ sealed class CompositionContentFactory : IDisposable
         if (_wallpaperSurfaces.TryGetValue(plan, out var cached))
             return cached;
 
-        byte[] pixels;
+        PremultipliedBgraPixelBuffer pixels;
         using (DebugLog.ExecutionTime($"Decode {plan.Fit} wallpaper {plan.Width}x{plan.Height}"))
-            pixels = WallpaperImageDecoder.Render(plan);
+            pixels = _wallpaperPixels.Render(plan);
 
         using (DebugLog.ExecutionTime("Upload wallpaper to a surface"))
-            return _wallpaperSurfaces[plan] = _compositionDevice.CreateSurfaceFromPixels(pixels, plan.Width, plan.Height);
+            return _wallpaperSurfaces[plan] = _compositionDevice.CreateSurfaceFromPixels(pixels);
     }
 
     // Decodes on a thread-pool thread ahead of time; only the upload to a surface happens on the UI thread.
@@ -69,13 +82,13 @@ sealed class CompositionContentFactory : IDisposable
         {
             foreach (var plan in missing)
             {
-                byte[] pixels;
+                PremultipliedBgraPixelBuffer pixels;
                 using (DebugLog.ExecutionTime($"Prewarm decode {plan.Fit} wallpaper {plan.Width}x{plan.Height}"))
-                    pixels = WallpaperImageDecoder.Render(plan);
+                    pixels = _wallpaperPixels.Render(plan);
 
                 // The surface is created on the UI thread, the same thread that reads and writes
                 // the caches, so the dictionaries are only touched there.
-                Dispatcher.UIThread.Post(
+                _uiThread.Post(
                     () =>
                     {
                         // Cleared before the checks so a plan is no longer marked in flight even
@@ -84,33 +97,10 @@ sealed class CompositionContentFactory : IDisposable
                         if (_disposed || _wallpaperSurfaces.ContainsKey(plan)) return; // disposed, or already rendered on demand
 
                         using (DebugLog.ExecutionTime($"Prewarm upload {plan.Width}x{plan.Height}"))
-                            _wallpaperSurfaces[plan] = _compositionDevice.CreateSurfaceFromPixels(pixels, plan.Width, plan.Height);
+                            _wallpaperSurfaces[plan] = _compositionDevice.CreateSurfaceFromPixels(pixels);
                     });
             }
         });
-    }
-
-    public IDCompositionVisual CreateTaskbarVisual (TaskbarCapture taskbar, out IDCompositionSurface surface)
-    {
-        // Not cached: each capture gets a fresh surface that the caller receives through the out
-        // parameter and owns.
-        surface = _compositionDevice.CreateSurfaceFromPixels(taskbar.Pixels, taskbar.Width, taskbar.Height);
-        var visual = _compositionDevice.CreateVisual();
-        visual.SetContent(surface);
-        return visual;
-    }
-
-    public RegionCover CaptureCover (ScreenRect previewOnScreen)
-    {
-        // The frozen region is captured at its current on-screen pixels; the width and height are
-        // truncated to whole pixels.
-        var surface = _compositionDevice.CreateSurfaceFromPixels(
-            ScreenCapture.PremultipliedBgra(previewOnScreen),
-            (int)previewOnScreen.Width, (int)previewOnScreen.Height);
-
-        var visual = _compositionDevice.CreateVisual();
-        visual.SetContent(surface);
-        return new RegionCover(visual, surface);
     }
 
     public IDCompositionVisual CreateSolidVisual (Colour colour)
@@ -127,17 +117,17 @@ sealed class CompositionContentFactory : IDisposable
 
         // A 1x1 surface holds the colour; one surface per colour is shared by every visual of that
         // colour.
-        return _solidSurfaces[colour] = _compositionDevice.CreateSurfaceFromPixels(colour.ToPremultipliedBgra(), 1, 1);
+        return _solidSurfaces[colour] = _compositionDevice.CreateSurfaceFromPixels(colour.ToSinglePixelBuffer());
     }
 
-    public IDCompositionSurface BitmapSurface (string key, int width, int height, Func<byte[]> render)
+    public IDCompositionSurface BitmapSurface (string key, Func<PremultipliedBgraPixelBuffer> render)
     {
-        // The key alone identifies the cached surface; width, height and render are ignored on a
-        // hit, so one key must always mean the same bitmap.
+        // The key alone identifies the cached surface; render is ignored on a hit, so one key must
+        // always mean the same bitmap. Its size is the size of what it renders.
         if (_bitmapSurfaces.TryGetValue(key, out var cached))
             return cached;
 
-        return _bitmapSurfaces[key] = _compositionDevice.CreateSurfaceFromPixels(render(), width, height);
+        return _bitmapSurfaces[key] = _compositionDevice.CreateSurfaceFromPixels(render());
     }
 
 
@@ -150,13 +140,4 @@ sealed class CompositionContentFactory : IDisposable
         foreach (var surface in _bitmapSurfaces.Values) surface.Dispose();
         foreach (var surface in _wallpaperSurfaces.Values) surface.Dispose();
     }
-}
-
-static class CompositionDeviceExtensions
-{
-    /// <summary>
-    /// Passes true for the target's topmost flag.
-    /// </summary>
-    public static IDCompositionTarget CreateTarget (this CompositionDevice @this, Quaviren.Windowing.IWindow window)
-        => @this.CreateTarget((IntPtr)window.Handle, true);
 }

@@ -1,28 +1,36 @@
 using Compze.Contracts;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.Core.Windows.Registry.Managed;
 using Quaviren.Desktops.Backgrounds;
-using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
-using Quaviren.Desktops.Grid.Configuration;
 using Quaviren.Desktops.Windows;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Windowing;
+using Quaviren.Settings.Desktops;
+using Quaviren.WindowsShellFacade.Windows.Universal;
+using Quaviren.WindowsShellFacade.Windows.Universal.Positionable;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.Desktops;
 
 public sealed class Desktop
 {
-	private readonly SlionsVirtualDesktops _desktops;
-	private readonly FocusRestorer _focusRestorer;
+	private readonly IVirtualDesktops _desktops;
+	private readonly ForegroundRestorer _focusRestorer;
 	private readonly DesktopBackgrounds _backgrounds;
 	private readonly DesktopTaskbars _taskbars;
 	private readonly DesktopGridConfiguration _configuration;
+	private readonly WindowRegistry _registry;
+	private readonly VirtualScreen _screen;
 
 	internal Desktop(
 		DesktopId id,
-		SlionsVirtualDesktops desktops,
-		FocusRestorer focusRestorer,
+		IVirtualDesktops desktops,
+		ForegroundRestorer focusRestorer,
 		DesktopBackgrounds backgrounds,
 		DesktopTaskbars taskbars,
-		DesktopGridConfiguration configuration)
+		DesktopGridConfiguration configuration,
+		WindowRegistry registry,
+		VirtualScreen screen)
 	{
 		Id = id;
 		_desktops = desktops;
@@ -30,6 +38,8 @@ public sealed class Desktop
 		_backgrounds = backgrounds;
 		_taskbars = taskbars;
 		_configuration = configuration;
+		_registry = registry;
+		_screen = screen;
 	}
 
 	public DesktopId Id { get; }
@@ -49,20 +59,47 @@ public sealed class Desktop
 
 	public IReadOnlyList<TaskbarCapture> Taskbars => _taskbars.For(Id);
 
-	public ThirdPartyLiveWallpaper LiveWallpaper => WallpaperLayer.Current().ForeignWallpaperOnDisplay;
-
+	/// <summary>
+	/// The desktop's visible, unminimized windows, topmost first. A window shown on every desktop
+	/// belongs to none of them here.
+	/// </summary>
 	public IReadOnlyList<ManagedWindow> Windows() =>
-		Quaviren.Windowing.Window.ApplicationWindows()
+		_registry.ManagedWindows()
 			.Where(IsGridEligible)
-			.Where(it => DesktopOfWindowOrItsOwner(it) == Id)
+			.Where(it => it.DesktopAffinity.IsBoundTo(Id))
 			.ToList();
 
 	public DesktopLabel Label => new(Index, Name);
 
-	public IReadOnlyList<ManagedWindow> WindowsOn(Monitor monitor, VirtualScreen screen) =>
-		Windows().Where(it => screen.MonitorOf(it.Bounds) == monitor).ToList();
+	public IReadOnlyList<ManagedWindow> WindowsOn(Monitor monitor) =>
+		Windows().Where(it => _screen.MonitorOf(it.Bounds) == monitor).ToList();
 
-	public IReadOnlyList<DesktopMonitor> Monitors => VirtualScreen.Current().Monitors
+	/// <summary>
+	/// The monitor's panel of this desktop: every owner group whose root owner sits on the monitor,
+	/// owned windows included wherever they are, so a dialog travels with its owner.
+	/// </summary>
+	public IReadOnlyList<ManagedWindow> PanelOn(Monitor monitor)
+	{
+		var windows = Windows();
+		var rootsOnMonitor = windows
+			.Where(it => it.RootOwner.Equals(it) && _screen.MonitorOf(it.Bounds) == monitor)
+			.ToHashSet();
+		return windows.Where(it => rootsOnMonitor.Contains(it.RootOwner)).ToList();
+	}
+
+	/// <summary>
+	/// The window's owner group on this desktop: its root owner and every window that root owns, in
+	/// the desktop's order.
+	/// </summary>
+	public IReadOnlyList<ManagedWindow> OwnerGroupOf(ManagedWindow window)
+	{
+		var root = window.RootOwner;
+		var group = Windows().Where(it => it.RootOwner.Equals(root)).ToList();
+		// A window the desktop no longer lists still rides alone rather than not at all.
+		return group.Count > 0 ? group : [window];
+	}
+
+	public IReadOnlyList<DesktopMonitor> Monitors => _screen.Monitors
 		.Select(monitor => new DesktopMonitor(this, monitor))
 		.ToList();
 
@@ -79,6 +116,13 @@ public sealed class Desktop
 		// current desktop is the new one.
 		_focusRestorer.RememberCurrentFocus();
 
+		// The holder of the foreground keeps it: no seize before, no restore after.
+		if (behavior == DesktopSwitchBehavior.SkipWindowForegroundManagement)
+		{
+			_desktops.Switch(Id);
+			return;
+		}
+
 		// Claims the foreground before switching, so the restore after the switch is allowed to
 		// bring a window forward.
 		_focusRestorer.TakeOverRestoreOf();
@@ -86,90 +130,38 @@ public sealed class Desktop
 		_focusRestorer.RestoreFocusOf(this);
 	}
 
-	internal void RememberDepartureFocus()
+	internal void RememberDepartureForeground()
 	{
 		// Departure focus is recorded for the current desktop, so calling this on any other
 		// desktop would store focus under the wrong id.
-		Invariants.True([IsCurrent]);
+		Assert.True(IsCurrent);
 		_focusRestorer.RememberCurrentFocus();
 	}
 
-	internal void RestoreArrivalFocus() => _focusRestorer.RestoreFocusOf(this);
+	internal void RestoreArrivalForeground() => _focusRestorer.RestoreFocusOf(this);
 
 	/// <summary>
 	/// The first eligible window in the order application windows are listed, or null when the
 	/// desktop shows none.
 	/// </summary>
-	private ManagedWindow TopmostWindow() => Windows().FirstOrDefault();
-
-	public void MoveHere(ManagedWindow window) => _desktops.Move(window, Id);
+	internal ManagedWindow? TopmostWindow() => Windows().FirstOrDefault();
 
 	/// <summary>
 	/// Moves root owners only, once each, so owned windows travel with their owner; two dialogs of
 	/// one owner give a single move.
 	/// </summary>
-	public void MoveHere(IEnumerable<ManagedWindow> windows) =>
-		_desktops.Move(windows.Select(it => it.RootOwner).Distinct(), Id);
+	public void MoveHere(IEnumerable<ManagedWindow> windows)
+	{
+		_desktops.Move(windows.Select(it => it.RootOwner).Distinct().Select(it => it.Handle.Hwnd).ToList(), Id);
+		// The registry's snapshot still holds the old desktops; the next read sweeps them again.
+		_registry.Invalidate();
+	}
 
-	private static bool IsGridEligible(Quaviren.Windowing.Window window) =>
+	/// <summary>
+	/// Raises the windows above the rest, the first of them topmost.
+	/// </summary>
+	public void BringToFront(IReadOnlyList<ManagedWindow> windows) => windows.BringToFrontInOrder();
+
+	private static bool IsGridEligible(ManagedWindow window) =>
 		window.IsVisible && !window.IsMinimized;
-
-	/// A window without a desktop of its own belongs to the desktop of its root owner.
-	private DesktopId DesktopOfWindowOrItsOwner(ManagedWindow window)
-	{
-		var owned = _desktops.DesktopOf(window);
-		if (owned.IsAssigned)
-		{
-			return owned;
-		}
-
-		var root = window.RootOwner;
-		// A window that is its own root owner has no one to inherit from, so it has no desktop.
-		return root.Equals(window) ? DesktopId.None : _desktops.DesktopOf(root);
-	}
-
-	/// Remembers which window was focused on each desktop, so arriving there restores focus to it.
-	internal sealed class FocusRestorer
-	{
-		private readonly SlionsVirtualDesktops _desktops;
-		private readonly ForegroundActivator _foregroundActivator;
-		private readonly Dictionary<DesktopId, ManagedWindow> _lastFocusedByDesktop = [];
-
-		internal FocusRestorer(SlionsVirtualDesktops desktops, ForegroundActivator foregroundActivator)
-		{
-			_desktops = desktops;
-			_foregroundActivator = foregroundActivator;
-		}
-
-		internal void RememberCurrentFocus()
-		{
-			var current = _desktops.CurrentDesktopId();
-			var focused = ManagedWindow.Foreground();
-			// Records focus only when the foreground window is on the current desktop; otherwise
-			// the stale entry is dropped so arrival falls back to the topmost window.
-			if (focused is not null && _desktops.DesktopOf(focused) == current)
-			{
-				_lastFocusedByDesktop[current] = focused;
-			}
-			else
-			{
-				_lastFocusedByDesktop.Remove(current);
-			}
-		}
-
-		internal void TakeOverRestoreOf() => _foregroundActivator.Seize();
-
-		internal void RestoreFocusOf(Desktop desktop)
-		{
-			// A remembered window that has since moved to another desktop is ignored in favour of
-			// the topmost window here.
-			var restoree = RememberedWindowStillOn(desktop.Id) ?? desktop.TopmostWindow();
-			restoree?.BringToForeground();
-		}
-
-		private ManagedWindow RememberedWindowStillOn(DesktopId desktop) =>
-			_lastFocusedByDesktop.TryGetValue(desktop, out var window) && _desktops.DesktopOf(window) == desktop
-				? window
-				: null;
-	}
 }

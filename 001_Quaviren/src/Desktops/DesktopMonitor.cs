@@ -1,8 +1,8 @@
+using Quaviren.Core.Windows.Registry.Managed;
 using Quaviren.Desktops.Backgrounds;
-using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 using Quaviren.Desktops.Windows;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Windowing;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.Desktops;
 
@@ -15,16 +15,14 @@ public sealed class DesktopMonitor(Desktop desktop, Monitor monitor)
 	/// <summary>
 	/// All windows of the desktop, across every monitor, not only those on this one.
 	/// </summary>
-	public IReadOnlyList<Quaviren.Windowing.Window> Windows => Desktop.Windows();
+	public IReadOnlyList<ManagedWindow> Windows => Desktop.Windows();
 
 	public DesktopBackground Background => Desktop.Background;
 
-	public ThirdPartyLiveWallpaper LiveWallpaper => Desktop.LiveWallpaper;
-
-	public TaskbarCapture Taskbar => Desktop.Taskbars
+	public TaskbarCapture? Taskbar => Desktop.Taskbars
 		.FirstOrDefault(taskbar =>
 		{
-			ScreenRect r = taskbar.Region;
+			ScreenRect r = taskbar.Bounds;
 
 			// Picks the first taskbar that overlaps this monitor by any area; null when none does.
 			return r.IntersectionArea(Monitor.Bounds) > 0;

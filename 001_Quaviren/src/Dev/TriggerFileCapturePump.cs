@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Quaviren.AvaloniaEX.ControlsEX;
 using Quaviren.Geometry;
+using Quaviren.Interop;
 using Quaviren.WindowsShellFacade.WindowHandles;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using Vanara.PInvoke;

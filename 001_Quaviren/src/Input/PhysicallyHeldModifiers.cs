@@ -27,9 +27,9 @@ internal sealed class PhysicallyHeldModifiers
     public ModifierSet Current =>
         _hookTally?.Held ?? new ModifierSet(
             KeyState.IsDown(ModifierKey.Control),
-            KeyState.IsDown(ModifierKey.Alternate),
+            KeyState.IsDown(ModifierKey.Menu),
             KeyState.IsDown(ModifierKey.Shift),
-            KeyState.IsDown(ModifierKey.LeftWindows) || KeyState.IsDown(ModifierKey.RightWindows));
+            KeyState.IsDown(ModifierKey.LWin) || KeyState.IsDown(ModifierKey.RWin));
 
     public bool Any => Current.Any;
 }

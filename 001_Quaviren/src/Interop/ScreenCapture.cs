@@ -1,6 +1,8 @@
-using Quaviren.Foundation;
-using Quaviren.Geometry.VirtualScreenSpace;
+using Quaviren.Foundation.Infrastructure;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using SkiaSharp;
 using Vanara.PInvoke;
+using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Interop;
 
@@ -11,7 +13,7 @@ internal static class ScreenCapture
     /// Returns top-down 32-bit BGRA bytes, four per pixel, of the given screen region. CAPTUREBLT
     /// includes layered windows in the capture.
     /// </summary>
-    public static byte[] PremultipliedBgra(ScreenRect region)
+    public static PremultipliedBgraPixelBuffer PremultipliedBgra(ScreenRect region)
     {
         var width = (int)region.Width;
         var height = (int)region.Height;
@@ -46,12 +48,27 @@ internal static class ScreenCapture
                 pixels[alpha] = 255;
             }
 
-            return pixels;
+            return new PremultipliedBgraPixelBuffer(pixels, width, height);
         }
         finally
         {
             // The original bitmap is put back before the using blocks free the DC and bitmap.
             Gdi32.SelectObject(memoryDc, previous);
         }
+    }
+
+    /// <summary>
+    /// Captures the region and writes it to <paramref name="path"/> as a PNG, replacing any file
+    /// there.
+    /// </summary>
+    public static void CaptureToPng(ScreenRect region, string path)
+    {
+        var pixels = PremultipliedBgra(region);
+        using var bitmap = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+        System.Runtime.InteropServices.Marshal.Copy(pixels.Bytes, 0, bitmap.GetPixels(), pixels.Bytes.Length);
+        using var image = SKImage.FromBitmap(bitmap);
+        using var png = image.Encode(SKEncodedImageFormat.Png, 100);
+        using var file = File.Create(path);
+        png.SaveTo(file);
     }
 }

@@ -20,7 +20,7 @@ internal interface IOverlayWindow
     /// <summary>
     /// Holds the previews and accepts drops.
     /// </summary>
-    OverlayGrid Grid { get; }
+    OverlayGrid? Grid { get; }
 
     /// <summary>
     /// Makes the overlay topmost and claims the foreground and the keyboard focus

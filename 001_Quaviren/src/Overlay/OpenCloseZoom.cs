@@ -29,11 +29,11 @@ internal sealed class OpenCloseZoom(
     public void ParkAtFullZoom(OverlayProjection projection) =>
         _zoom.Wrap(
             ZoomGroups(projection, CurrentPreviewOf),
-            focusLive: true);
+            atFullZoom: true);
 
     public void PlayReveal(Action onSettled) =>
         _zoom.Animate(
-            conceal: false,
+            toFullZoom: false,
             overlayConfiguration.OverlayOpenZoom,
             () => { _zoom.Unwrap(); onSettled(); });
 
@@ -45,7 +45,7 @@ internal sealed class OpenCloseZoom(
     {
         _zoom.Wrap(
             ZoomGroups(projection, previewGrid => FocusPreviewOf(previewGrid, target)),
-            focusLive: false);
+            atFullZoom: false);
 
         AnimateIntoConceal(onConcealReady);
     }
@@ -72,7 +72,7 @@ internal sealed class OpenCloseZoom(
 
     private void AnimateIntoConceal(Action onConcealReady) =>
         _zoom.Animate(
-            conceal: true,
+            toFullZoom: true,
             overlayConfiguration.OverlayCloseZoom,
             () =>
             {

@@ -1,94 +1,175 @@
 using Compze.Internals.Logging;
-using Avalonia.Threading;
-using Quaviren.Composition.Mirrors;
+using Quaviren.Composition;
+using Quaviren.Composition.Mirrors.Desktops;
+using Quaviren.Core.Threading;
+using Quaviren.Core.Windows.Registry;
 using Quaviren.Desktops;
+using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 using Quaviren.Desktops.Grid;
-using Quaviren.Geometry.IDCompositionVisualSpace;
-using Quaviren.Geometry.OverlaySpace;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Overlay.Interaction;
-using Quaviren.Settings;
+using Quaviren.Events;
+using Quaviren.Input;
 using Quaviren.Input.Hotkeys;
-using Quaviren.Windowing;
-using Monitor = Quaviren.Geometry.VirtualScreenSpace.Monitor;
+using Quaviren.Overlay.Interaction.MouseBased.DragActions;
+using Quaviren.Settings;
+using Quaviren.Telemetry.Analytics;
+using Quaviren.Telemetry.Analytics.Events.Implementation;
+using Quaviren.WallpaperRendering;
+using Quaviren.WindowManagement.Snapping;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Overlay;
 
 /// <summary>
 ///     One view of the desktop grid: shows and dismisses it, switches desktops when one is
-///     activated and carries out drops between desktops.
+///     activated and carries out drops between desktops. The stitched and per-monitor controllers
+///     differ only in their world, their toggle group and the grid they build.
 /// </summary>
-public sealed class OverlayController : IDisposable
+internal abstract class OverlayController : IDisposable
 {
     private static readonly ILogger Log = CompzeLogger.For<OverlayController>();
     private static readonly ILevelLogger InfoLog = Log.Info();
-    private readonly OverlaySurfaceFactory _surfaceFactory;
-    private readonly IOverlayConfiguration _configuration;
     private readonly GlobalHotkeys _globalHotkeys;
     private readonly GlobalHotkeyGroup _toggleGroup;
-    private readonly Action _onSwitched;
-    private readonly DesktopMonitorMirrorCache _cache;
-    private readonly DesktopGrid _desktops;
-    private readonly Dispatcher _dispatcher = Dispatcher.UIThread;
+    private readonly AnalyticsEventBus _analyticsEventBus;
+    private readonly RenderedWallpaperReconciler _wallpaperReconciler;
+    private readonly IOverlayWindowFactory _overlayWindowFactory;
     private IDisposable? _globalHotkeySuppression;
-    private OverlaySession? _session;
-    private bool _animating;
-    private bool _visible;
+    private IOverlayWindow? _window;
+    private OverlayPhase _phase = OverlayPhase.Hidden;
 
-    internal OverlayController(DesktopMonitorMirrorCache cache, DesktopGrid desktops, IOverlayConfiguration configuration, OverlaySurfaceFactory surfaceFactory, GlobalHotkeys globalHotkeys, GlobalHotkeyGroup toggleGroup, Action onSwitched)
+    protected OverlayController(
+        DesktopMonitorMirrorCache desktopMonitorMirrorCache,
+        DesktopGrid desktopGrid,
+        IOverlayConfiguration overlayConfiguration,
+        GlobalHotkeys globalHotkeys,
+        AnalyticsEventBus analyticsEventBus,
+        GlobalHotkeyGroup toggleGroup,
+        RenderedWallpaperReconciler wallpaperReconciler,
+        VirtualScreen virtualScreen,
+        ShellSnap shellSnap,
+        CompositionContentFactory contentFactory,
+        CompositionDevice compositionDevice,
+        WallpaperLayer wallpaperLayer,
+        PhysicallyHeldModifiers physicallyHeldModifiers,
+        EventBus eventBus,
+        WindowRegistry windowRegistry,
+        IOverlayWindowFactory overlayWindowFactory,
+        IUiThread uiThread)
     {
-        _cache = cache;
-        _desktops = desktops;
-        _configuration = configuration;
-        _surfaceFactory = surfaceFactory;
+        DesktopMonitorMirrorCache = desktopMonitorMirrorCache;
+        DesktopGrid = desktopGrid;
+        OverlayConfiguration = overlayConfiguration;
         _globalHotkeys = globalHotkeys;
+        _analyticsEventBus = analyticsEventBus;
         _toggleGroup = toggleGroup;
-        _onSwitched = onSwitched;
+        _wallpaperReconciler = wallpaperReconciler;
+        VirtualScreen = virtualScreen;
+        ShellSnap = shellSnap;
+        ContentFactory = contentFactory;
+        CompositionDevice = compositionDevice;
+        WallpaperLayer = wallpaperLayer;
+        PhysicallyHeldModifiers = physicallyHeldModifiers;
+        EventBus = eventBus;
+        WindowRegistry = windowRegistry;
+        _overlayWindowFactory = overlayWindowFactory;
+        UiThread = uiThread;
     }
 
-    public bool IsVisible => _visible;
+    protected DesktopMonitorMirrorCache DesktopMonitorMirrorCache { get; }
+    protected DesktopGrid DesktopGrid { get; }
+    protected IOverlayConfiguration OverlayConfiguration { get; }
+    protected VirtualScreen VirtualScreen { get; }
+    protected ShellSnap ShellSnap { get; }
+    protected CompositionContentFactory ContentFactory { get; }
+    protected CompositionDevice CompositionDevice { get; }
+    protected WallpaperLayer WallpaperLayer { get; }
+    protected PhysicallyHeldModifiers PhysicallyHeldModifiers { get; }
+    protected EventBus EventBus { get; }
+    protected WindowRegistry WindowRegistry { get; }
+    protected IUiThread UiThread { get; }
+
+    /// <summary>Whether the grid spans the virtual screen as one or shows each monitor apart.</summary>
+    internal abstract OverlayWorld World { get; }
+
+    /// <summary>The grid this controller shows, built once its window's host exists.</summary>
+    internal abstract OverlayGrid CreateGrid(OverlayHostWindow host, IOverlayWindow window);
+
+    /// <summary>True from the moment the grid starts opening until it has finished closing.</summary>
+    public bool IsVisible => _phase != OverlayPhase.Hidden;
 
     public void Toggle()
     {
-        // A toggle during an open or close animation is ignored, so the two can't overlap.
-        if (_animating) return;
-        if (_visible) Dismiss();
-        else Show();
+        switch (_phase)
+        {
+            case OverlayPhase.Hidden:
+                Show();
+                break;
+            case OverlayPhase.Open:
+                Dismiss();
+                break;
+            // A toggle during the open zoom turns it around from where it is.
+            case OverlayPhase.Opening:
+                _phase = OverlayPhase.Closing;
+                _analyticsEventBus.Publish(new AnalyticsEvent.Overlay.CloseAnimationStarted());
+                if (_window?.Grid is { } grid) grid.ReverseIntoClose(OnConcealReady);
+                else OnConcealReady();
+                break;
+            // A toggle during the close zoom is ignored: the grid is on its way out already.
+            case OverlayPhase.Closing:
+                break;
+        }
     }
 
     private void Show()
     {
-        Prewarm();
         using var _ = Log.StartActivity("show overlay");
-        var animated = AppSettings.Current.OpenCloseZoomAnimates;
-        var animateFocusRing = AppSettings.Current.FocusRingFadeInAnimates;
-        // A first reveal that fails is taken to come from a stale session: it's rebuilt and tried
-        // once more, and the result of that second try isn't checked.
-        if (!TryReveal())
+        Prewarm();
+        // A grid built for another screen layout or desktop set would draw wrong regions: it is
+        // rebuilt once for the current one.
+        if (_window!.Grid is { } built && built.IsStale())
         {
             Invalidate();
             Prewarm();
-            TryReveal();
         }
-        _visible = true;
+
+        var window = _window!;
+        if (window.Grid is { } grid)
+        {
+            grid.Attach();
+            // Every preview is refreshed on each reveal, because the grid was built earlier and
+            // may be out of date.
+            grid.RefreshAllPreviews();
+        }
+
+        var animated = OverlayConfiguration.OpenCloseZoomAnimates;
         // Without the zoom nothing runs, so the overlay takes input at once.
-        _animating = animated;
+        _phase = animated ? OverlayPhase.Opening : OverlayPhase.Open;
         // The overlay's own toggle group stays active while the others are suppressed, and the
         // suppression is released on every path that hides it.
         _globalHotkeySuppression = _globalHotkeys.SuppressForOpenOverlay(_toggleGroup);
-
-        bool TryReveal() => _session!.Reveal(animated, animateFocusRing, OnOpened);
+        _analyticsEventBus.Publish(!animated
+            ? new AnalyticsEvent.Overlay.RevealedWithoutZoom()
+            : World == OverlayWorld.Stitched
+                ? new AnalyticsEvent.Overlay.OpenAnimationStarted.Stitched()
+                : new AnalyticsEvent.Overlay.OpenAnimationStarted.PerMonitor());
+        window.Reveal(animated, OnOpened);
     }
 
-    private void OnOpened() => _animating = false;
-
-    public void Hide()
+    private void OnOpened()
     {
-        if (!_visible) return;
-        _session!.Hide();
-        _visible = false;
-        _animating = false;
-        ReleaseGlobalHotkeySuppression();
+        if (_phase == OverlayPhase.Opening) _phase = OverlayPhase.Open;
+    }
+
+    /// <summary>
+    /// Hides the grid at once, without the close zoom: the other grid is about to open.
+    /// </summary>
+    public void Conceal()
+    {
+        if (_phase == OverlayPhase.Hidden) return;
+        _window?.Grid?.AbortZoom();
+        OnConcealReady();
     }
 
     private void ReleaseGlobalHotkeySuppression()
@@ -97,150 +178,114 @@ public sealed class OverlayController : IDisposable
         _globalHotkeySuppression = null;
     }
 
+    /// <summary>
+    /// Builds everything once, off screen — the window, its grid and the previews — and hides it
+    /// again, so a later show only has to reveal what is already built.
+    /// </summary>
     public void Prewarm()
     {
-        if (_session != null) return;
-        using var _ = Log.StartActivity("prewarm overlay");
-        _session = OverlaySession.Open(
-            cache: _cache,
-            desktops: _desktops,
-            surfaceFactory: _surfaceFactory,
-            style: _configuration.PreviewStyle,
-            onActivate: Activate,
-            onDrop: Drop,
-            onDismiss: Dismiss,
-            wrap: _configuration.WrapAround);
-        // A freshly built session starts hidden, whatever the view showed before.
-        _visible = false;
+        if (_window != null) return;
+        using var _ = InfoLog.ExecutionTime("build grid (hidden, ready to reveal)");
+        var window = _overlayWindowFactory.Create(this);
+        _window = window;
+        // Shown once, off screen: this makes the native window, the hosted child window and, with
+        // its first size, the grid.
+        window.Show();
+        window.Conceal();
+        // A freshly built window starts hidden, whatever the view showed before.
+        _phase = OverlayPhase.Hidden;
     }
 
     /// <remarks>
     ///     Deferred so a dismiss started by an event handler on the overlay's own window (a click
     ///     outside it) doesn't dispose the window while that handler is still unwinding.
     /// </remarks>
-    private void Dismiss() => _dispatcher.Post(DismissNow);
+    internal void Dismiss() => UiThread.Post(DismissNow);
 
     private void DismissNow()
     {
         // A dismiss posted during an animation, or after the overlay is already hidden, is
         // dropped.
-        if (!_visible || _animating) return;
-        _animating = true;
+        if (_phase != OverlayPhase.Open) return;
         Close(target: null);
     }
 
     private void Close(DesktopId? target)
     {
-        if (AppSettings.Current.OpenCloseZoomAnimates)
-            _session!.CloseWithZoom(target, OnConcealed);
+        _phase = OverlayPhase.Closing;
+        if (OverlayConfiguration.OpenCloseZoomAnimates && _window?.Grid is { } grid)
+        {
+            _analyticsEventBus.Publish(new AnalyticsEvent.Overlay.CloseAnimationStarted());
+            grid.PlayClose(target, OnConcealReady);
+        }
         else
         {
-            _session!.Hide();
-            OnConcealed();
+            OnConcealReady();
         }
     }
 
-    private void OnConcealed()
+    private void OnConcealReady()
     {
-        _visible = false;
-        _animating = false;
+        if (_window is { } window)
+        {
+            window.Conceal();
+            window.Grid?.Detach();
+        }
+        _phase = OverlayPhase.Hidden;
         ReleaseGlobalHotkeySuppression();
     }
 
-    private void Activate(Desktop clicked)
+    /// <summary>
+    /// Switches to <paramref name="clicked"/> and closes the grid onto it. During the open zoom the
+    /// zoom is redirected to close onto it instead.
+    /// </summary>
+    public void SwitchToAndClose(Desktop clicked)
     {
-        if (_animating) return;
-        DesktopId? target = null;
+        if (_phase is OverlayPhase.Hidden or OverlayPhase.Closing) return;
         // The clicked desktop may be gone by the time of the click; the overlay then closes with
         // no target and doesn't switch.
-        var desktop = _desktops.Find(clicked.Id);
+        var desktop = DesktopGrid.Find(clicked.Id);
         if (desktop != null)
         {
             desktop.SwitchTo(DesktopSwitchBehavior.Default);
-            _onSwitched();
-            target = clicked.Id;
+            _wallpaperReconciler.Repaint();
         }
-        _animating = true;
+
+        if (_phase == OverlayPhase.Opening && desktop != null && _window?.Grid is { } opening)
+        {
+            _phase = OverlayPhase.Closing;
+            opening.RedirectIntoClose(desktop.Id, OnConcealReady);
+            return;
+        }
+
+        _phase = OverlayPhase.Closing;
         // Posted for the same reason as Dismiss: the click handler is still unwinding on the
         // overlay's window.
-        _dispatcher.Post(() => Close(target));
+        UiThread.Post(() => Close(desktop?.Id));
     }
 
-    private PendingDrop Drop(DesktopDrop drop)
+    /// <summary>
+    /// Works out where a drop lands without moving anything; the returned move runs when the drop's
+    /// settle lands.
+    /// </summary>
+    public PendingDrop ResolveDrop(DesktopDrop drop)
     {
-        var screen = VirtualScreen.Current();
-        var source = _desktops.Find(drop.Source.Id);
-        var target = _desktops.Find(drop.Target.Id);
+        var source = DesktopGrid.Find(drop.Source.Id);
+        var target = DesktopGrid.Find(drop.Target.Id);
         // If either desktop no longer exists the drop does nothing.
         if (source is null || target is null) return PendingDrop.Nothing;
 
-        // The monitor under each end of the drag's path, not each window's own.
-        var grabMonitor = screen.MonitorAt(drop.GrabbedAt);
-        var dropMonitor = screen.MonitorAt(drop.ReleasedAt);
-        var movingOut = drop.Unit.RidingFrom(source, grabMonitor, screen);
-        IReadOnlyList<ManagedWindow> movingBack = drop.Swap
-            ? drop.Unit.RidingFrom(target, dropMonitor, screen)
-            : [];
-        var draggedChangedMonitor = grabMonitor != dropMonitor;
-
-        // Only a subset that changed monitors arrives offset by the distance between them.
-        var fromTarget = drop.Unit.RidesSubset && draggedChangedMonitor
-            ? dropMonitor.Bounds.TopLeft - grabMonitor.Bounds.TopLeft
-            : default;
-        var arrivals = new DropOutcome(
-            new DropArrivals(movingOut, fromTarget),
-            new DropArrivals(movingBack, fromTarget.Negated()));
-
-        // Only the arrivals are worked out now. The actual move runs later, when the drop's glide
-        // lands.
+        var plan = new DropPlan(drop, source, target, VirtualScreen);
         return new PendingDrop(
-            arrivals,
+            plan.Outcome,
             () =>
             {
                 using var _ = InfoLog.ExecutionTime(
-                    $"drag {drop.Unit.Label} {(drop.Swap ? "swap" : "move")} desktop {source.Index}@{grabMonitor.Bounds.TopLeft} -> desktop {target.Index}@{dropMonitor.Bounds.TopLeft}");
-                // Each direction is gathered onto the monitor at its own end of the drag, and
-                // only when the drag changed monitors.
-                var retargeted = MoveGroup(movingOut, source, target, screen, draggedChangedMonitor ? dropMonitor : null, drop.Unit.RidesSubset);
-                retargeted |= MoveGroup(movingBack, target, source, screen, draggedChangedMonitor ? grabMonitor : null, drop.Unit.RidesSubset);
-                _session!.RefreshPreviews();
-                // Done once, after both directions, because retargeting a maximized window can
-                // take the foreground from the overlay.
-                if (retargeted) _session.Window.ReassertForeground();
+                    $"drag {drop.Unit.Label} {(drop.Swap ? "swap" : "move")} desktop {source.Index}@{drop.GrabbedAt} -> desktop {target.Index}@{drop.ReleasedAt}");
+                // Retargeting a maximized window can take the foreground from the overlay, so it
+                // is claimed back once, after both directions have moved.
+                if (plan.MoveWindows()) _window?.ClaimTopmostForegroundAndKeyboardFocus();
             });
-    }
-
-    /// <remarks>
-    ///     Nothing is repositioned unless there is a monitor to gather onto and repositioning is
-    ///     asked for. A maximized window that belongs to another monitor is retargeted; the pass
-    ///     reports whether any was, so the caller reasserts the foreground once after both groups
-    ///     have moved rather than after each.
-    /// </remarks>
-    internal static bool MoveGroup(IReadOnlyList<ManagedWindow> windows, Desktop from, Desktop to,
-        VirtualScreen screen, Monitor? gatherOnto, bool reposition)
-    {
-        // Dropping onto the same desktop leaves membership as it is, and only the positions may
-        // change.
-        if (to.Id != from.Id)
-            to.MoveHere(windows);
-        if (!reposition || gatherOnto is not { } monitor)
-            return false;
-
-        var retargeted = false;
-        foreach (var window in windows)
-        {
-            var move = new MonitorTranslation(screen.MonitorOf(window.Bounds), monitor);
-            // Normal windows keep their place relative to their monitor. A maximized window is
-            // moved only when it's on a different monitor.
-            if (!window.IsMaximized) window.MoveTo(move.Reposition(window.Bounds));
-            else if (!move.SameMonitor)
-            {
-                window.MoveMaximizedTo(monitor);
-                retargeted = true;
-            }
-        }
-
-        return retargeted;
     }
 
     /// <summary>
@@ -248,11 +293,10 @@ public sealed class OverlayController : IDisposable
     /// </summary>
     public void Invalidate()
     {
-        // Once disposed, the next Show or Prewarm builds a new session for the current layout.
-        _session?.Dispose();
-        _session = null;
-        _visible = false;
-        _animating = false;
+        // Once closed, the next Show or Prewarm builds a new window for the current layout.
+        _window?.Close();
+        _window = null;
+        _phase = OverlayPhase.Hidden;
         ReleaseGlobalHotkeySuppression();
     }
 

@@ -109,6 +109,24 @@ internal abstract class OverlayGrid : IKeyboardNavigableGrid
     internal VirtualScreen VirtualScreen { get; }
 
     protected OverlayProjection Projection => new(VirtualScreen, _area);
+
+    /// <summary>
+    /// Lays the previews out over <paramref name="area"/>, the overlay's client area in device
+    /// pixels: each preview grid divides its projected region into the desktop grid's cells, with the
+    /// style's margin around them. The wallpapers are then decoded for the sizes the previews landed
+    /// at.
+    /// </summary>
+    public void Layout(OverlayRect area)
+    {
+        _area = area;
+        var projection = Projection;
+        foreach (var previewGrid in _previewGrids)
+        {
+            previewGrid.Layout(projection, _shape, _style.Margin);
+        }
+        PrewarmWallpapersForCurrentPlacement();
+        _compositionDevice.Commit();
+    }
     private void PrewarmWallpapersForCurrentPlacement() =>
         _contentFactory.PrewarmWallpaperSurfaces(
             [..Previews.SelectMany(preview => preview.Visual.WallpaperPlansAtCurrentPlacement())]);

@@ -29,6 +29,14 @@ internal sealed class OverlayGridHostControl(OverlayController controller, Overl
 
     protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
     {
+        // The host is a Win32 child window. A parent the Windows shell doesn't know (another
+        // windowing platform) gets the platform's own empty child, and no grid is built in it.
+        if (parent.HandleDescriptor != "HWND")
+        {
+            Log.Warning($"The overlay window is a '{parent.HandleDescriptor}' window, not a Win32 one; its grid can't be hosted.");
+            return base.CreateNativeControlCore(parent);
+        }
+
         _overlayHostWindow = HostWindows.CreateChild((WindowHandle)new Vanara.PInvoke.HWND(parent.Handle), OnChildMessage);
         return new PlatformHandle(_overlayHostWindow.IntPointer, "HWND");
     }
@@ -77,9 +85,9 @@ internal sealed class OverlayGridHostControl(OverlayController controller, Overl
     {
         base.OnSizeChanged(e);
 
-        if (_overlayGrid is null)
+        if (_overlayGrid is null && _overlayHostWindow is not null)
         {
-            _overlayGrid = _controller.CreateGrid(_overlayHostWindow!, _overlayWindow);
+            _overlayGrid = _controller.CreateGrid(_overlayHostWindow, _overlayWindow);
         }
 
         Relayout();
@@ -121,5 +129,11 @@ internal sealed class OverlayGridHostControl(OverlayController controller, Overl
     }
 
     /// <inheritdoc />
-    protected override void DestroyNativeControlCore(IPlatformHandle control) => Dispose();
+    protected override void DestroyNativeControlCore(IPlatformHandle control)
+    {
+        // The platform's own child, made when the parent was no Win32 window, is the platform's
+        // to destroy.
+        if (_overlayHostWindow is null) base.DestroyNativeControlCore(control);
+        Dispose();
+    }
 }

@@ -2,7 +2,6 @@ using Quaviren.Composition;
 using Quaviren.Composition.DeviceAdapters;
 using Quaviren.Core.Windows.Owned;
 using Quaviren.WindowsShellFacade.Windows.Universal;
-using SharpGen.Runtime;
 
 namespace Quaviren.Overlay;
 
@@ -13,4 +12,6 @@ public sealed class OverlayHostWindow : MessageReceivingWindow, ICompositionHost
     /// Created only by OverlayHostWindowClass, which attaches the message handler.
     /// </summary>
     internal OverlayHostWindow(Quaviren.WindowsShellFacade.WindowHandles.OwnedWindowHandle handle) : base(handle) { }
+
+    public nint IntPointer => Handle.IntPointer;
 }

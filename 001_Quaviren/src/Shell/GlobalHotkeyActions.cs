@@ -1,5 +1,4 @@
 using Quaviren.Core.Threading;
-using Quaviren.Core.Threading.ExecutionContexts;
 using Quaviren.Core.Windows.Registry;                  // ← for WindowRegistry
 using Quaviren.Desktops;
 using Quaviren.Desktops.Grid;
@@ -17,7 +16,6 @@ using VorticeEX.DirectCompositionEX;
 using Quaviren.Composition.Mirrors.Desktops;
 using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 using Quaviren.WallpaperRendering;
-using WindowsKeys = Quaviren.Input.Hotkeys.InputKeys.Keys;
 namespace Quaviren.Shell
 {
     // External commands funnelled into one verb each.

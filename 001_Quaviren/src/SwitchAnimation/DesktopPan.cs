@@ -1,36 +1,32 @@
-using Avalonia.Threading;
-using Compze.Contracts;
 using Compze.Internals.Logging;
-using Quaviren.Composition;
-using Quaviren.Composition.Animations;
-using Quaviren.Composition.Images;
-using Quaviren.Composition.Mirrors;
-using Quaviren.Desktops;
+using Quaviren.Composition.Mirrors.Desktops;
+using Quaviren.Core.Threading;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 using Quaviren.Desktops.Grid;
-using Quaviren.Desktops.Switching;
 using Quaviren.Geometry;
-using Quaviren.Geometry.VirtualScreenSpace;
 using Quaviren.Input.Hotkeys;
-using Quaviren.Windowing;
+using Quaviren.Settings;
+using Quaviren.Settings.Animations;
+using Quaviren.SwitchAnimation.Composition;
+using Quaviren.Telemetry.Analytics;
+using Quaviren.Telemetry.Analytics.Events.Implementation;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using Vanara.PInvoke;
 using Vortice.DirectComposition;
 using VorticeEX.DirectCompositionEX;
-using SafeHWND = Vanara.PInvoke.User32.SafeHWND;
-using WindowStylesEx = Vanara.PInvoke.User32.WindowStylesEx;
 
 namespace Quaviren.SwitchAnimation;
 
-internal sealed partial class DesktopPan : IDisposable
+/// <summary>
+/// Glides between desktops: the slide host covers the screen with mirrors of the desktops along
+/// the route, the real switch happens hidden behind them, and the host is concealed once the switch
+/// has settled. A glide in flight is extended by further presses rather than restarted.
+/// </summary>
+internal sealed class DesktopPan : IDisposable
 {
-    /// <summary>
-    /// Multiplies the base slide speed to give the cruise speed of each leg; the final leg then
-    /// eases from this speed down to rest.
-    /// </summary>
-    private const double TopSpeedFactor = 3.0;
     /// <summary>
     /// Grace period after the curve ends before waiting for the OS switch to settle, so the last
     /// frame is on screen before the host is concealed.
@@ -41,31 +37,17 @@ internal sealed partial class DesktopPan : IDisposable
     private static readonly ILevelLogger InfoLog = Log.Info();
     private static readonly ILevelLogger DebugLog = Log.Debug();
 
-    private readonly DesktopMonitorMirrorCache _cache;
-    private readonly VirtualScreen _screen = VirtualScreen.Current();
-    private readonly DesktopGrid _desktops;
-    private readonly GlobalHotkeys _globalHotkeys;
-    private readonly Dictionary<int, SlidePanel> _panels = [];
-    private readonly Stopwatch _playClock = new();
-
+    private readonly VirtualScreen _screen;
+    private readonly AppSettings _settings;
+    private readonly CompositionDevice _compositionDevice;
+    private readonly AnalyticsEventBus _analyticsEventBus;
     private readonly SlideHostWindow _host;
-    private readonly IDCompositionTarget _target;
-    private readonly IDCompositionVisual _sceneRoot;
-    private readonly IDCompositionVisual _slidingRoot;
+    private readonly SlideScene _scene;
     private readonly CarriedWindowMirror _carriedWindowMirror;
+    private readonly GlideEquipment _equipment;
+    private readonly OneShotUiThreadTimer _step;
 
-    private DesktopSwitchRoute _route = null!;
-    private DesktopSwitchGlidePath _glidePath = null!;
-    private DesktopSwitchJourney _journey = null!;
-    private IReadOnlyList<Desktop> _glideDesktops = null!;
-    private ManagedWindow? _carriedWindow;
-    private GlideMotion? _motion;
-    private DispatcherTimer? _step;
-    private AnimationStyle _slideHorizontal;
-    private AnimationStyle _slideVertical;
-    private IActivityScope? _switchActivity;
-    private bool _running;
-    private IDisposable? _globalHotkeySuppression;
+    private GlideInFlight? _glide;
     /// <summary>
     /// Bumped on every extension so a conceal scheduled for an older curve sees a stale epoch and
     /// does not finish a glide that is still moving.
@@ -73,222 +55,171 @@ internal sealed partial class DesktopPan : IDisposable
     private int _glideEpoch;
     private bool _disposed;
 
-    public DesktopPan(DesktopMonitorMirrorCache cache, DesktopGrid desktops, GlobalHotkeys globalHotkeys)
+    public DesktopPan(
+        DesktopMonitorMirrorCache cache,
+        DesktopGrid desktops,
+        GlobalHotkeys globalHotkeys,
+        AppSettings settings,
+        VirtualScreen screen,
+        CompositionDevice compositionDevice,
+        WallpaperLayer wallpaperLayer,
+        WindowRegistry windowRegistry,
+        AnalyticsEventBus analyticsEventBus,
+        IUiThread uiThread)
     {
-        _cache = cache;
-        _desktops = desktops;
-        _globalHotkeys = globalHotkeys;
+        _screen = screen;
+        _settings = settings;
+        _compositionDevice = compositionDevice;
+        _analyticsEventBus = analyticsEventBus;
+        _step = new OneShotUiThreadTimer(uiThread);
         _host = new SlideHostWindowClass().CreateAt(OffScreenArea);
-        _target = App.CompositionDevice.CreateTarget(_host);
-        _sceneRoot = App.CompositionDevice.CreateVisual();
-        _slidingRoot = App.CompositionDevice.CreateVisual();
-        _sceneRoot.AddBottomVisual(_slidingRoot);
-        _target.SetRoot(_sceneRoot);
-        _carriedWindowMirror = new CarriedWindowMirror(_screen.Bounds);
+        _scene = new SlideScene(_host, compositionDevice);
+        _carriedWindowMirror = new CarriedWindowMirror(_screen.Bounds, compositionDevice, windowRegistry);
+        _equipment = new GlideEquipment(desktops, screen, globalHotkeys, cache, _scene, _carriedWindowMirror, settings, compositionDevice, wallpaperLayer);
     }
 
-    public bool IsGliding => _running;
+    public bool IsGliding => _glide is not null;
 
+    /// <summary>A switch one desktop over, or a further step of the glide in flight.</summary>
     public void Steer(Direction direction, bool wrap)
     {
         if (_disposed) return;
-        if (_running) ExtendGlide(direction); else StartGlide(direction, wrap, null);
+        if (_glide is { } glide) Extend(glide, direction);
+        else StartGlide(direction, wrap, carriedGroup: null);
     }
 
-    public void Carry(ManagedWindow window, Direction direction, bool wrap)
+    /// <summary>Carries the foreground window group one desktop over, gliding there.</summary>
+    public void StartCarry(ForegroundWindowGroup group, Direction direction, bool wrap)
     {
         if (_disposed) return;
-        if (_running) ExtendGlide(direction); else StartGlide(direction, wrap, window);
+        if (_glide is { } glide) Extend(glide, direction);
+        else StartGlide(direction, wrap, group);
+    }
+
+    /// <summary>A further step of the glide in flight, carrying whatever it carries.</summary>
+    public void ExtendCarry(Direction direction)
+    {
+        if (_disposed || _glide is not { } glide) return;
+        Extend(glide, direction);
     }
 
     public void Prewarm() => _carriedWindowMirror.Warm();
 
-    private GlobalHotkeyGroup LiveHotkeyGroup => _carriedWindow is not null
-        ? GlobalHotkeyGroup.WindowMoving
-        : GlobalHotkeyGroup.DesktopSwitching;
+    /// <summary>One screen height above the virtual screen, where the host waits between glides.</summary>
+    private ScreenRect OffScreenArea => _screen.Bounds.TranslatedBy(new ScreenOffset(0, -_screen.Bounds.Height));
 
-    private void RevealCarriedWindow()
+    private void StartGlide(Direction direction, bool wrap, ForegroundWindowGroup? carriedGroup)
     {
-        var carried = _carriedWindow;
-        if (carried is null) return;
-        _carriedWindowMirror.Show(carried);
-        _sceneRoot.AddVisualAbove(_carriedWindowMirror.Visual, _slidingRoot);
+        var activity = Log.StartActivity("desktop switch");
+        var glide = GlideInFlight.Toward(direction, wrap, carriedGroup, activity, _equipment);
+        if (glide is null)
+        {
+            // The grid ends there and does not wrap: nothing glides.
+            activity.Dispose();
+            _analyticsEventBus.Publish(new AnalyticsEvent.DesktopSwitch.RequestToSwitchToDesktopOutsideGridAborted());
+            return;
+        }
+
+        _glide = glide;
+        _analyticsEventBus.Publish(glide.IsCarryingForegroundWindow
+            ? new AnalyticsEvent.DesktopSwitch.Glide.Started.CarryingForegroundWindow()
+            : new AnalyticsEvent.DesktopSwitch.Glide.Started.CarryingNoWindow());
+        using (activity.MakeCurrent())
+        {
+            glide.RememberDepartureForeground();
+            using (InfoLog.ExecutionTime("reveal cover + start glide"))
+            {
+                // The cover is revealed before the OS flip so the real desktop change happens
+                // hidden behind the mirrors.
+                glide.BuildScene();
+                RevealCover();
+                PlayGlide(glide);
+            }
+            activity.LogElapsed("glide on screen");
+            using (InfoLog.ExecutionTime("flip OS to target desktop (under cover)"))
+            {
+                glide.FlipToTarget();
+            }
+        }
     }
 
-    private void ExtendGlide(Direction direction)
+    private void Extend(GlideInFlight glide, Direction direction)
     {
-        // An extension only happens while running, so the switch activity must already exist.
-        using var _ = _switchActivity._assert().NotNull().MakeCurrent();
+        using var _ = glide.SwitchActivity.MakeCurrent();
         // Extensions never wrap; a direction that leaves the grid is ignored and the current glide
         // keeps playing unchanged.
-        if (!_route.Extend(direction, wrap: false)) return;
-        _glidePath.ExtendTo(direction, _route.Target);
+        if (!glide.ExtendToward(direction)) return;
         _glideEpoch++;
-
-        EnsurePanel(_route.Target);
-        // Replans from where the sliding root is now: the point reached on the current leg, then
-        // the waypoints not yet reached.
-        var replanFrom = _motion!.RemainingWaypointsAt(_playClock.Elapsed);
-        var currentDestination = _glidePath.Placements[^1];
-        // Placements are where pages sit; the root moves the opposite way, hence the negation so
-        // the new page ends at zero.
-        PlayGlideAlong([.. replanFrom, currentDestination.Negated()]);
-        FlipTo(_route.Target);
+        _analyticsEventBus.Publish(new AnalyticsEvent.DesktopSwitch.Glide.Extended());
+        PlayGlide(glide);
+        glide.FlipToTarget();
     }
 
-    private void RevealAndGlide()
+    /// <summary>
+    /// The slide host covers the taskbar too, unless the settings keep the taskbar still during a
+    /// switch, in which case it slides behind it.
+    /// </summary>
+    private void RevealCover()
     {
-        using (InfoLog.ExecutionTime("reveal cover + start glide"))
-        {
-            // The cover is revealed before the OS flip so the real desktop change happens hidden
-            // behind the mirrors.
-            RevealCover();
-            PlayGlideAlong(_glidePath.Placements.Select(placement => placement.Negated()).ToList());
-        }
-        _switchActivity._assert().NotNull().LogElapsed("glide on screen");
-        using (InfoLog.ExecutionTime("flip OS to target desktop (under cover)"))
-        {
-            FlipTo(_route.Target);
-        }
+        if (_settings.TaskbarStaysStillDuringSwitch) _host.RevealBehindTaskbar(_screen.Bounds);
+        else _host.RevealCoveringTaskbar(_screen.Bounds);
     }
 
-    private void PlayGlideAlong(IReadOnlyList<ScreenOffset> waypoints)
+    private void PlayGlide(GlideInFlight glide)
     {
-        var motion = new GlideMotion(waypoints, TopSpeedX, TopSpeedY, _slideHorizontal.Easing, _slideVertical.Easing);
-
         using (DebugLog.ExecutionTime("build glide curve + commit to compositor"))
         {
-            // Each animation is released right after it is attached; the visual keeps using it
-            // until the next commit replaces it.
-            using (var animationX = motion.BuildOffsetX()) _slidingRoot.SetOffsetX(animationX);
-            using (var animationY = motion.BuildOffsetY()) _slidingRoot.SetOffsetY(animationY);
-            App.CompositionDevice.Commit();
+            _scene.Glide(glide.Motion);
+            _compositionDevice.Commit();
         }
 
-        _motion = motion;
-        // The clock is measured from this commit so RemainingWaypointsAt can locate the live
-        // position when a glide is extended.
-        _playClock.Restart();
-        // Scheduling through After replaces any pending conceal, so only the latest curve's timer
-        // fires.
-        After(motion.Duration + ConcealAfterArrival, ConcealOnceSwitchSettles);
+        // The clock is measured from this commit so the remaining waypoints can be located when a
+        // glide is extended.
+        glide.MotionNowPlaying();
+        // Scheduling replaces any pending conceal, so only the latest curve's timer fires.
+        _step.Schedule(glide.Motion.Duration + ConcealAfterArrival, () => ConcealOnceSwitchSettles(glide));
     }
 
-    private async void ConcealOnceSwitchSettles()
+    private async void ConcealOnceSwitchSettles(GlideInFlight glide)
     {
-        // Stopping the clock freezes the elapsed time at arrival, so a late extension replans from
+        // Parking the clock freezes the elapsed time at arrival, so a late extension replans from
         // the resting point.
-        _playClock.Stop();
+        glide.MotionParked();
         var epoch = _glideEpoch;
         // Another extension can arrive during this await; the epoch check below then skips Finish
         // and leaves the newer glide running.
-        await _journey.WhenSettled();
-        if (!_disposed && epoch == _glideEpoch) Finish();
+        await glide.WhenSwitchSettled();
+        if (!_disposed && epoch == _glideEpoch && ReferenceEquals(_glide, glide)) Finish(glide);
     }
 
-    private void Finish()
+    private void Finish(GlideInFlight glide)
     {
-        var activity = _switchActivity._assert().NotNull();
-        using (activity.MakeCurrent())
+        using (glide.SwitchActivity.MakeCurrent())
         {
             // Focus is handed over before the host moves off screen, while the desktop reached is
             // already current.
-            HandArrivalFocus();
+            glide.HandArrivalForeground();
             _host.Conceal(OffScreenArea);
-            ReleasePanels();
-            ConcealCarriedWindow();
-            RestSlidingRoot();
-            App.CompositionDevice.Commit();
-            _motion = null;
-            // Per-glide state is cleared only after the steps above have used it; the next
-            // StartGlide must set it again.
-            _route = null!;
-            _glidePath = null!;
-            _journey = null!;
-            _glideDesktops = null!;
-            _carriedWindow = null;
-            _running = false;
-            _globalHotkeySuppression._assert().NotNull().Dispose();
-            _globalHotkeySuppression = null;
-            activity.Dispose();
-            _switchActivity = null;
+            glide.ConcealCarriedWindow();
+            glide.ReleasePanels();
+            _scene.Rest();
+            _compositionDevice.Commit();
         }
-    }
-
-    private void HandArrivalFocus()
-    {
-        // A carried window takes focus itself; otherwise the desktop restores whatever it had
-        // focused.
-        if (_carriedWindow is { } carried) carried.BringToForeground();
-        else LiveDesktop(_route.Target).RestoreArrivalFocus();
-    }
-
-    private void ConcealCarriedWindow()
-    {
-        if (_carriedWindow is null) return;
-        _sceneRoot.RemoveVisual(_carriedWindowMirror.Visual);
-        _carriedWindowMirror.Hide();
-    }
-
-    private void ReleasePanels()
-    {
-        foreach (var panel in _panels.Values)
-        {
-            // Each panel is released and detached from the sliding root before disposal so no
-            // disposed visual stays in the tree.
-            panel.Release();
-            _slidingRoot.RemoveVisual(panel.Root);
-            panel.Dispose();
-        }
-        _panels.Clear();
-    }
-
-    private void FlipTo(int position)
-    {
-        var target = LiveDesktop(position);
-        if (_carriedWindow is { } carried)
-        {
-            // The carried window moves before aiming, so the target desktop is never shown empty
-            // and the reveal is always off.
-            target.MoveHere(carried);
-            _journey.AimAt(target, reveal: false);
-        }
-        else _journey.AimAt(target, reveal: target.Windows().Count == 0);
-    }
-
-    private Desktop LiveDesktop(int position) => _glideDesktops[position];
-
-    private void RestSlidingRoot()
-    {
-        _slidingRoot.SetOffsetX(0);
-        _slidingRoot.SetOffsetY(0);
-    }
-
-    private void After(TimeSpan delay, Action action)
-    {
-        _step?.Stop();
-        _step = new DispatcherTimer { Interval = delay };
-        // One-shot: the timer stops itself before running the action so the action fires only once
-        // per After call.
-        _step.Tick += (_, _) => { _step.Stop(); action(); };
-        _step.Start();
+        _glide = null;
+        // Releases the hotkey suppression and ends the switch activity.
+        glide.Dispose();
     }
 
     public void Dispose()
     {
         if (_disposed) return;
         _disposed = true;
-        // Timers and the clock stop first so no callback runs against visuals disposed further
-        // down.
-        _step?.Stop();
-        _playClock.Stop();
-        _globalHotkeySuppression?.Dispose();
-        _switchActivity?.Dispose();
-        ReleasePanels();
+        // Timers stop first so no callback runs against visuals disposed further down.
+        _step.Cancel();
+        _glide?.Dispose();
+        _glide = null;
         _carriedWindowMirror.Dispose();
-        _slidingRoot.Dispose();
-        _sceneRoot.Dispose();
-        _target.Dispose();
+        _scene.Dispose();
         _host.Dispose();
     }
 }
@@ -306,14 +237,17 @@ internal sealed class GlideMotion
     private readonly double _totalSeconds;
     private readonly EasingCurve _horizontalEasing;
     private readonly EasingCurve _verticalEasing;
+    private readonly CompositionDevice _compositionDevice;
 
     public GlideMotion(
         IReadOnlyList<ScreenOffset> waypoints,
         double topSpeedX,
         double topSpeedY,
         EasingCurve horizontalEasing,
-        EasingCurve verticalEasing)
+        EasingCurve verticalEasing,
+        CompositionDevice compositionDevice)
     {
+        _compositionDevice = compositionDevice;
         // Repeated points would make zero-length legs; collapsing them keeps leg indexes aligned
         // with waypoint indexes.
         _waypoints = WithoutConsecutiveDuplicates(waypoints);
@@ -325,9 +259,9 @@ internal sealed class GlideMotion
 
     public TimeSpan Duration => TimeSpan.FromSeconds(_totalSeconds);
 
-    public IDCompositionAnimation BuildOffsetX() => BuildAxis(it => it.DeltaX);
+    public IDCompositionAnimation BuildHorizontalOffset() => BuildAxis(it => it.Right);
 
-    public IDCompositionAnimation BuildOffsetY() => BuildAxis(it => it.DeltaY);
+    public IDCompositionAnimation BuildVerticalOffset() => BuildAxis(it => it.Down);
 
     public IReadOnlyList<ScreenOffset> RemainingWaypointsAt(TimeSpan elapsed)
     {
@@ -360,7 +294,7 @@ internal sealed class GlideMotion
         {
             // Legs move along one axis; the final leg's axis picks which easing governs the
             // landing.
-            var easing = _legs[^1].Delta.DeltaX != 0 ? _horizontalEasing : _verticalEasing;
+            var easing = _legs[^1].Delta.Right != 0 ? _horizontalEasing : _verticalEasing;
             // After cruise legs, the landing starts at cruise speed, three times its average; a
             // lone leg starts from its easing's own speed.
             return _legs.Count != 1 ? easing with { StartSpeed = CruiseToAverageRatio } : easing;
@@ -369,7 +303,7 @@ internal sealed class GlideMotion
 
     private IDCompositionAnimation BuildAxis(Func<ScreenOffset, double> axis)
     {
-        var animation = App.CompositionDevice.CreateAnimation();
+        var animation = _compositionDevice.CreateAnimation();
         var elapsed = 0.0;
         var value = axis(_waypoints[0]);
         foreach (var leg in _legs)
@@ -405,7 +339,7 @@ internal sealed class GlideMotion
             var delta = waypoints[waypointIndex].Minus(waypoints[waypointIndex - 1]);
             var isFinalLeg = waypointIndex == waypoints.Count - 1;
             // Moving horizontally uses the horizontal top speed, otherwise the vertical one.
-            var topSpeed = delta.DeltaX != 0 ? topSpeedX : topSpeedY;
+            var topSpeed = delta.Right != 0 ? topSpeedX : topSpeedY;
             var stretch = isFinalLeg ? CruiseToAverageRatio : 1.0;
             // Example: a 1920-wide leg at 3840 px/s takes 0.5 s as cruise, and 1.5 s as the final
             // leg.
@@ -437,10 +371,10 @@ internal sealed partial class DesktopSwitchRoute(int originPosition, GridShape g
 /// The flipbook pages laid out in apparent screen positions: the origin at zero, every page touching
 /// the one behind it.
 /// </summary>
-internal sealed class DesktopSwitchGlidePath(int originPosition, double screenWidth, double screenHeight)
+internal sealed class DesktopSwitchGlidePath(int originPosition, ScreenSize screen)
 {
-    private readonly double _screenWidth = screenWidth;
-    private readonly double _screenHeight = screenHeight;
+    private readonly double _screenWidth = screen.Width;
+    private readonly double _screenHeight = screen.Height;
     private readonly List<ScreenOffset> _placements = [new(0, 0)];
     private readonly Dictionary<int, ScreenOffset> _placementByPosition = new() { [originPosition] = new(0, 0) };
 
@@ -465,39 +399,4 @@ internal sealed class DesktopSwitchGlidePath(int originPosition, double screenWi
         Direction.Down => new ScreenOffset(0, _screenHeight),
         _ => new ScreenOffset(0, 0)
     };
-}
-
-/// <summary>
-/// The window the virtual desktops pan on.
-/// </summary>
-internal sealed class SlideHostWindow : StaticWindow
-{
-    internal SlideHostWindow(SafeHWND handle) : base(handle) => this.DeclareNotAFullScreenApp();
-
-    public void RevealCoveringTaskbar(ScreenRect onScreen) => this.MoveToFront(onScreen.TopLeft);
-
-    public void RevealBehindTaskbar(ScreenRect onScreen) => this.MoveTo(onScreen.TopLeft);
-
-    public void Conceal(ScreenRect offScreen) => this.MoveTo(offScreen.TopLeft);
-}
-
-internal sealed class SlideHostWindowClass : NativeWindowClass<SlideHostWindow>
-{
-    /// <summary>
-    /// The system STATIC class is used so no custom window procedure needs registering.
-    /// </summary>
-    protected override string ClassName => "STATIC";
-
-    /// <summary>
-    /// NOACTIVATE and TOOLWINDOW keep the host from taking focus or showing in the taskbar;
-    /// NOREDIRECTIONBITMAP leaves its content to DirectComposition.
-    /// </summary>
-    protected override WindowStyles Styles => new(
-        User32.WindowStyles.WS_POPUP | User32.WindowStyles.WS_VISIBLE,
-        WindowStylesEx.WS_EX_TOOLWINDOW | WindowStylesEx.WS_EX_NOREDIRECTIONBITMAP |
-            WindowStylesEx.WS_EX_TOPMOST | WindowStylesEx.WS_EX_NOACTIVATE);
-
-    protected override SlideHostWindow NewWindow(SafeHWND handle) => new(handle);
-
-    public SlideHostWindow CreateAt(ScreenRect area) => Create(null, (int)area.Left, (int)area.Top, (int)area.Width, (int)area.Height);
 }

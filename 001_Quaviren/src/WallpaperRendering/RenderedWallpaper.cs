@@ -1,16 +1,19 @@
 using System.Numerics;
-using Avalonia.Threading;
 using Compze.Internals.Logging;
 using Quaviren.Composition;
+using Quaviren.Composition.DeviceAdapters;
 using Quaviren.Composition.Wallpapers;
+using Quaviren.Core.Threading;
+using Quaviren.Core.Windows.Owned;
 using Quaviren.Desktops.Backgrounds;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.UndocumentedDependencies.User32;
-using Quaviren.Windowing;
-using Vanara.PInvoke;
+using Quaviren.Geometry;
+using Quaviren.WindowsShellFacade.WindowHandles;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Quaviren.WindowsSubstrate.Abstractions.WallpaperDisplayTakeover;
+using Quaviren.WindowsSubstrate.Abstractions.WindowSystem;
 using Vortice.DirectComposition;
 using VorticeEX.DirectCompositionEX;
-using Monitor = Quaviren.Geometry.VirtualScreenSpace.Monitor;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.WallpaperRendering;
 
@@ -36,20 +39,32 @@ internal sealed partial class RenderedWallpaper : IDisposable
 
     private readonly VirtualScreen _screen;
     private readonly CompositionContentFactory _contentFactory;
+    private readonly CompositionDevice _compositionDevice;
+    private readonly IWallpaperDisplayTakeover _takeover;
+    private readonly IUiThread _uiThread;
     private readonly WallpaperHostWindowClass _hostWindows = new();
 
     private DesktopBackground _background;
     private WallpaperHostWindow? _host;
     private WallpaperScene? _scene;
-    private WallpaperDisplayTakeover.WallpaperMount? _mount;
+    private IWallpaperMount? _mount;
 
-    private DispatcherTimer? _reestablish;
+    private IUiThreadTimer? _reestablish;
     private bool _disposed;
 
-    public RenderedWallpaper(CompositionContentFactory contentFactory, VirtualScreen screen, DesktopBackground initialBackground)
+    public RenderedWallpaper(
+        CompositionContentFactory contentFactory,
+        CompositionDevice compositionDevice,
+        IWallpaperDisplayTakeover takeover,
+        VirtualScreen screen,
+        IUiThread uiThread,
+        DesktopBackground initialBackground)
     {
         _contentFactory = contentFactory;
+        _compositionDevice = compositionDevice;
+        _takeover = takeover;
         _screen = screen;
+        _uiThread = uiThread;
         _background = initialBackground;
 
         // Mount can leave _mount null, in which case IsLive is false and Windows' own wallpaper
@@ -96,21 +111,22 @@ internal sealed partial class RenderedWallpaper : IDisposable
         var attempts = 0;
         // Any earlier retry timer is stopped, so only one retry loop ever runs.
         _reestablish?.Stop();
-        _reestablish = new() { Interval = TimeSpan.FromMilliseconds(500) };
-        _reestablish.Tick += (_, _) =>
+        IUiThreadTimer? retry = null;
+        retry = _uiThread.NewTimer(() =>
         {
             Mount();
             // Stops on the first mount that succeeds or after the last allowed attempt, whichever
             // comes first.
             if (_mount is null && ++attempts < GiveUpAfterAttempts) return;
 
-            _reestablish.Stop();
-            _reestablish = null;
+            retry!.Stop();
+            if (ReferenceEquals(_reestablish, retry)) _reestablish = null;
 
             if (_mount is null)
                 Log.Info("Gave up re-establishing the rendered wallpaper; Windows' own wallpaper remains.");
-        };
-        _reestablish.Start();
+        });
+        _reestablish = retry;
+        _reestablish.Start(TimeSpan.FromMilliseconds(500));
     }
 
     /// <summary>
@@ -145,7 +161,10 @@ internal sealed partial class RenderedWallpaper : IDisposable
 /// <summary>
 /// The host window a <see cref="WallpaperScene"/> binds its composition target to.
 /// </summary>
-internal sealed class WallpaperHostWindow(Vanara.PInvoke.User32.SafeHWND handle) : StaticWindow(handle) { }
+internal sealed class WallpaperHostWindow(OwnedWindowHandle handle) : StaticWindow(handle), ICompositionHost
+{
+    public nint IntPointer => Handle.IntPointer;
+}
 
 /// <summary>
 /// A <c>STATIC</c> host: a visible tool popup that never activates and has no redirection bitmap,
@@ -159,7 +178,7 @@ internal sealed class WallpaperHostWindowClass : NativeWindowClass<WallpaperHost
         Vanara.PInvoke.User32.WindowStyles.WS_POPUP | Vanara.PInvoke.User32.WindowStyles.WS_VISIBLE,
         Vanara.PInvoke.User32.WindowStylesEx.WS_EX_TOOLWINDOW | Vanara.PInvoke.User32.WindowStylesEx.WS_EX_NOREDIRECTIONBITMAP | Vanara.PInvoke.User32.WindowStylesEx.WS_EX_NOACTIVATE);
 
-    protected override WallpaperHostWindow NewWindow(Vanara.PInvoke.User32.SafeHWND handle) => new(handle);
+    protected override WallpaperHostWindow NewWindow(OwnedWindowHandle handle) => new(handle);
 
     /// <summary>
     /// Placed one screen-height above the given rectangle, so the visible popup starts out of view.
@@ -176,7 +195,8 @@ internal sealed class WallpaperHostWindowClass : NativeWindowClass<WallpaperHost
 internal sealed class WallpaperScene : IDisposable
 {
     private readonly CompositionContentFactory _contentFactory;
-    private readonly IDCompositionTarget _target;
+    private readonly CompositionDevice _compositionDevice;
+    private readonly IVisualTreeWindowBinding _target;
     private readonly IDCompositionVisual _root;
 
     /// <summary>
@@ -185,13 +205,13 @@ internal sealed class WallpaperScene : IDisposable
     /// </summary>
     private readonly List<IDCompositionVisual> _shown = [];
 
-    public WallpaperScene(CompositionContentFactory contentFactory, Windowing.IWindow host)
+    public WallpaperScene(CompositionContentFactory contentFactory, CompositionDevice compositionDevice, ICompositionHost host)
     {
         _contentFactory = contentFactory;
+        _compositionDevice = compositionDevice;
 
-        _root = App.CompositionDevice.CreateVisual();
-        _target = App.CompositionDevice.CreateTarget(host);
-        _target.SetRoot(_root);
+        _root = _compositionDevice.CreateVisual();
+        _target = IVisualTreeWindowBinder.Current.BindVisualTreeInto(host, _root);
     }
 
     /// <summary>
@@ -213,7 +233,7 @@ internal sealed class WallpaperScene : IDisposable
             PaintMonitor(background, monitor, screen.Bounds);
 
         // A single commit, so every monitor changes together.
-        App.CompositionDevice.Commit();
+        _compositionDevice.Commit();
     }
 
     /// <summary>
@@ -228,12 +248,12 @@ internal sealed class WallpaperScene : IDisposable
         if (background.Image is not { } image) yield break;
 
         foreach (var monitor in screen.Monitors)
-            yield return WallpaperImageDecoder.PlanFor(image, NativeWidth(monitor), NativeHeight(monitor), monitor.Bounds, screen.Bounds);
+            yield return WallpaperPlan.For(image, new PixelSize(NativeWidth(monitor), NativeHeight(monitor)), monitor.Bounds, screen.Bounds, background.Colour);
     }
 
     /// <summary>
     /// Colour and image for one monitor, the image sized by the same native width and height
-    /// <see cref="PlansFor"/> hands to <see cref="WallpaperImageDecoder.PlanFor"/>.
+    /// <see cref="PlansFor"/> hands to <see cref="WallpaperPlan.For"/>.
     /// </summary>
     private void PaintMonitor(DesktopBackground background, Monitor monitor, ScreenRect screen)
     {
@@ -258,7 +278,7 @@ internal sealed class WallpaperScene : IDisposable
         var width = NativeWidth(monitor);
         var height = NativeHeight(monitor);
 
-        var visual = _contentFactory.CreateWallpaperImageVisual(image, width, height, monitor.Bounds, screen);
+        var visual = _contentFactory.CreateWallpaperImageVisual(image, background.Colour, new PixelSize(width, height), monitor.Bounds);
         // Back down to one unit per native pixel, so the plan's rect is expressed in the hardware
         // pixels it says it decodes - everything below DirectComposition (the surface's size,
         // composited 1:1 under the monitor's DPI) then maps those pixels onto this monitor's own

@@ -1,20 +1,25 @@
 using System;
-using Avalonia.Threading;
-using Quaviren.Foundation;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Windowing;
+using Compze.Internals.Logging;
+using Quaviren.Core.Threading;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.Core.Windows.Registry.Managed;
+using Quaviren.Input;
+using Quaviren.Shell;
 using Quaviren.WindowManagement.Dragging;
 using Quaviren.WindowManagement.Snapping;
-using Quaviren.Input;
-using Quaviren.Input.Hooks;
+using Quaviren.WindowsShellFacade.Windows.Universal;
+using Quaviren.WindowsShellFacade.Windows.Universal.Resizable;
+using Quaviren.WindowsSubstrate.Abstractions.Input;
+using Quaviren.WindowsSubstrate.Abstractions.Input.Injection;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 
 namespace Quaviren.WindowManagement;
 
 /// <summary>
 /// Holding Alt+Win and dragging with the left button moves the window under the cursor. Holding Alt+Win and
 /// dragging with the right button resizes it from the nearest grip. A left click that does not turn into a drag
-/// snaps the window to the cell of it that was clicked. The wheel steps the window's size, and a middle click is
-/// held back until its release.
+/// snaps the window to the half or quarter of it that was clicked (<see cref="HalvesAndQuartersMap"/>), through the
+/// shell's own snap. The wheel steps the window's size, and a middle click is held back until its release.
 ///
 /// Tapping Alt+Win alone brings up a picker over the window under the cursor. Moving highlights the cell under the
 /// cursor, and a left click inside the window snaps it to that cell. Any left click, a right or middle click, the
@@ -22,15 +27,21 @@ namespace Quaviren.WindowManagement;
 /// </summary>
 internal sealed partial class AltWinWindowGestures : IDisposable
 {
-    /// <summary>The unit region that covers the whole work area.</summary>
-    private static readonly ScreenRect FillUnitRegion = new(0, 0, 1, 1);
+    private static readonly ILogger Log = CompzeLogger.For<AltWinWindowGestures>();
 
-    private readonly Dispatcher _dispatcher = Dispatcher.UIThread;
-    private readonly MouseHook _hook;
-    private readonly AltWinTap _tap;
-    private readonly Func<bool> _gesturesAllowed;
-    private readonly SnapZoneOverlay _snapZones = new();
-    private readonly CoalescingThrottle _resizeThrottle = new(ResizeInterval);
+    private readonly IUiThread _uiThread;
+    private readonly IDisposable _hook;
+    private readonly ModifierPairTap _tap;
+    private readonly TapSummonedSnapPicker _snapPicker;
+    private readonly SnapMap _map = new HalvesAndQuartersMap();
+    private readonly DesktopVisibilityChecker _desktopVisibilityChecker;
+    private readonly VirtualScreen _virtualScreen;
+    private readonly ShellSnap _shellSnap;
+    private readonly PhysicallyHeldModifiers _physicallyHeldModifiers;
+    private readonly WindowRegistry _windowRegistry;
+    private readonly CoalescingThrottle _resizeThrottle;
+    private readonly PressArmedAction _middleClick = new();
+    private bool _shutDown;
 
     /// <summary>A left press that went down with Alt+Win and has not yet been resolved.</summary>
     private LeftPress? _leftPress;
@@ -38,31 +49,52 @@ internal sealed partial class AltWinWindowGestures : IDisposable
     /// <summary>A window that is currently being moved or resized, null when none.</summary>
     private WindowDrag? _drag;
 
-    /// <summary>A middle click held back until the middle button is released.</summary>
-    private Action? _pendingMiddleClick;
-
     /// <summary>Movement this far from where the button went down counts as a drag rather than a click.</summary>
     private const double ClickDragThreshold = 5;
 
-    /// <summary>
-    /// The picker brought up by tapping Alt+Win. Null while none is shown.
-    /// </summary>
-    private SnapPicker? _snapPicker;
-
-    public AltWinWindowGestures(Func<bool> gesturesAllowed)
+    public AltWinWindowGestures(
+        DesktopVisibilityChecker desktopVisibilityChecker,
+        VirtualScreen virtualScreen,
+        InputHookThread inputHookThread,
+        ILowLevelInputHooks inputHooks,
+        IInputInjector inputInjector,
+        ShellSnap shellSnap,
+        PhysicallyHeldModifiers physicallyHeldModifiers,
+        WindowRegistry windowRegistry,
+        ISnapZoneOverlayFactory snapZoneOverlayFactory,
+        IUiThread uiThread)
     {
-        _gesturesAllowed = gesturesAllowed;
-        _tap = new AltWinTap(OnAltWinTapped, OnAnyKeyPressed);
+        _uiThread = uiThread;
+        _desktopVisibilityChecker = desktopVisibilityChecker;
+        _virtualScreen = virtualScreen;
+        _shellSnap = shellSnap;
+        _physicallyHeldModifiers = physicallyHeldModifiers;
+        _windowRegistry = windowRegistry;
+        _resizeThrottle = new CoalescingThrottle(uiThread, ResizeInterval);
+        _snapPicker = new TapSummonedSnapPicker(_map, desktopVisibilityChecker, shellSnap, windowRegistry, snapZoneOverlayFactory, uiThread);
+        // Alt on its own arms the window menu on release, so the tap masks it once both keys are
+        // down.
+        _tap = new ModifierPairTap(
+            firstModifier: ChordModifier.Alt,
+            secondModifier: ChordModifier.Windows,
+            maskMenuArming: true,
+            onTapped: _snapPicker.Summon,
+            onAnyKeyPressed: _snapPicker.Dismiss,
+            onAnyKeyReleased: shellSnap.NotifyKeyReleased,
+            inputHookThread: inputHookThread,
+            inputHooks: inputHooks,
+            injector: inputInjector);
         // The hook is created last so that a mouse event arriving right away finds the tap
         // detector already set.
-        _hook = new MouseHook(OnMouseEvent);
+        _hook = inputHooks.InstallMouseHook(inputHookThread, OnMouseEvent);
     }
 
     /// <summary>
     /// While the picker waits, input goes to it instead. A click lands in a cell or dismisses the picker.
     /// Otherwise the event flows into the gesture state.
     /// </summary>
-    private bool OnMouseEvent(MouseEvent it) => _snapPicker is { } picker ? HandlePicker(picker, it) : HandleGesture(it);
+    private bool OnMouseEvent(MouseEvent it) =>
+        _snapPicker.TryDriveWithMouse(it, out var swallow) ? swallow : HandleGesture(it);
 
     private bool HandleGesture(MouseEvent it) => it.Action switch
     {
@@ -73,103 +105,11 @@ internal sealed partial class AltWinWindowGestures : IDisposable
         MouseAction.RightButtonReleased => EndDrag<WindowResizeDrag>(it.Position),
         MouseAction.MiddleButtonPressed => ArmMiddleClick(it.Position),
         MouseAction.MiddleButtonReleased => FireMiddleClick(),
-        MouseAction.WheelForward         => TryStepSize(it.Position, reverse: true),
-        MouseAction.WheelBack            => TryStepSize(it.Position, reverse: false),
+        MouseAction.WheelForward         => TryStepSize(it.Position, grow: true),
+        MouseAction.WheelBack            => TryStepSize(it.Position, grow: false),
 
         _ => false,
     };
-
-    private void OnAltWinTapped()
-    {
-        // The check for allowed gestures runs first, so no window lookup happens while gestures
-        // are off.
-        if (!_gesturesAllowed() ||
-            ManagedWindow.MovableAt(MouseCursor.Position) is not { } window)
-        {
-            // A tap with no movable window under the cursor still clears any picker already shown.
-            DismissPicker();
-            return;
-        }
-
-        var windowRect = window.Bounds;
-        // Computed once at tap time. The picker keeps this region even if the window changes state
-        // while it waits.
-        var centreRegion = CentreCellRegion(window, windowRect);
-        _snapPicker = new SnapPicker(window, windowRect, centreRegion);
-        // No cell glows yet because the cursor has not moved since the tap.
-        _snapZones.ShowOver(windowRect, centreCell: null, highlight: centreRegion);
-    }
-
-    /// <summary>
-    /// The region the centre cell stands for. A window that already fills the work area of its monitor gets the
-    /// centred floating region, any other window the whole work area.
-    /// </summary>
-    private static ScreenRect CentreCellRegion(ManagedWindow window, ScreenRect windowRect) =>
-        window.Fills(VirtualScreen.Current().MonitorOf(windowRect).WorkArea)
-            ? ManagedWindow.CenteredFloatingUnitRegion
-            : FillUnitRegion;
-
-    /// <summary>Any key going down dismisses the picker.</summary>
-    private void OnAnyKeyPressed()
-    {
-        if (_snapPicker is not null)
-            DismissPicker();
-    }
-
-    /// <summary>
-    /// The picker waits for a click into a cell. Moving updates the glowing cell, a left press picks,
-    /// and other presses and the wheel dismiss the picker.
-    /// </summary>
-    private bool HandlePicker(SnapPicker picker, MouseEvent it)
-    {
-        switch (it.Action)
-        {
-            case MouseAction.Moved:
-                // Outside the window rectangle no cell glows, but the overlay stays up with the
-                // centre region highlighted.
-                _snapZones.ShowOver(picker.Rect, picker.Rect.Contains(it.Position) ? ClickSnap.For(picker.Rect, it.Position) : null, picker.CentreRegion);
-                return false;
-
-            case MouseAction.LeftButtonPressed:
-                return PickFromClick(picker, it.Position);
-
-            case MouseAction.RightButtonPressed
-              or MouseAction.MiddleButtonPressed
-              or MouseAction.WheelForward
-              or MouseAction.WheelBack:
-                DismissPicker();
-                return false;
-
-            default:
-                return false;
-        }
-    }
-
-    /// <summary>
-    /// Any left press dismisses the picker. A press inside the window's rectangle snaps the window to the clicked
-    /// cell and is swallowed. A press outside passes through to whatever is under the cursor.
-    /// Snapping defers like the other gestures.
-    /// </summary>
-    private bool PickFromClick(SnapPicker picker, ScreenPoint cursor)
-    {
-        // The picker is dismissed before the bounds test, so a press outside the window still
-        // closes it.
-        DismissPicker();
-
-        if (!picker.Rect.Contains(cursor))
-            return false;
-
-        // The snap uses the rectangle captured when the picker opened, not the window's current
-        // bounds.
-        Defer(() => SnapToClickedRegion(picker.Window, picker.Rect, cursor));
-        return true;
-    }
-
-    private void DismissPicker()
-    {
-        _snapPicker = null;
-        _snapZones.Hide();
-    }
 
     /// <summary>
     /// Arms a left click on the window under the cursor unless the click lands somewhere its actions
@@ -207,38 +147,18 @@ internal sealed partial class AltWinWindowGestures : IDisposable
 
         _leftPress = null;
         // The grid is the window's bounds at release time, and the cell is taken from where the
-        // press went down rather than where it was released.
-        Defer(() => SnapToClickedRegion(press.Window, press.Window.Bounds, press.Origin));
+        // press went down rather than where it was released. The shell performs the snap once the
+        // chord is let go.
+        if (_map.CellAt(press.Window.Bounds, press.Origin) is { TargetZone: { } zone })
+            Defer(() => _shellSnap.Request(press.Window, zone));
         return true;
-    }
-
-    /// <summary>
-    /// A click on a cell: the window goes to that cell in the work area of the monitor it was clicked on. A click on
-    /// the cell that fills the work area centres a window that already fills it instead.
-    /// </summary>
-    private static void SnapToClickedRegion(ManagedWindow window, ScreenRect gridRect, ScreenPoint click)
-    {
-        var monitor = VirtualScreen.Current().MonitorAt(click);
-        var cell = ClickSnap.For(gridRect, click);
-        window.SetNormalBounds(
-            cell.FillsWorkArea && window.Fills(monitor.WorkArea)
-                ? ManagedWindow.CenteredFloatingRectIn(monitor.WorkArea)
-                : cell.TargetIn(monitor.WorkArea));
     }
 
     /// <summary>
     /// Fires a held middle click, swallowing the release so the focused window
     /// never sees a middle button event meant for the gesture.
     /// </summary>
-    private bool FireMiddleClick()
-    {
-        if (_pendingMiddleClick is not { } click)
-            return false;
-
-        _pendingMiddleClick = null;
-        Defer(click);
-        return true;
-    }
+    private bool FireMiddleClick() => _middleClick.FireInto(Defer);
 
     /// <summary>
     /// Starts a resize drag on the window under the cursor when the gesture applies there.
@@ -259,8 +179,9 @@ internal sealed partial class AltWinWindowGestures : IDisposable
     /// cannot start a competing gesture.
     /// </summary>
     private ManagedWindow? GestureTargetAt(ScreenPoint cursor) =>
-        _drag is null && _leftPress is null && _gesturesAllowed() && AltWinHeld
-            ? ManagedWindow.MovableAt(cursor)
+        _drag is null && _leftPress is null && !_middleClick.IsArmed
+        && _desktopVisibilityChecker.IsRealDesktopOnScreen && _physicallyHeldModifiers.Holds(GestureChord.AltWin)
+            ? _windowRegistry.MovableManagedWindowAt(cursor)
             : null;
 
     /// <summary>
@@ -270,7 +191,7 @@ internal sealed partial class AltWinWindowGestures : IDisposable
     private WindowMoveDrag MoveDragFor(ManagedWindow window, ScreenPoint cursor)
     {
         if (!window.IsMaximized)
-            return new WindowMoveDrag(window, window.Bounds.TopLeft - cursor);
+            return new WindowMoveDrag(window, window.Bounds.TopLeft - cursor, _virtualScreen.Bounds);
 
         // The offset comes from the restored rectangle computed now. It does not wait for the
         // deferred restore, so the drag starts consistent with the size the window is about to
@@ -279,7 +200,7 @@ internal sealed partial class AltWinWindowGestures : IDisposable
         // Posted before any FollowTo of this drag. Posts at the same priority run in order, so the
         // restore lands first.
         Defer(() => window.SetNormalBounds(restored));
-        return new WindowMoveDrag(window, restored.TopLeft - cursor);
+        return new WindowMoveDrag(window, restored.TopLeft - cursor, _virtualScreen.Bounds);
     }
     
     private WindowResizeDrag ResizeDragFor(ManagedWindow window, ScreenPoint cursor)
@@ -287,13 +208,13 @@ internal sealed partial class AltWinWindowGestures : IDisposable
         var grip = ResizeGrip.Nearest(window.Bounds, cursor);
 
         if (!window.IsMaximized)
-            return new WindowResizeDrag(window, grip, window.Bounds, cursor);
+            return new WindowResizeDrag(window, grip, window.Bounds, cursor, _virtualScreen.Bounds);
 
         // A maximized window becomes a normal window covering its monitor's work area. The resize
         // then starts from the size the user sees.
-        var unmaximizedInPlace = VirtualScreen.Current().MonitorOf(window.Bounds).WorkArea;
+        var unmaximizedInPlace = _virtualScreen.MonitorOf(window.Bounds).WorkArea;
         Defer(() => window.SetNormalBounds(unmaximizedInPlace));
-        return new WindowResizeDrag(window, grip, unmaximizedInPlace, cursor);
+        return new WindowResizeDrag(window, grip, unmaximizedInPlace, cursor, _virtualScreen.Bounds);
     }
 
     /// <summary>
@@ -354,27 +275,20 @@ internal sealed partial class AltWinWindowGestures : IDisposable
     }
 
     /// <summary>Queues a change on the UI thread so it runs after the hook callback has returned.</summary>
-    private void Defer(Action change) => _dispatcher.Post(change, default(DispatcherPriority));
+    private void Defer(Action change) => _uiThread.Post(change);
 
-    /// <summary>True while Alt is held and either Win key is down with it.</summary>
-    private static bool AltWinHeld => KeyState.IsDown(ModifierKey.Menu) && (KeyState.IsDown(ModifierKey.LWin) || KeyState.IsDown(ModifierKey.RWin));
-
-    /// <summary>True while Ctrl is held as well.</summary>
-    private static bool CtrlAlsoHeld => KeyState.IsDown(ModifierKey.Control);
-
-    /// <summary>Releases the hooks, the overlay and the resize throttle.</summary>
+    /// <summary>Releases the hooks, the picker and the resize throttle. A second call does nothing.</summary>
     public void Dispose()
     {
-        // The hook goes first so that no mouse event reaches the overlay or throttle after they
+        if (_shutDown) return;
+        _shutDown = true;
+        // The hook goes first so that no mouse event reaches the picker or throttle after they
         // are disposed.
         _hook.Dispose();
         _tap.Dispose();
-        _snapZones.Dispose();
+        _snapPicker.Dispose();
         _resizeThrottle.Dispose();
     }
-
-    /// <summary>The window a left press went down on and where it went down.</summary>
-    private readonly record struct LeftPress(ManagedWindow Window, ScreenPoint Origin);
 
 
     /// <summary>

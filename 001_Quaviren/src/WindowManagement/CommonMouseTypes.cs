@@ -1,5 +1,5 @@
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Windowing;
+using Quaviren.Core.Windows.Registry.Managed;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 
 namespace Quaviren.WindowManagement;
 

@@ -97,10 +97,10 @@ internal sealed partial class CtrlWinWindowGestures : IDisposable
    {
       return it.Action switch
       {
-         MouseAction.LeftDown   => ArmSnapClick(it.Position)
-       , MouseAction.LeftUp     => ReleaseSnapClick()
-       , MouseAction.MiddleDown => ArmMiddleClick(it.Position)
-       , MouseAction.MiddleUp   => FireMiddleClick()
+         MouseAction.LeftButtonPressed    => ArmSnapClick(it.Position)
+       , MouseAction.LeftButtonReleased   => ReleaseSnapClick()
+       , MouseAction.MiddleButtonPressed  => ArmMiddleClick(it.Position)
+       , MouseAction.MiddleButtonReleased => FireMiddleClick()
        , _                      => false,
       };
    }

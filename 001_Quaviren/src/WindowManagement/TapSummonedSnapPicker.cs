@@ -106,17 +106,17 @@ internal sealed class TapSummonedSnapPicker : IDisposable
    {
       switch (mouseEvent.Action)
       {
-         case MouseAction.Move:
+         case MouseAction.Moved:
             // Hover highlight follows the cursor inside the captured rect and clears outside it;
             // moves are never swallowed.
             ShowPicker(summoned, summoned.Rect.Contains(mouseEvent.Position) ? _map.CellAt(summoned.Rect, mouseEvent.Position) : null);
             return false;
-         case MouseAction.LeftDown:
+         case MouseAction.LeftButtonPressed:
             return PickFromClick(summoned, mouseEvent.Position);
-         case MouseAction.RightDown:
-         case MouseAction.MiddleDown:
-         case MouseAction.Wheel:
-         case MouseAction.HorizontalWheel:
+         case MouseAction.RightButtonPressed:
+         case MouseAction.MiddleButtonPressed:
+         case MouseAction.WheelForward:
+         case MouseAction.WheelBack:
             // These dismiss but still pass through to whatever is under the cursor.
             Dismiss();
             return false;

@@ -1,4 +1,5 @@
-using Quaviren.Appearance;
+using Quaviren.Foundation.Appearance;
+using Quaviren.FoundationEX.AppearanceEX;
 using SkiaSharp;
 
 namespace Quaviren.Composition.Rasterization;

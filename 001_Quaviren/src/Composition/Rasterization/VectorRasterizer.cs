@@ -1,5 +1,7 @@
 using System;
+using Quaviren.Geometry;
 using SkiaSharp;
+using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Composition.Rasterization;
 
@@ -19,4 +21,10 @@ internal static class VectorRasterizer
         draw(canvas);
         return bitmap.Bytes;
     }
+
+    /// <summary>Draws on a transparent surface of <paramref name="size"/> and returns its pixels as a surface buffer.</summary>
+    /// <param name="size">The surface's size: pixels.</param>
+    /// <param name="draw">The drawing.</param>
+    public static PremultipliedBgraPixelBuffer Rasterize(PixelSize size, Action<SKCanvas> draw) =>
+        new(Rasterize(size.Width, size.Height, draw), size.Width, size.Height);
 }

@@ -1,4 +1,4 @@
-using Quaviren.Appearance;
+using Quaviren.Foundation.Appearance;
 using Quaviren.Composition.Rasterization;
 using SkiaSharp;
 

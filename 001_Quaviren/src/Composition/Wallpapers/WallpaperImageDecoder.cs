@@ -1,7 +1,10 @@
 using System;
 using Quaviren.Desktops.Backgrounds.Wallpapers;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Interop;
+using Quaviren.Foundation.Appearance;
+using Quaviren.Geometry;
+using Quaviren.WindowsImaging;
+using Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using SkiaSharp;
 
 namespace Quaviren.Composition.Wallpapers;
@@ -17,7 +20,7 @@ internal static class WallpaperImageDecoder
     /// size exactly; <see cref="WallpaperFit.Center"/> draws it as-is; <see cref="WallpaperFit.Tile"/> repeats it; and
     /// <see cref="WallpaperFit.Span"/> covers the whole desktop, each monitor drawing its own piece of it.
     /// </summary>
-    public static WallpaperPlan PlanFor(WallpaperImage image, int width, int height, ScreenRect monitor, ScreenRect virtualScreen)
+    public static WallpaperPlan PlanFor(WallpaperImage image, int width, int height, ScreenRect monitor, ScreenRect virtualScreen, Colour background)
     {
         // The surface's pixels per device pixel across; with a 3840-wide monitor and a 1920-wide
         // surface this is 0.5.
@@ -36,7 +39,7 @@ internal static class WallpaperImageDecoder
                     // 1920x1080 scales by 0.48, giving 1920x480 content.
                     double scale = Math.Min((double)width / naturalWidth, (double)height / naturalHeight);
                     return new WallpaperPlan(image.Path, image.Fit, width, height,
-                        AtLeastOnePixel(naturalWidth * scale), AtLeastOnePixel(naturalHeight * scale), 0, 0);
+                        AtLeastOnePixel(naturalWidth * scale), AtLeastOnePixel(naturalHeight * scale), 0, 0, background);
                 }
                 // Tile and Center keep the image's natural size in device pixels, only converted
                 // to the surface's scale.
@@ -45,7 +48,7 @@ internal static class WallpaperImageDecoder
                 {
                     (int naturalWidth, int naturalHeight) = NativePixelSize(image.Path);
                     return new WallpaperPlan(image.Path, image.Fit, width, height,
-                        AtLeastOnePixel(naturalWidth * monitorWidth), AtLeastOnePixel(naturalHeight * monitorHeight), 0, 0);
+                        AtLeastOnePixel(naturalWidth * monitorWidth), AtLeastOnePixel(naturalHeight * monitorHeight), 0, 0, background);
                 }
                 // Span treats the whole virtual screen as one picture and plans the cover size for
                 // all of it.
@@ -58,17 +61,17 @@ internal static class WallpaperImageDecoder
                     // a monitor at x 1920 on a half-scale surface starts its slice at 960.
                     int sliceX = (int)Math.Round((monitor.Left - virtualScreen.Left) * monitorWidth);
                     int sliceY = (int)Math.Round((monitor.Top - virtualScreen.Top) * monitorHeight);
-                    return new WallpaperPlan(image.Path, image.Fit, width, height, pixelWidth, pixelHeight, sliceX, sliceY);
+                    return new WallpaperPlan(image.Path, image.Fit, width, height, pixelWidth, pixelHeight, sliceX, sliceY, background);
                 }
                 // Fill, Stretch and any other fit are drawn at exactly the surface's size.
                 default:
-                    return new WallpaperPlan(image.Path, image.Fit, width, height, width, height, 0, 0);
+                    return new WallpaperPlan(image.Path, image.Fit, width, height, width, height, 0, 0, background);
             }
         }
         catch (Exception exceptionDecodingFiles) when (WindowsImageCodecs.IsMissingSourceFile(exceptionDecodingFiles))
         {
             // The picture was removed from disk: plan it at the surface's own size.
-            return new WallpaperPlan(image.Path, image.Fit, width, height, width, height, 0, 0);
+            return new WallpaperPlan(image.Path, image.Fit, width, height, width, height, 0, 0, background);
         }
     }
 
@@ -113,9 +116,9 @@ internal static class WallpaperImageDecoder
     {
         using SKCodec codec = SKCodec.Create(path);
         // Skia cannot open every format; the Windows codecs read the size of the rest.
-        return codec is null
-            ? WindowsImageCodecs.NativePixelSize(path)
-            : (codec.Info.Width, codec.Info.Height);
+        if (codec is not null) return (codec.Info.Width, codec.Info.Height);
+        PixelSize native = WindowsImageCodecs.NativePixelSize(path);
+        return (native.Width, native.Height);
     }
 
     /// <summary>
@@ -159,7 +162,7 @@ internal static class WallpaperImageDecoder
 
     private static SKBitmap DecodeAtSize(string path, int width, int height)
     {
-        return WindowsImageCodecs.DecodeAtSize(path, width, height);
+        return WindowsImageCodecs.DecodeAtSize(path, new PixelSize(width, height));
     }
 
     /// <summary>The content centred in a transparent surface; anything that does not fit falls outside it.</summary>

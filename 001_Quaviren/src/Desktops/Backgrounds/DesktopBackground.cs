@@ -1,4 +1,4 @@
-using Quaviren.Appearance;
+using Quaviren.Foundation.Appearance;
 using Quaviren.Desktops.Backgrounds.Wallpapers;
 
 namespace Quaviren.Desktops.Backgrounds;

@@ -1,5 +1,7 @@
 using Quaviren.Desktops.Backgrounds.Wallpapers;
-using Quaviren.Desktops.Grid.Configuration;
+using Quaviren.Settings.Desktops;
+using Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
 
 namespace Quaviren.Desktops.Backgrounds;
 
@@ -17,8 +19,9 @@ internal sealed class DesktopBackgrounds
     /// The desktops are looked up by position, so a desktop's own picture follows its index, not
     /// its identity.
     /// </summary>
-    private readonly SlionsVirtualDesktops _desktops;
+    private readonly IVirtualDesktops _desktops;
     private readonly DesktopGridConfiguration _configuration;
+    private readonly IMachineBackgroundSystem _machineBackground;
     /// <summary>
     /// Guarded by _machineLock; read and replaced whole, so a reader sees one consistent picture,
     /// colour, fit and mode.
@@ -39,15 +42,17 @@ internal sealed class DesktopBackgrounds
     /// <summary>
     /// The machine background was re-read and is genuinely not what was cached before.
     /// </summary>
-    public event Action MachineBackgroundChanged;
+    public event Action? MachineBackgroundChanged;
 
-    public DesktopBackgrounds(SlionsVirtualDesktops desktops,
-                               DesktopGridConfiguration configuration)
+    public DesktopBackgrounds(IVirtualDesktops desktops,
+                               DesktopGridConfiguration configuration,
+                               IMachineBackgroundSystem machineBackground)
     {
         _desktops = desktops;
         _configuration = configuration;
+        _machineBackground = machineBackground;
         // Windows is read outside the lock, so a slow COM call never holds it.
-        MachineWallpaper machine = DesktopWallpaper.ReadMachineWallpaper();
+        MachineWallpaper machine = _machineBackground.ReadMachineWallpaper();
         using (_machineLock.EnterScope()) { _machine = machine; }
     }
 
@@ -68,14 +73,14 @@ internal sealed class DesktopBackgrounds
         MachineWallpaper machine;
         // The cached value is copied under the lock, and the combining happens outside it.
         using (_machineLock.EnterScope()) { machine = _machine; }
-        return DesktopWallpaper.Combine(OwnPictureOf(desktop), machine);
+        return machine.CombinedWith(OwnPictureOf(desktop));
     }
 
     /// <summary>
     /// The picture the configuration assigns to the desktop's position, or nothing when it
     /// has none or when the desktop is not found.
     /// </summary>
-    private string OwnPictureOf(DesktopId desktop)
+    private string? OwnPictureOf(DesktopId desktop)
     {
         // A negative index means the desktop is unknown, and it falls back to the machine picture.
         int position = _desktops.IndexOf(desktop);
@@ -118,7 +123,7 @@ internal sealed class DesktopBackgrounds
     /// </summary>
     public void RefreshNow()
     {
-        MachineWallpaper read = DesktopWallpaper.ReadMachineWallpaper();
+        MachineWallpaper read = _machineBackground.ReadMachineWallpaper();
         bool genuine;
         using (_machineLock.EnterScope())
         {
@@ -138,7 +143,7 @@ internal sealed class DesktopBackgrounds
         bool genuine = false;
         while (true)
         {
-            MachineWallpaper read = DesktopWallpaper.ReadMachineWallpaper();
+            MachineWallpaper read = _machineBackground.ReadMachineWallpaper();
             using (_machineLock.EnterScope())
             {
                 genuine |= read.IsGenuineChangeFrom(_machine);

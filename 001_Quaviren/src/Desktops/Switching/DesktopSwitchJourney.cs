@@ -1,4 +1,5 @@
 using Quaviren.Desktops.Windows;
+using Quaviren.Foundation.COM;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -11,7 +12,8 @@ namespace Quaviren.Desktops.Switching;
 // concurrent journey starting. The drive ends only when no target is queued.
 internal sealed class DesktopSwitchJourney
 {
-	private readonly ForegroundActivator _foregroundActivator;
+	private readonly ForegroundSeizer _foregroundSeizer;
+	private readonly IApartmentThread _apartmentThread;
 	private Desktop? _latestTarget;
 	private bool _latestTargetHasNoWindows;
 	// One switch drives at a time: while set, newly aimed targets are left for the
@@ -19,8 +21,11 @@ internal sealed class DesktopSwitchJourney
 	private bool _driving;
 	private readonly System.Threading.Lock _lock = new();
 
-	internal DesktopSwitchJourney(ForegroundActivator foregroundActivator) =>
-		_foregroundActivator = foregroundActivator;
+	internal DesktopSwitchJourney(ForegroundSeizer foregroundSeizer, IApartmentThread apartmentThread)
+	{
+		_foregroundSeizer = foregroundSeizer;
+		_apartmentThread = apartmentThread;
+	}
 
 	public void AimAt(Desktop target, bool targetHasNoWindows)
 	{
@@ -40,7 +45,7 @@ internal sealed class DesktopSwitchJourney
 
 		// Posted outside the lock, so the apartment thread never waits on a lock held while
 		// posting.
-		App.ApartmentThread.Post(DriveTowardLatestTarget);
+		_apartmentThread.Post(DriveTowardLatestTarget);
 	}
 
 	// Resolved once everything already queued on the apartment thread before this call
@@ -50,7 +55,7 @@ internal sealed class DesktopSwitchJourney
 		// Continuations run asynchronously, so awaiters do not resume inline on the apartment
 		// thread.
 		var settled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-		App.ApartmentThread.Post(settled.SetResult);
+		_apartmentThread.Post(settled.SetResult);
 		return settled.Task;
 	}
 
@@ -79,7 +84,7 @@ internal sealed class DesktopSwitchJourney
 
 			// Take the foreground before the switch, so the switch does not wait on the
 			// foreground window of the desktop being left.
-			_foregroundActivator.Seize();
+			_foregroundSeizer.Seize();
 
 			target.SwitchTo(DesktopSwitchBehavior.SkipWindowFocusManagement);
 			// An empty final desktop has no window to take the foreground: hold it with
@@ -105,6 +110,6 @@ internal sealed class DesktopSwitchJourney
 			}
 		}
 
-		_foregroundActivator.Seize();
+		_foregroundSeizer.Seize();
 	}
 }

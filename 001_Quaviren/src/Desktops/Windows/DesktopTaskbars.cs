@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System;
-using Quaviren.Windowing;
-using static Quaviren.WindowingEX.TaskbarEX;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops;
 using System.Linq;
 
 namespace Quaviren.Desktops.Windows;
@@ -12,13 +12,16 @@ namespace Quaviren.Desktops.Windows;
 // capture ran off that desktop, overwriting a real capture of it permanently.
 internal sealed class DesktopTaskbars
 {
-	private readonly SlionsVirtualDesktops _desktops;
+	private readonly IVirtualDesktops _desktops;
+	private readonly WindowRegistry _registry;
 	private readonly Dictionary<DesktopId, IReadOnlyList<TaskbarCapture>> _capturesByDesktop = new();
 	private IReadOnlyList<TaskbarCapture> _mostRecent = Array.Empty<TaskbarCapture>();
+	private readonly Lock _lock = new();
 
-	public DesktopTaskbars(SlionsVirtualDesktops desktops)
+	public DesktopTaskbars(IVirtualDesktops desktops, WindowRegistry registry)
 	{
 		_desktops = desktops;
+		_registry = registry;
 		// Capturing at construction leaves the most recent capture non-empty once any taskbar is
 		// visible.
 		CaptureCurrent();
@@ -30,18 +33,26 @@ internal sealed class DesktopTaskbars
 		// Query the desktop first: the work below runs for tens of milliseconds, and
 		// the desktop must not be read at the end of those.
 		var current = _desktops.CurrentDesktopId();
-		var captures = Taskbar.Visible()
-			.Select(static it => it.Capture())
+		var captures = _registry.VisibleTaskbars()
+			.Select(static it => TaskbarCapture.Of(it))
 			.ToList();
-		// Indexing replaces any earlier capture for the same desktop, so each desktop keeps only
-		// its latest snapshot.
-		_capturesByDesktop[current] = captures;
-		// Updated on every capture, so desktops never captured fall back to whatever was captured
-		// last.
-		_mostRecent = captures;
+		using (_lock.EnterScope())
+		{
+			// Indexing replaces any earlier capture for the same desktop, so each desktop keeps only
+			// its latest snapshot.
+			_capturesByDesktop[current] = captures;
+			// Updated on every capture, so desktops never captured fall back to whatever was captured
+			// last.
+			_mostRecent = captures;
+		}
 	}
 
 	// A desktop without its own capture inherits the most recent one.
-	public IReadOnlyList<TaskbarCapture> For(DesktopId desktop) =>
-		_capturesByDesktop.GetValueOrDefault(desktop, _mostRecent);
+	public IReadOnlyList<TaskbarCapture> For(DesktopId desktop)
+	{
+		using (_lock.EnterScope())
+		{
+			return _capturesByDesktop.GetValueOrDefault(desktop, _mostRecent);
+		}
+	}
 }

@@ -26,7 +26,10 @@ internal sealed partial class ForegroundSeizer : IDisposable
     /// <summary>Brings the foothold window to the foreground, on the apartment thread.</summary>
     public void Seize() =>
         _apartmentThread.Run(() =>
-            WindowForegroundOperations.StartBringToForeground(WindowsOwnedWindowConversion.AsWindow(_foothold)));
+        {
+            if (!_shutDown)
+                WindowForegroundOperations.StartBringToForeground(WindowsOwnedWindowConversion.AsWindow(_foothold));
+        });
 
     public void Dispose() => Shutdown();
 }

@@ -1,33 +1,31 @@
+using Quaviren.Core.Windows.Registry.WindowsShellChrome;
 using Quaviren.Interop;
-using Quaviren.Windowing;
-using ScreenRect = Quaviren.Geometry.VirtualScreenSpace.ScreenRect;
+using Quaviren.WindowsShellFacade.Windows.Universal;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Desktops.Windows;
 
 // The pixels of one taskbar, premultiplied BGRA, and the screen region they came from.
 public sealed class TaskbarCapture
 {
-	public TaskbarCapture(ScreenRect region, byte[] pixels)
+	public TaskbarCapture(ScreenRect bounds, PremultipliedBgraPixelBuffer pixels)
 	{
-		Region = region;
+		Bounds = bounds;
 		Pixels = pixels;
 	}
 
 	/// <summary>
-	/// Bounds is read twice, and the pixels come from the screen at call time, so the taskbar must
+	/// Bounds is read once, and the pixels come from the screen at call time, so the taskbar must
 	/// be showing.
 	/// </summary>
-	public static TaskbarCapture Of(Taskbar taskbar) =>
-		new(taskbar.Bounds, ScreenCapture.PremultipliedBgra(taskbar.Bounds));
+	public static TaskbarCapture Of(Taskbar taskbar)
+	{
+		var bounds = taskbar.Bounds;
+		return new(bounds, ScreenCapture.PremultipliedBgra(bounds));
+	}
 
-	public ScreenRect Region { get; }
+	public ScreenRect Bounds { get; }
 
-	public byte[] Pixels { get; }
-
-	/// <summary>
-	/// Truncates any fractional size; Pixels is expected to hold Width × Height × 4 bytes.
-	/// </summary>
-	public int Width => (int)Region.Width;
-
-	public int Height => (int)Region.Height;
+	public PremultipliedBgraPixelBuffer Pixels { get; }
 }

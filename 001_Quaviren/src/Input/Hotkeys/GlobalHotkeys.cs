@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Avalonia.Threading;
 using Compze.Contracts;
 using Compze.Internals.Logging;
+using Quaviren.Core.Input.Hooks;
+using Quaviren.Core.Threading;
 using Quaviren.Diagnostics;
-using Quaviren.Input.Hooks;
+using Quaviren.Settings;
+using Quaviren.Telemetry.Analytics;
+using Quaviren.Telemetry.Analytics.Events;
+using Quaviren.WindowsSubstrate.Abstractions.Input;
 
 namespace Quaviren.Input.Hotkeys;
 
@@ -20,21 +24,32 @@ namespace Quaviren.Input.Hotkeys;
 /// and also swallows the Windows keys and the shell's own shortcuts.
 /// </para>
 /// </summary>
-public sealed class GlobalHotkeys : IDisposable
+internal sealed class GlobalHotkeys : IDisposable
 {
     private readonly KeyboardHook _hook;
-    private Suppression _suppression;
-    private readonly Dispatcher _dispatcher = Dispatcher.UIThread;
+    private Suppression? _suppression;
+    private readonly AnalyticsEventBus _analyticsEventBus;
+    private readonly IUiThread _uiThread;
     private readonly List<Binding> _bindings = [];
 
-    /// <summary>Installs the hook. Bindings are registered afterwards.</summary>
-    public GlobalHotkeys() => _hook = new KeyboardHook(Dispatch);
+    /// <summary>
+    /// Installs the hook on the input hook thread. Bindings are registered afterwards. The held
+    /// modifiers are read from the hook's own tally from here on, so modifiers the hook swallows
+    /// still count as held.
+    /// </summary>
+    public GlobalHotkeys(InputHookThread inputHookThread, PhysicallyHeldModifiers physicallyHeldModifiers, ILowLevelInputHooks inputHooks, AnalyticsEventBus analyticsEventBus, IUiThread uiThread)
+    {
+        _analyticsEventBus = analyticsEventBus;
+        _uiThread = uiThread;
+        _hook = new KeyboardHook(Dispatch, inputHookThread, inputHooks);
+        physicallyHeldModifiers.SeeThroughSwallowedModifierKeys(_hook.HeldModifiers);
+    }
 
     /// <summary>
     /// Binds a chord. Registering the same chord twice throws — a clash is a bug
     /// rather than a state.
     /// </summary>
-    public void Register(KeyChord chord, GlobalHotkeyGroup group, Action action)
+    public void Register(KeyChord chord, GlobalHotkeyGroup group, IAnalyticsEvent pressed, Action action)
     {
         // An unbound chord is ignored instead of registered, so it never matches any stroke.
         if (!chord.IsBound) return;
@@ -44,7 +59,7 @@ public sealed class GlobalHotkeys : IDisposable
         if (_bindings.Any(it => it.Chord == chord))
             throw new InvalidOperationException($"Chord {chord} is already bound to another action.");
 
-        _bindings.Add(new Binding(chord, group, action));
+        _bindings.Add(new Binding(chord, group, pressed, action));
     }
 
     /// <summary>Drops every binding.</summary>
@@ -90,7 +105,7 @@ public sealed class GlobalHotkeys : IDisposable
         // unless a scope swallows it as a foreign key.
         if (stroke.IsPress)
             foreach (var binding in _bindings)
-                if (binding.Chord.Matches(stroke))
+                if (stroke.Matches(binding.Chord))
                     return Respond(binding);
 
         // Strokes that matched no binding, and every release, go only to the active scope; with no
@@ -123,10 +138,11 @@ public sealed class GlobalHotkeys : IDisposable
         var pressed = TimingMark.Now;
         // The timestamp is taken inside the hook callback, so the logged wait covers only the time
         // spent queued on the UI thread.
-        _dispatcher.Post(() =>
+        _uiThread.Post(() =>
         {
             var queueWaitMs = pressed.Elapsed.TotalMilliseconds;
             Log.Info($"global hotkey {binding.Chord}: dispatch queue wait (press → handler): {queueWaitMs:F1}ms");
+            _analyticsEventBus.Publish(binding.Pressed);
             binding.Action();
         });
     }
@@ -135,7 +151,7 @@ public sealed class GlobalHotkeys : IDisposable
 
     private static readonly ILogger Log = CompzeLogger.For<GlobalHotkeys>();
 
-    private readonly record struct Binding(KeyChord Chord, GlobalHotkeyGroup Group, Action Action);
+    private readonly record struct Binding(KeyChord Chord, GlobalHotkeyGroup Group, IAnalyticsEvent Pressed, Action Action);
 
     /// <summary>What the interception does with a key beyond matching chords.</summary>
     private abstract class Suppression
@@ -206,8 +222,8 @@ public sealed class GlobalHotkeys : IDisposable
             /// Any stroke with Win held counts, as do Alt with Tab or Escape and Ctrl+Shift+Escape.
             /// </summary>
             private static bool IsWindowsShellShortcut(KeyStroke stroke) =>
-                stroke.Win || stroke.Alt && stroke.VirtualKey is 9 or 27 ||
-                stroke.Ctrl && stroke.Shift && stroke.VirtualKey is 27;
+                stroke.Modifiers.Win || stroke.Modifiers.Alt && stroke.VirtualKey is 9 or 27 ||
+                stroke.Modifiers.Ctrl && stroke.Modifiers.Shift && stroke.VirtualKey is 27;
 
             private static bool IsWindowsKey(int virtualKey) => virtualKey is >= 91 and <= 92;
         }

@@ -4,6 +4,7 @@ using Quaviren.Core.Windows.Registry;
 using Quaviren.Desktops;
 using Quaviren.Overlay.Composition;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Overlay.PerMonitor;

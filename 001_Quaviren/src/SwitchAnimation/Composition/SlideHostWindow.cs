@@ -1,3 +1,4 @@
+using Quaviren.Composition.DeviceAdapters;
 using Quaviren.Core.Windows.Owned;
 using Quaviren.WindowsShellFacade.Windows.Universal;
 using Quaviren.WindowsShellFacade.Windows.Universal.Positionable;
@@ -16,6 +17,8 @@ internal sealed class SlideHostWindow : StaticWindow, ICompositionHost
     /// </summary>
     internal SlideHostWindow(WindowsShellFacade.WindowHandles.OwnedWindowHandle handle) : base(handle)
         => WindowChromeOperations.DeclareNotAFullScreenApp(this);
+
+    public nint IntPointer => Handle.IntPointer;
 
     public void RevealCoveringTaskbar(ScreenRect onScreen) =>
         WindowPlacementOperations.PinTopmostAt(OwnedWindowConversion.AsWindow(this), onScreen.TopLeft);

@@ -1,4 +1,4 @@
-using Quaviren.Geometry.VirtualScreenSpace;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 
 namespace Quaviren.WindowManagement.Dragging;
 
@@ -24,36 +24,42 @@ internal readonly record struct ResizeGrip(HorizontalEdge Horizontal, VerticalEd
 		var bottom = start.Bottom;
 		// A pinned axis leaves both its edges unchanged.
 		if (Horizontal is HorizontalEdge.Left)
-			left = Math.Min(left + cursorDelta.DeltaX, right - MinimumSize);
+			left = Math.Min(left + cursorDelta.Right, right - MinimumSize);
 		if (Horizontal is HorizontalEdge.Right)
-			right = Math.Max(right + cursorDelta.DeltaX, left + MinimumSize);
+			right = Math.Max(right + cursorDelta.Right, left + MinimumSize);
 		if (Vertical is VerticalEdge.Top)
-			top = Math.Min(top + cursorDelta.DeltaY, bottom - MinimumSize);
+			top = Math.Min(top + cursorDelta.Down, bottom - MinimumSize);
 		if (Vertical is VerticalEdge.Bottom)
-			bottom = Math.Max(bottom + cursorDelta.DeltaY, top + MinimumSize);
-		return new(left, top, right - left, bottom - top);
+			bottom = Math.Max(bottom + cursorDelta.Down, top + MinimumSize);
+		return ScreenRect.FromEdges(left, top, right, bottom);
 	}
 
 	// The outer thirds pick an edge; the middle third pins the axis.
 	private static HorizontalEdge NearestHorizontalEdge(ScreenRect window, ScreenPoint grab) {
-		if (grab.X < window.Left + window.Width / 3)
+		if (grab.Right < window.Left + window.Width / 3)
 			return HorizontalEdge.Left;
 		// Strict comparisons put a grab exactly on a third line in the middle, pinning the axis.
-		if (grab.X > window.Right - window.Width / 3)
+		if (grab.Right > window.Right - window.Width / 3)
 			return HorizontalEdge.Right;
 		return HorizontalEdge.Pinned;
 	}
 	// The outer thirds pick an edge; the middle third pins the axis.
 	private static VerticalEdge NearestVerticalEdge(ScreenRect window, ScreenPoint grab) {
-		if (grab.Y < window.Top + window.Height / 3)
+		if (grab.Down < window.Top + window.Height / 3)
 			return VerticalEdge.Top;
-		if (grab.Y > window.Bottom - window.Height / 3)
+		if (grab.Down > window.Bottom - window.Height / 3)
 			return VerticalEdge.Bottom;
 		return VerticalEdge.Pinned;
 	}
 	// The corner when the grab sits in the window's center: split at the midpoint.
 	private static ResizeGrip NearestCorner(ScreenRect window, ScreenPoint grab) => new(
-		grab.X < window.Left + window.Width / 2 ? HorizontalEdge.Left : HorizontalEdge.Right,
-		grab.Y < window.Top + window.Height / 2 ? VerticalEdge.Top : VerticalEdge.Bottom
+		grab.Right < window.Left + window.Width / 2 ? HorizontalEdge.Left : HorizontalEdge.Right,
+		grab.Down < window.Top + window.Height / 2 ? VerticalEdge.Top : VerticalEdge.Bottom
 	);
 }
+
+/// <summary>The side of a window a resize grip moves across, or none when that axis is pinned.</summary>
+internal enum HorizontalEdge { Left, Right, Pinned }
+
+/// <summary>The side of a window a resize grip moves down, or none when that axis is pinned.</summary>
+internal enum VerticalEdge { Top, Bottom, Pinned }

@@ -15,49 +15,49 @@ internal sealed class EdgesAndThirdsMap : SnapMap
 
    private static readonly SnapMapCell TopBand = new
    (
-      column     : 0
-    , row        : 0
-    , columns    : 3
-    , rows       : 1
-    , targetZone : SnapZone.TopEdge
+      Column     : 0
+    , Row        : 0
+    , ColumnSpan    : 3
+    , RowSpan       : 1
+    , TargetZone : SnapZone.TopEdge
    );
 
    // -- State: snapping -------------------------------------------
 
    private static readonly SnapMapCell LeftColumn = new
    (
-      column     : 0
-    , row        : 1
-    , columns    : 1
-    , rows       : 1
-    , targetZone : SnapZone.LeftEdgeThird
+      Column     : 0
+    , Row        : 1
+    , ColumnSpan    : 1
+    , RowSpan       : 1
+    , TargetZone : SnapZone.LeftEdgeThird
    );
 
    private static readonly SnapMapCell CenterColumn = new
    (
-      column     : 1
-    , row        : 1
-    , columns    : 1
-    , rows       : 1
-    , targetZone : SnapZone.CenterColumnThird
+      Column     : 1
+    , Row        : 1
+    , ColumnSpan    : 1
+    , RowSpan       : 1
+    , TargetZone : SnapZone.CenterColumnThird
    );
 
    private static readonly SnapMapCell RightColumn = new
    (
-      column     : 2
-    , row        : 1
-    , columns    : 1
-    , rows       : 1
-    , targetZone : SnapZone.RightEdgeThird
+      Column     : 2
+    , Row        : 1
+    , ColumnSpan    : 1
+    , RowSpan       : 1
+    , TargetZone : SnapZone.RightEdgeThird
    );
 
    private static readonly SnapMapCell BottomBand = new
    (
-      column     : 0
-    , row        : 2
-    , columns    : 3
-    , rows       : 1
-    , targetZone : SnapZone.BottomEdge
+      Column     : 0
+    , Row        : 2
+    , ColumnSpan    : 3
+    , RowSpan       : 1
+    , TargetZone : SnapZone.BottomEdge
    );
 
    public override IReadOnlyList<SnapMapCell> Cells { get; } =

@@ -20,7 +20,7 @@ internal sealed class HalvesAndQuartersMap : SnapMap
    (
       from column in Enum.GetValues<SnapCellColumn>()
       from row    in Enum.GetValues<SnapCellRow>()
-      select new SnapMapCell(column: (int)column, row: (int)row, columns: 1, rows: 1, targetZone: new SnapCell(column, row).TargetZone)
+      select new SnapMapCell(Column: (int)column, Row: (int)row, ColumnSpan: 1, RowSpan: 1, TargetZone: new SnapCell(column, row).TargetZone)
    ).ToArray();
 
    // -- Funcs -----------------------------------------------------
@@ -30,7 +30,7 @@ internal sealed class HalvesAndQuartersMap : SnapMap
       // The grid position and zone come from 'SnapCell', so this cell is built fresh per call
       // rather than taken from 'Cells'.
       var cell = SnapCell.For(mapRect, click);
-      return new SnapMapCell((int)cell.Column, (int)cell.Row, columns: 1, rows: 1, cell.TargetZone);
+      return new SnapMapCell((int)cell.Column, (int)cell.Row, ColumnSpan: 1, RowSpan: 1, cell.TargetZone);
    }
 
    // The centre cell pictures the whole monitor, or a centred floating window when the target is already maximized.

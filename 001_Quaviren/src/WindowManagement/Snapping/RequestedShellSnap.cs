@@ -139,7 +139,7 @@ internal readonly record struct RequestedShellSnap(
         SnapZone started = this.EstablishedStartingZone();
         Log.Debug($"Switching snap zone from {started} to {this.Target}");
 
-        SnapRoute route = SnapZoneRouter.RouteBetween(started, this.Target);
+        SnapZoneRoute route = SnapZoneRouter.RouteBetween(started, this.Target);
         foreach (ShellSnapKeystroke keystroke in route.Keystrokes)
         {
             keystroke.Inject(this.Injector);

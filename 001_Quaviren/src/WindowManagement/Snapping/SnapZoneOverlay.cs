@@ -3,43 +3,53 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Quaviren.Geometry.VirtualScreenSpace;
-using Quaviren.Windowing;
+using Quaviren.Core.Windows.Owned;
+using Quaviren.WindowsShellFacade.WindowHandles;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using Vanara.PInvoke;
 
 namespace Quaviren.WindowManagement.Snapping;
 
 /// <summary>
-/// A topmost, transparent, click-through window holding a three-by-three grid of snap cells, built
-/// once and then only shown, hidden and moved, so a drag never waits on window creation.
+/// A topmost, transparent, click-through window holding the cells of one snap map, built once and
+/// then only shown, hidden and moved, so a drag never waits on window creation.
 /// </summary>
-internal sealed class SnapZoneOverlay : IOwnedWindow
+internal sealed class SnapZoneOverlay : ISnapZoneOverlay
 {
-    public HWND Handle => new(_window.TryGetPlatformHandle()!.Handle);
+    /// <summary>
+    /// The native handle, when the platform gives one the Windows shell knows; null on any other
+    /// windowing platform, where the shell-side chrome is left undone.
+    /// </summary>
+    private WindowHandle? Handle =>
+        _window.TryGetPlatformHandle() is { HandleDescriptor: "HWND" } platform ? (WindowHandle)new HWND(platform.Handle) : null;
 
+    private readonly SnapMap _map;
+    private readonly NonManagedQuavirenWindows _nonManagedQuavirenWindows;
     private readonly Window _window;
     /// <summary>
-    /// Where the overlay window was last placed, distinct from <see cref="_centreRegion"/> - that
-    /// one is what is lit *inside* the window, and the two updates come from different triggers.
+    /// Where the overlay window was last placed, distinct from <see cref="_targetWindowIsMaximized"/> -
+    /// that one decides what is lit *inside* the cells, and the two updates come from different
+    /// triggers.
     /// </summary>
     private ScreenRect _placedOver;
 
     /// <summary>
-    /// The cells, indexed <c>[(int)horizontal, (int)vertical]</c> so the hover highlight can find
-    /// the right one without searching.
+    /// The cells, one per cell of the map, so the hover highlight can find the right one without
+    /// searching.
     /// </summary>
-    private readonly Border[,] _cells = new Border[3, 3];
+    private readonly Dictionary<SnapMapCell, Border> _cells = [];
 
     /// <summary>
-    /// A full-screen unit region, matching what the centre cell is built with, so the first
-    /// ShowCentreAs with that region does not rebuild it.
+    /// What the cells picture now: a map can picture a maximized target's cells differently.
     /// </summary>
-    private ScreenRect _centreRegion = new(0, 0, 1, 1);
+    private bool _targetWindowIsMaximized;
 
     private const double CellGap = 4;
 
-    public SnapZoneOverlay()
+    public SnapZoneOverlay(SnapMap map, NonManagedQuavirenWindows nonManagedQuavirenWindows)
     {
+        _map = map;
+        _nonManagedQuavirenWindows = nonManagedQuavirenWindows;
         _window = BuildWindow();
         _window.Content = BuildGrid();
         // Showing once here creates the native window so the click-through styles below have a
@@ -50,17 +60,20 @@ internal sealed class SnapZoneOverlay : IOwnedWindow
         _window.Hide();
 
         // Needs the native handle, which exists only after the Show above.
-        WindowChromeOperations.MakeClickThroughHud(this);
+        if (Handle is { } handle)
+        {
+            _nonManagedQuavirenWindows.Register(new OwnHandle(handle));
+            handle.MakeClickThroughHud();
+        }
     }
 
     /// <summary>
-    /// Show the nine zones laid over <paramref name="windowRect"/>, preselecting
-    /// <paramref name="hovered"/> (if any), with the centre cell's picture always showing
-    /// <paramref name="centreRegion"/> regardless of which cell is being hovered.
+    /// Show the map's cells laid over <paramref name="windowRect"/>, preselecting
+    /// <paramref name="hovered"/> (if any), each cell picturing the region it snaps the window to.
     /// </summary>
-    public void ShowOver(ScreenRect windowRect, ClickSnap? hovered, ScreenRect centreRegion)
+    public void ShowOver(ScreenRect windowRect, bool targetWindowIsMaximized, SnapMapCell? hovered)
     {
-        ShowCentreAs(centreRegion);
+        PictureCellsFor(targetWindowIsMaximized);
         Highlight(hovered);
         // Shown before placement, so a first show after Hide is sized by the SetBounds below
         // rather than keeping its old bounds.
@@ -70,7 +83,13 @@ internal sealed class SnapZoneOverlay : IOwnedWindow
         // move during a drag.
         if (windowRect != _placedOver)
         {
-            WindowPlacementOperations.SetBounds(this, windowRect);
+            if (Handle is { } handle) handle.SetBounds(windowRect);
+            else
+            {
+                _window.Position = new PixelPoint((int)windowRect.Left, (int)windowRect.Top);
+                _window.Width = windowRect.Width;
+                _window.Height = windowRect.Height;
+            }
             _placedOver = windowRect;
         }
     }
@@ -85,53 +104,51 @@ internal sealed class SnapZoneOverlay : IOwnedWindow
     }
 
     /// <summary>
-    /// Replace the monitor graphic inside the centre cell with one showing <paramref name="region"/>
-    /// lit, without disturbing which cell (if any) is <see cref="Highlight">highlighted</see>.
+    /// Replace the monitor graphic inside each cell with the region the map pictures for it, without
+    /// disturbing which cell (if any) is <see cref="Highlight">highlighted</see>.
     /// </summary>
-    private void ShowCentreAs(ScreenRect region)
+    private void PictureCellsFor(bool targetWindowIsMaximized)
     {
-        // The centre graphic is rebuilt only when its region changes; the border, and so the
-        // highlight, is kept.
-        if (region == _centreRegion) return;
-        _centreRegion = region;
-        _cells[1, 1].Child = MiniMonitor(region);
+        // The graphics are rebuilt only when what they picture changes; the borders, and so the
+        // highlight, are kept.
+        if (targetWindowIsMaximized == _targetWindowIsMaximized) return;
+        _targetWindowIsMaximized = targetWindowIsMaximized;
+        foreach (var (cell, border) in _cells)
+            border.Child = MiniMonitor(_map.PictureOf(cell, targetWindowIsMaximized));
     }
 
-    private void Highlight(ClickSnap? hovered)
+    private void Highlight(SnapMapCell? hovered)
     {
-        for (var h = 0; h < 3; h++)
-            for (var v = 0; v < 3; v++)
-            {
-                // With hovered null no cell is lit, so every cell returns to the plain brushes.
-                var lit = hovered is { } s && (int)s.Horizontal == h && (int)s.Vertical == v;
-                _cells[h, v].Background = lit ? CellFillHovered : CellFill;
-                _cells[h, v].BorderBrush = lit ? CellEdgeHovered : CellEdge;
-            }
+        foreach (var (cell, border) in _cells)
+        {
+            // With hovered null no cell is lit, so every cell returns to the plain brushes.
+            var lit = hovered is { } h && h.Column == cell.Column && h.Row == cell.Row;
+            border.Background = lit ? CellFillHovered : CellFill;
+            border.BorderBrush = lit ? CellEdgeHovered : CellEdge;
+        }
     }
 
     private Grid BuildGrid()
     {
         var grid = new Grid();
-        for (var i = 0; i < 3; i++)
+        // As many columns and rows as the map's cells reach across.
+        var columns = _map.Cells.Max(it => it.Column + it.ColumnSpan);
+        var rows = _map.Cells.Max(it => it.Row + it.RowSpan);
+        for (var i = 0; i < columns; i++) grid.ColumnDefinitions.Add(new ColumnDefinition());
+        for (var i = 0; i < rows; i++) grid.RowDefinitions.Add(new RowDefinition());
+
+        foreach (var snapCell in _map.Cells)
         {
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            grid.RowDefinitions.Add(new RowDefinition());
+            var cell = BuildCell(_map.PictureOf(snapCell, targetWindowIsMaximized: false));
+
+            Grid.SetColumn(cell, snapCell.Column);
+            Grid.SetRow(cell, snapCell.Row);
+            Grid.SetColumnSpan(cell, snapCell.ColumnSpan);
+            Grid.SetRowSpan(cell, snapCell.RowSpan);
+            grid.Children.Add(cell);
+
+            _cells[snapCell] = cell;
         }
-
-        // Cell indices rely on the band enums' values being 0 to 2, matching both the grid and the
-        // array bounds.
-        foreach (HorizontalBand h in Enum.GetValues<HorizontalBand>())
-            foreach (VerticalBand v in Enum.GetValues<VerticalBand>())
-            {
-                var snap = new ClickSnap(h, v);
-                var cell = BuildCell(snap.UnitRegion);
-
-                Grid.SetColumn(cell, (int)h);
-                Grid.SetRow(cell, (int)v);
-                grid.Children.Add(cell);
-
-                _cells[(int)h, (int)v] = cell;
-            }
 
         return grid;
     }
@@ -208,7 +225,17 @@ internal sealed class SnapZoneOverlay : IOwnedWindow
         _window.Width = _window.Height = 1;
     }
 
-    public void Dispose() => _window.Close();
+    public void Dispose()
+    {
+        if (Handle is { } handle) _nonManagedQuavirenWindows.Forget(handle);
+        _window.Close();
+    }
+
+    /// <summary>The window's handle as the own-window set records it.</summary>
+    private sealed class OwnHandle(WindowHandle handle) : Quaviren.WindowsShellFacade.Windows.Universal.IWindow
+    {
+        public WindowHandle Handle { get; } = handle;
+    }
 
     private static IBrush Immutable(byte a, byte r, byte g, byte b)
         => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.FromArgb(a, r, g, b));

@@ -15,7 +15,7 @@ internal sealed class WindowMirror : IDisposable
 {
     private readonly CompositionDevice _compositionDevice;
     private readonly MirrorHostWindow _host;
-    private readonly WindowDropShadowTextures _shadowTextures;
+    private readonly WindowDropShadowTextures? _shadowTextures;
     private readonly WindowHandle _window;
     private readonly IDCompositionVisual _container;
     private IWindowMirrorVisual _thumbnail;
@@ -24,7 +24,7 @@ internal sealed class WindowMirror : IDisposable
     private ScreenRect _rendered;
     private ScreenRect _desiredFrame;
 
-    public WindowMirror(RegistryWindow window, MirrorHostWindow host, WindowDropShadowTextures shadowTextures,
+    public WindowMirror(RegistryWindow window, MirrorHostWindow host, WindowDropShadowTextures? shadowTextures,
         CompositionDevice compositionDevice, ScreenRect readFrom)
     {
         _window = window.Handle;

@@ -39,6 +39,24 @@ internal sealed class PreviewFrame : IDisposable
     public Vortice.DirectComposition.IDCompositionVisual Visual => _visual;
 
     /// <summary>
+    /// Draws the outline at the size the preview lands at on screen for <paramref name="scale"/>, in
+    /// device pixels so it stays crisp, and counter-scales it back into the preview's own space with
+    /// the ring reaching out around the content. A 1920 by 1080 source at scale 0.25 gets a 480 by 270
+    /// outline with its ring 3 pixels outside.
+    /// </summary>
+    public void SizeFor(PerAxisScale scale)
+    {
+        var contentSize = new PixelSize(
+            Math.Max(1, (int)Math.Round(_source.Width * scale.Horizontal)),
+            Math.Max(1, (int)Math.Round(_source.Height * scale.Vertical)));
+        var ring = (int)Math.Ceiling(OutlineRoom);
+        _visual.SetContent(_contentFactory.BitmapSurface(OutlineKey(contentSize), () => RenderOutline(contentSize, ring)));
+        _visual.SetTransform(new System.Numerics.Matrix3x2(
+            (float)(1 / scale.Horizontal), 0, 0, (float)(1 / scale.Vertical),
+            (float)(-ring / scale.Horizontal), (float)(-ring / scale.Vertical)));
+    }
+
+    /// <summary>
     /// The key holds size and rounded radius, so outlines of equal size and radius can share one
     /// cached rendering. For example, 300 by 200 with radius 8 gives "previewframe:300x200:r8".
     /// </summary>

@@ -37,6 +37,24 @@ internal sealed class KeyboardNavigation
             Focus(match.Desktop.ZeroBasedIndex);
     }
 
+    /// <summary>
+    /// The first arrow shows the focus ring where the grid starts it; each later one moves the ring
+    /// to the neighbouring cell of the grid's shape, wrapping at the edges when the grid wraps. A
+    /// neighbour without a preview leaves the focus where it is.
+    /// </summary>
+    public void MoveFocus(Direction direction)
+    {
+        if (_focusedIndex is not { } index)
+        {
+            Focus(_keyboardNavigableGrid.FocusRingStartIndex);
+            return;
+        }
+
+        var neighbor = _gridShape.Neighbor(index, direction, _wrap);
+        if (neighbor < _keyboardNavigableGrid.PreviewsByGridIndex.Count)
+            Focus(neighbor);
+    }
+
     public void ClearFocus()
     {
         _focusedIndex = null;

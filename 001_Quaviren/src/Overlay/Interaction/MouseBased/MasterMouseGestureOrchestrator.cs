@@ -80,9 +80,9 @@ public class MasterMouseGestureOrchestrator : IDisposable
                 return OnMiddleMouseButtonDown(ToOverlayPoint(windowMouseMessage.At));
             case WindowMouseMessageKind.MiddleButtonUp:
                 return OnMiddleMouseButtonUp();
-            case WindowMouseMessageKind.WheelTurnedForward:
+            case WindowMouseMessageKind.WheelForward:
                 return OnMouseWheelTurn(ToOverlayPoint(windowMouseMessage.At), true);
-            case WindowMouseMessageKind.WheelTurnedBackward:
+            case WindowMouseMessageKind.WheelBack:
                 return OnMouseWheelTurn(ToOverlayPoint(windowMouseMessage.At), false);
             default:
                 return false;

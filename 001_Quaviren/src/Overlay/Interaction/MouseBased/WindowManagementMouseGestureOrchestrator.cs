@@ -76,8 +76,8 @@ internal sealed class WindowManagementMouseGestureOrchestrator : IDisposable
         _shellSnap.Request(
             window,
             zone.Value,
-            onYieldFocus: _overlayWindow.ClaimTopmostForegroundAndKeyboardFocus,
-            onTargetWindowNotVisible: () => BringDesktopToTheFrontForTheShellToSnap(desktop));
+            onSettled: _overlayWindow.ClaimTopmostForegroundAndKeyboardFocus,
+            bringItsDesktopToTheFront: () => BringDesktopToTheFrontForTheShellToSnap(desktop));
     }
 
     private static void BringDesktopToTheFrontForTheShellToSnap(Desktop desktop)
@@ -87,6 +87,28 @@ internal sealed class WindowManagementMouseGestureOrchestrator : IDisposable
 
         // Window foreground handling is skipped so the overlay keeps focus during the switch.
         desktop.SwitchTo(DesktopSwitchBehavior.SkipWindowForegroundManagement);
+    }
+
+    /// <summary>
+    /// Arms a middle click on the window under the press in a preview, while a gesture chord is held
+    /// and no drag is under way; the release fires it.
+    /// </summary>
+    public bool MiddlePress(OverlayPoint at)
+    {
+        if (!(AltWinArmed || CtrlWinArmed) || DragActive || WindowUnder(at) is not { } window)
+            return false;
+
+        Log.Info($"middle click armed: '{window.Title}'");
+        var action = MiddleClickAction.For(window);
+        _middleClick.Arm(() =>
+        {
+            action();
+            // Previews are refreshed at once so the new size shows without waiting for the next
+            // update.
+            _overlayGrid.RefreshAllPreviews();
+            _overlayWindow.ClaimTopmostForegroundAndKeyboardFocus();
+        });
+        return true;
     }
 
     public bool MiddleRelease() => _middleClick.Fire();
@@ -137,7 +159,7 @@ internal sealed class WindowManagementMouseGestureOrchestrator : IDisposable
             window.SetNormalBounds(bounds);
         }
 
-        preview.Desktop.BringToFront(window);
+        preview.Desktop.BringToFront([window]);
         Log.Info($"move drag: '{window.Title}' on desktop {preview.Desktop.Index}");
         // The offset from the grab point to the top-left corner keeps the window under the cursor
         // at the same relative spot for the whole drag.

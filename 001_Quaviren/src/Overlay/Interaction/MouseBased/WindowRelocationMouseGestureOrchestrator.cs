@@ -8,6 +8,7 @@ using Quaviren.Input;
 using Quaviren.Overlay.Interaction.MouseBased.DragActions;
 using Quaviren.Overlay.Interaction.MouseBased.DragActions.PerMonitor;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 using Vanara.PInvoke;
 
 namespace Quaviren.Overlay.Interaction.MouseBased;
@@ -231,7 +232,7 @@ internal sealed class WindowRelocationMouseGestureOrchestrator
     {
         // Alt grabs only the group of the window under the press point; pressing Alt over empty
         // preview space grabs nothing.
-        if (KeyState.IsDown(ModifierKey.Alt))
+        if (KeyState.IsDown(ModifierKey.Menu))
         {
             var window = source.WindowAt(_origin);
             return window == null ? null : new SingleWindowDragUnit(source.Desktop.OwnerGroupOf(window));

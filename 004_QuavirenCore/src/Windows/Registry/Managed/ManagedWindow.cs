@@ -1,5 +1,7 @@
 using Quaviren.WindowsShellFacade.Desktops;
 using Quaviren.WindowsShellFacade.WindowHandles;
+using Quaviren.WindowsShellFacade.Windows.Universal;
+using Quaviren.WindowsShellFacade.Windows.Universal.Resizable;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 
 namespace Quaviren.Core.Windows.Registry.Managed;
@@ -20,6 +22,16 @@ public sealed class ManagedWindow : RegistryWindow, IMutableManagedWindow
     void IMutableManagedWindow.SetAffinity(DesktopAffinity affinity)
     {
         DesktopAffinity = affinity;
+    }
+
+    /// <summary>
+    /// A window the shell arranged (snapped) remembers where it was before, and restores there; once
+    /// Quaviren has placed it somewhere else that memory is stale, so the window's normal bounds are
+    /// set to where it now is.
+    /// </summary>
+    public void ShedStaleArrangedState()
+    {
+        if (this.IsArranged) this.SetNormalBounds(this.Bounds);
     }
 
     // the centered floating rect within a work area

@@ -6,7 +6,7 @@ using Quaviren.Desktops.Backgrounds;
 using Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 using Quaviren.Foundation.Appearance;
 using Quaviren.Geometry;
-using Quaviren.Settings.Desktops;
+using Quaviren.Desktops.Backgrounds.Wallpapers;
 using Vortice.DirectComposition;
 using System.Diagnostics.CodeAnalysis;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;

@@ -1,5 +1,5 @@
-using Quaviren.Foundation;
-using Quaviren.Windowing;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.Foundation.Infrastructure;
 
 namespace Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 
@@ -9,7 +9,7 @@ public sealed class ThirdPartyLiveWallpaper
     /// <summary>
     /// Holds the desktop window it was found under.
     /// </summary>
-    internal ThirdPartyLiveWallpaper (Window shellDesktopWindow) => ShellDesktopWindow = shellDesktopWindow;
+    internal ThirdPartyLiveWallpaper (RegistryWindow shellDesktopWindow) => ShellDesktopWindow = shellDesktopWindow;
 
-    public Window ShellDesktopWindow { get; }
+    public RegistryWindow ShellDesktopWindow { get; }
 }

@@ -1,55 +1,60 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quaviren.Foundation;
-using Quaviren.Windowing;
+using Quaviren.Core.Threading;
+using Quaviren.Core.Windows.Registry;
+using Quaviren.Foundation.Infrastructure;
+using Quaviren.WindowsShellFacade.Windows.Universal;
+using Quaviren.WindowsSubstrate.Abstractions.WindowSystem;
 using Vanara.PInvoke;
 
 namespace Quaviren.Desktops.Backgrounds.Wallpapers.LiveWallpapers;
 
+/// <summary>
+/// The desktop's background layer: reads who paints on it (<see cref="Read"/>), and raises
+/// <see cref="ForeignPainterChanged"/> on the UI thread when a foreign wallpaper painter appears or
+/// disappears, checked once a second for as long as the layer lives.
+/// </summary>
 [AntiCorruptionLayer]
-public sealed class WallpaperLayer
+public sealed class WallpaperLayer : IDisposable
 {
-    static readonly WallpaperLayer NoPainters = new WallpaperLayer();
-
     /// <summary>
     /// 90000 px² is, for example, a 300x300 window; anything smaller is not treated as a wallpaper
     /// painter.
     /// </summary>
     const long MinimumRenderWindowArea = 90000;
 
-    WallpaperLayer (Window shellDesktopWindow, bool hasForeignPainter, bool weArePainting)
+    private readonly WindowRegistry _registry;
+    private readonly IWindowSystem _windowSystem;
+    private readonly IUiThreadTimer _heartbeat;
+    private bool _foreignPainterPresent;
+
+    public event Action? ForeignPainterChanged;
+
+    public WallpaperLayer (WindowRegistry registry, IWindowSystem windowSystem, IUiThread uiThread)
     {
-        HasForeignPainter            = hasForeignPainter;
-        ForeignWallpaperOnDisplay = hasForeignPainter && !weArePainting
-            ? new ThirdPartyLiveWallpaper(shellDesktopWindow)
-            : null;
+        _registry = registry;
+        _windowSystem = windowSystem;
+        // Seeded before the timer starts, so the first tick raises the event only on a real change,
+        // not at startup.
+        _foreignPainterPresent = Read().HasForeignPainter;
+        _heartbeat = uiThread.NewTimer(NotifyIfForeignPainterPresenceChanged);
+        _heartbeat.Start(TimeSpan.FromSeconds(1));
     }
 
-    WallpaperLayer ()
-    {
-        HasForeignPainter            = false;
-        ForeignWallpaperOnDisplay = null;
-    }
-
-    public bool HasForeignPainter { get; }
-
-    // Set only when another process paints the desktop background and this one does not.
-    public ThirdPartyLiveWallpaper? ForeignWallpaperOnDisplay { get; }
-
-    public static WallpaperLayer Current ()
+    public WallpaperLayerReading Read ()
     {
         // Without the shell's desktop window there is nothing to inspect, so the shared result
         // reports no painters.
-        var shellDesktopWindowHandle = User32.FindWindow("Progman", null);
+        var shellDesktopWindowHandle = _windowSystem.FindWindow("Progman");
         if (shellDesktopWindowHandle == HWND.NULL)
-            return NoPainters;
+            return WallpaperLayerReading.NoPainters;
 
-        var shellDesktopWindow = new Window(shellDesktopWindowHandle);
-        var seen               = new HashSet<Window>();
-        var painters           = new List<Window>();
+        var shellDesktopWindow = _registry.Of(shellDesktopWindowHandle);
+        var seen               = new HashSet<RegistryWindow>();
+        var painters           = new List<RegistryWindow>();
 
-        void consider (Window window)
+        void consider (RegistryWindow window)
         {
             // A window can be reached both as a child of the desktop window and of a WorkerW; the
             // set keeps it from being judged twice.
@@ -61,32 +66,46 @@ public sealed class WallpaperLayer
             if (IsWindowBig(window)) painters.Add(window);
         }
 
-        void considerChildrenOf (Window root)
-            => User32.EnumChildWindows(root.Handle, (childHandle, _) => { consider(new Window(childHandle)); return true; }, IntPtr.Zero);
+        void considerChildrenOf (RegistryWindow root)
+        {
+            foreach (var child in _windowSystem.EnumerateChildWindows(root.Handle.Hwnd)) consider(_registry.Of(child));
+        }
 
         considerChildrenOf(shellDesktopWindow);
 
         // Painters may also sit under top-level WorkerW windows rather than under the desktop
         // window itself.
-        User32.EnumWindows(
-            (topLevel, _) =>
-            {
-                var window = new Window(topLevel);
-                if (window.ClassName == "WorkerW")
-                    considerChildrenOf(window);
-                return true;
-            },
-            IntPtr.Zero);
+        foreach (var topLevel in _windowSystem.EnumerateTopLevelWindows())
+        {
+            var window = _registry.Of(topLevel);
+            if (window.ClassName == "WorkerW")
+                considerChildrenOf(window);
+        }
 
         // A foreign painter hides the third-party wallpaper from display while this process also
         // paints, so both flags are computed from the same painter list.
-        return new WallpaperLayer(
+        return new WallpaperLayerReading(
             shellDesktopWindow,
             hasForeignPainter: painters.Any(it => !it.IsInThisProcess),
             weArePainting: painters.Any(it => it.IsInThisProcess));
     }
 
+    private void NotifyIfForeignPainterPresenceChanged()
+    {
+        bool present = Read().HasForeignPainter;
+        // The event fires only on a transition, never on every tick.
+        if (present == _foreignPainterPresent)
+        {
+            return;
+        }
+
+        _foreignPainterPresent = present;
+        ForeignPainterChanged?.Invoke();
+    }
+
+    public void Dispose() => _heartbeat.Stop();
+
     // Renders only cover a real share of the desktop; transparent WorkerWs and tiny overlay widget canvases do not.
-    internal static bool IsWindowBig (Window window)
+    internal static bool IsWindowBig (RegistryWindow window)
         => window.Bounds.Width * window.Bounds.Height >= MinimumRenderWindowArea;
 }

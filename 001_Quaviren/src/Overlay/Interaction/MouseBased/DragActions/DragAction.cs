@@ -1,19 +1,5 @@
 using System;
 
-using Compze.Utilities.Monads;
-
-using Quaviren.Attachments.WindowsImaging;
-using Quaviren.Foundation;
-using Quaviren.Geometry;
-using Quaviren.Geometry.Gizmo;
-using Quaviren.Geometry.Gizmo.DragStrategies;
-using Quaviren.Overlay.Dependencies;
-using Quaviren.Overlay.Interaction.MouseBased.DropTargeting;
-using Quaviren.Overlay.Interaction.MouseBased.PointerSource;
-using Quaviren.Overlay.Interaction.MouseBased.RenderingProxying;
-using Quaviren.Overlay.Interaction.MouseBased.Targeting.Plans;
-using Quaviren.UndocumentedDependencies.Dwm;
-
 namespace Quaviren.Overlay.Interaction.MouseBased.DragActions;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using Quaviren.Core.Windows.Registry.Managed;
 using Quaviren.Desktops;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.Overlay.Interaction.MouseBased.DragActions;
 

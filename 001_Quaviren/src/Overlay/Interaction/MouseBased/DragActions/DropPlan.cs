@@ -2,11 +2,11 @@ using System.Linq;
 using Quaviren.Core.Windows.Registry.Managed;
 using Quaviren.Desktops;
 using Quaviren.WindowManagement.Snapping;
-using Quaviren.Geometry.CoordinateSystems.VirtualScreenSpace;
 using Quaviren.WindowsShellFacade.Windows.Universal;
 using Quaviren.WindowsShellFacade.Windows.Universal.Positionable;
 using Quaviren.WindowsShellFacade.Windows.Universal.Resizable;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
+using Monitor = Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace.Monitor;
 
 namespace Quaviren.Overlay.Interaction.MouseBased.DragActions;
 
@@ -57,8 +57,8 @@ internal sealed partial class DropPlan
     /// Where each group settles: the outgoing one on the destination desktop, the swapped back
     /// one on the source, displaced the opposite way.
     public DropOutcome Outcome => new(
-        target: new DropArrivals(_movingOut.Windows, SettleDisplacement),
-        source: new DropArrivals(_movingBack.Windows, SettleDisplacement.Negated()));
+        Target: new DropArrivals(_movingOut.Windows, SettleDisplacement),
+        Source: new DropArrivals(_movingBack.Windows, SettleDisplacement.Negated()));
 
     /// Carries out both halves, returning whether any window changed because of it. Nothing is
     /// redistributed: every window stays where its own drag left it, and the gather onto the
@@ -147,7 +147,7 @@ internal sealed class DropRelocation
         {
             // Its arranged state grew up on the monitor it is reset away from, and would
             // otherwise pin the restore and the reset back to it on the next enter.
-            window.MoveTo(translation.Reposition(window.Bounds));
+            window.SetBounds(translation.Reposition(window.Bounds));
             window.ShedStaleArrangedState();
             // A restored window's reposition is not reported as a change; only a maximized window
             // moved to another monitor counts.
