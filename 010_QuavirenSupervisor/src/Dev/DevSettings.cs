@@ -66,6 +66,7 @@ internal sealed class DevSettingsApp(IVirtualDesktops desktops, IMachineBackgrou
             profiles,
             () =>
             {
+                SettingsStore.Save(defaults);
             },
             () =>
             {

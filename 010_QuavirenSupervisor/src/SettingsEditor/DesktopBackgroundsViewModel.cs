@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Quaviren.Desktops.Backgrounds.Wallpapers;
 using Quaviren.Foundation.Appearance;
 using Quaviren.Settings.Desktops;
 using Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds;
@@ -42,8 +44,8 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
     public IReadOnlyList<BackgroundModeChoice> ModeChoices { get; } =
     [
         new BackgroundModeChoice(BackgroundMode.Picture, "Picture", canBeImposed: true),
-        new BackgroundModeChoice(BackgroundMode.SolidColor, "Solid colour", canBeImposed: true),
-        new BackgroundModeChoice(BackgroundMode.WindowsSpotlight, "Windows Spotlight", canBeImposed: false),
+        new BackgroundModeChoice(BackgroundMode.SolidColour, "Solid colour", canBeImposed: true),
+        new BackgroundModeChoice(BackgroundMode.Spotlight, "Windows Spotlight", canBeImposed: false),
         new BackgroundModeChoice(BackgroundMode.Slideshow, "Slideshow", canBeImposed: false),
     ];
 
@@ -65,13 +67,13 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
     public int Columns { get; }
 
     public bool IsPictureMode => _workingBackground.Mode == BackgroundMode.Picture;
-    public bool IsSolidColourMode => _workingBackground.Mode == BackgroundMode.SolidColor;
+    public bool IsSolidColourMode => _workingBackground.Mode == BackgroundMode.SolidColour;
 
     public string ModeNote => _workingBackground.Mode switch
     {
         BackgroundMode.Picture => "Each desktop shows its own wallpaper.",
-        BackgroundMode.SolidColor => "Every desktop shows one solid colour — pick it below.",
-        BackgroundMode.WindowsSpotlight =>
+        BackgroundMode.SolidColour => "Every desktop shows one solid colour — pick it below.",
+        BackgroundMode.Spotlight =>
             "Windows shows the same rotating photo on every desktop. Switch to Picture to give each desktop its own wallpaper (Windows Spotlight can't be turned back on from here).",
         BackgroundMode.Slideshow =>
             "A slideshow runs on every desktop (it bugs out when you switch). Switch to Picture to give each desktop its own wallpaper.",
@@ -92,8 +94,9 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
         else
         {
             // Only modes that can be imposed ever reach the working copy, so the list shows the
-            // previous mode again.
-            SelectedMode = ChoiceOf(_workingBackground.Mode);   // snap back
+            // previous mode again. Posted, because the list's binding ignores a change made while it is still
+            // writing this choice.
+            Dispatcher.UIThread.Post(() => SelectedMode = ChoiceOf(_workingBackground.Mode));   // snap back
             ExplainCannotSwitchInto(value.Mode);
         }
     }
@@ -110,7 +113,7 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
         // The colour is set before the mode switch so that one render shows both. Picking a swatch
         // always switches into solid colour mode, even from Picture.
         _workingBackground = _workingBackground with { Colour = colour };
-        TakeIntoWorkingCopy(BackgroundMode.SolidColor);
+        TakeIntoWorkingCopy(BackgroundMode.SolidColour);
         RenderPreviews();
     }
 
@@ -137,7 +140,7 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
     private static string CannotSwitchMessage(BackgroundMode mode) => mode switch
     {
         BackgroundMode.Slideshow => "A slideshow does not work correctly with multiple Virtual Desktops",
-        BackgroundMode.WindowsSpotlight => "Windows Spotlight uses internal Windows functionality that we cannot access. Please configure via Windows",
+        BackgroundMode.Spotlight => "Windows Spotlight uses internal Windows functionality that we cannot access. Please configure via Windows",
         _ => ""
     };
 
@@ -151,7 +154,7 @@ internal sealed partial class DesktopBackgroundsViewModel : ObservableObject
 
     /// <summary>The background to record, or <c>null</c> when its mode is neither Picture nor solid colour.</summary>
     internal MachineBackground? WorkingMachineBackground() =>
-        _workingBackground.Mode is BackgroundMode.Picture or BackgroundMode.SolidColor ? _workingBackground : null;
+        _workingBackground.Mode is BackgroundMode.Picture or BackgroundMode.SolidColour ? _workingBackground : null;
 
     internal void SetAllWallpapers(WallpaperImageFile image)
     {

@@ -60,6 +60,13 @@ public partial class SettingsWindow : QuavirenAvaloniaWindow
         NavView.SelectedItem = DesktopsNavItem;
     }
 
+    [Obsolete("For the XAML designer/previewer only")]
+    public SettingsWindow()
+    {
+        InitializeComponent();
+        _hotkeyInterception = null!;
+    }
+
     /// <summary>
     /// Every navigation item needs an entry here, or selecting it hides all sections.
     /// </summary>

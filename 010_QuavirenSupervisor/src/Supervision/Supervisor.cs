@@ -14,9 +14,7 @@ using Quaviren.Foundation;
 using Quaviren.Foundation.COM;
 using Quaviren.Foundation.Infrastructure;
 using Quaviren.Foundation.SystemEX.ThreadingEX.TasksEX;
-#if SETTINGS_EDITOR
 using Quaviren.Supervisor.Dev;
-#endif
 using Quaviren.Supervisor.Updating;
 using Quaviren.Telemetry;
 using Quaviren.Telemetry.ErrorReporting;
@@ -128,12 +126,10 @@ internal sealed class Supervisor : IDisposable
 
             // Developer settings run before the Windows-version and expiry checks, so they open
             // even on a build that would refuse to supervise.
-#if SETTINGS_EDITOR
             if (arguments.Contains("--settings"))
             {
                 return DevSettings.Run();
             }
-#endif
 
             // Checked before bootstrapping, so an unsupported Windows build never has its desktops
             // touched or a worker launched.

@@ -34,9 +34,7 @@ internal sealed class TrayPresence : IDisposable
     private readonly StagedUpdateOffers _stagedUpdateOffers;
     private readonly AutoUpdater? _autoUpdater;
     private readonly Dispatcher _uiThread = Dispatcher.UIThread;
-#if SETTINGS_EDITOR
     private readonly SingleOpenWindow<SettingsWindow> _settingsWindow = new();
-#endif
     private readonly SingleOpenWindow<AboutWindow> _aboutWindow = new();
     private readonly SingleOpenWindow<LicenseWindow> _licenseWindow = new();
     private readonly SingleOpenWindow<ReportProblemWindow> _reportProblemWindow = new();
@@ -110,7 +108,6 @@ internal sealed class TrayPresence : IDisposable
 
     private void OpenSettings()
     {
-#if SETTINGS_EDITOR
         // The snapshot is taken before the window is created, and the save callback persists that
         // same object.
         var settingsSnapshot = SettingsStore.Load();
@@ -126,7 +123,6 @@ internal sealed class TrayPresence : IDisposable
                 _supervisor.RequestWorkerRestart();
             },
             _supervisor.RequestWorkerRestart));
-#endif
     }
 
     private void OnWorkerLaunched()
@@ -207,9 +203,7 @@ internal sealed class TrayPresence : IDisposable
         _desktopEventSubscription.Dispose();
         _autoUpdater?.Dispose();
         _stagedUpdateOffers.Dispose();
-#if SETTINGS_EDITOR
         _settingsWindow.Close();
-#endif
         _aboutWindow.Close();
         _licenseWindow.Close();
         _reportProblemWindow.Close();
