@@ -43,10 +43,20 @@ internal sealed class WorkerRequestListener : IDisposable
             while (true)
             {
                 await using var taken = listening;
-                await taken.WaitForConnectionAsync(_stopping.Token);
-                listening = Listen();
-                var message = await new StreamReader(taken).ReadLineAsync(_stopping.Token);
-                if (message is not null) Handle(message);
+                try
+                {
+                    await taken.WaitForConnectionAsync(_stopping.Token);
+                    listening = Listen();
+                    var message = await new StreamReader(taken).ReadLineAsync(_stopping.Token);
+                    if (message is not null) Handle(message);
+                }
+                catch (IOException broken)
+                {
+                    // A sender that broke off (on Windows also one already gone again when its connection is
+                    // taken) loses its one message; listening goes on.
+                    Log.Warning($"A message from the supervisor broke off: {broken.Message}");
+                    if (ReferenceEquals(listening, taken)) listening = Listen();
+                }
             }
         }
         catch (OperationCanceledException) when (_stopping.IsCancellationRequested)

@@ -17,8 +17,9 @@ internal static class ConfiguredGridImposition
 {
     private static readonly ILogger Log = CompzeLogger.For(typeof(ConfiguredGridImposition));
 
-    /// Brings the virtual desktops to the configured grid's count, names and machine background, and reports the configuration now in place.
-    public static ImposedDesktopConfiguration ToWindows(IVirtualDesktops desktops, IApartmentThread virtualDesktopApartment, IMachineBackgroundSystem machineBackground)
+    /// Brings the virtual desktops to the configured grid's count, names and machine background, and reports the configuration now in place
+    /// (whose names count only where <paramref name="capabilities"/> let them be written).
+    public static ImposedDesktopConfiguration ToWindows(IVirtualDesktops desktops, IApartmentThread virtualDesktopApartment, IMachineBackgroundSystem machineBackground, VirtualDesktopCapabilities capabilities)
     {
         var grid = DesktopGridConfiguration.Load();
         var capacity = ConfiguredCapacity();
@@ -34,7 +35,7 @@ internal static class ConfiguredGridImposition
         TAssertions.True(PipeAssert._assert(desktops.OrderedDesktopIds().Count == capacity, "desktops.OrderedDesktopIds().Count == capacity"));
         Log.Info($"Imposed configuration onto {capacity} desktop(s).");
 
-        return new ImposedDesktopConfiguration(target.Desktops, VirtualDesktopCapabilities.ForThisMachine());
+        return new ImposedDesktopConfiguration(target.Desktops, capabilities);
     }
 
     private static int ConfiguredCapacity()

@@ -9,9 +9,9 @@ internal static class ConfiguredWallpaperRestore
     private static readonly ILogger Log = CompzeLogger.For(typeof(ConfiguredWallpaperRestore));
 
     /// Hands every desktop its configured wallpaper back to Windows. Skipped on a Windows build that has no per-desktop wallpaper.
-    public static void ToWindows(IVirtualDesktops desktops)
+    public static void ToWindows(IVirtualDesktops desktops, VirtualDesktopCapabilities capabilities)
     {
-        if (!VirtualDesktopCapabilities.ForThisMachine().CanSetPerDesktopWallpaper)
+        if (!capabilities.CanSetPerDesktopWallpaper)
         {
             Log.Info("Restore: skipped — this Windows build has no per-desktop wallpaper, so nothing was flattened to put back.");
             return;

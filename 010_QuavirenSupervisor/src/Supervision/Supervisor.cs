@@ -115,6 +115,15 @@ internal sealed class Supervisor : IDisposable
     public IForegroundFullScreenExperience ForegroundFullScreenExperience { get; }
     public INotifyIconSettings NotifyIconSettings { get; }
 
+    /// <summary>The supervisor's own executable, beside which each worker is launched
+    /// (<see cref="DeploymentLayout.WorkerBeside"/>).</summary>
+    internal string? ExecutablePath { get; init; } = Environment.ProcessPath;
+
+    /// <summary>What this Windows build can do about desktops: whether the names imposed count when looking for
+    /// external changes, and whether per-desktop wallpapers are handed back. Past the Windows-build gate in
+    /// <see cref="Run"/>, this is a supported build's.</summary>
+    internal VirtualDesktopCapabilities Capabilities { get; init; } = VirtualDesktopCapabilities.ForThisMachine();
+
     public static int Run(string[] arguments)
     {
         Diagnostics.Logging.ConfigureStartingNewSession();
@@ -427,7 +436,7 @@ internal sealed class Supervisor : IDisposable
         Dispatcher.UIThread.Post(() => CrashReportConsentNotice.Show(crashDescription));
     }
 
-    private void RestoreWindowsWallpaper() => ConfiguredWallpaperRestore.ToWindows(_desktops);
+    private void RestoreWindowsWallpaper() => ConfiguredWallpaperRestore.ToWindows(_desktops, Capabilities);
 
     /// <summary>
     /// Runs the installation's applier elevated, waits for it, then starts the installed app.
@@ -473,7 +482,7 @@ internal sealed class Supervisor : IDisposable
 
         // Before any worker process is launched — the worker attaches to whatever desktops
         // Windows actually has, so this has to be settled first.
-        ImposedDesktopConfiguration configuration = ConfiguredGridImposition.ToWindows(_desktops, _virtualDesktopApartment, MachineBackground);
+        ImposedDesktopConfiguration configuration = ConfiguredGridImposition.ToWindows(_desktops, _virtualDesktopApartment, MachineBackground, Capabilities);
 
         if (showResetNotice)
         {
@@ -495,7 +504,7 @@ internal sealed class Supervisor : IDisposable
                 return null;
             }
 
-            var launched = WorkerProcess.Launch(_workerArguments);
+            var launched = WorkerProcess.Launch(ExecutablePath, _workerArguments);
             _worker = launched;
             return launched;
         });
@@ -603,7 +612,7 @@ internal sealed class Supervisor : IDisposable
     /// <summary>
     /// The consecutive-crash restart policy (see <see cref="SuperviseUntilDone"/>).
     /// </summary>
-    private sealed class CrashRetryPolicy
+    internal sealed class CrashRetryPolicy
     {
         private static readonly TimeSpan HealthyRun = TimeSpan.FromSeconds(60);
         private int _consecutiveCrashes;

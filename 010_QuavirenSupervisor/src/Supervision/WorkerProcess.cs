@@ -56,15 +56,16 @@ internal sealed class WorkerProcess : IDisposable
         _launchedAt = TimingMark.Now;
     }
 
-    /// <summary>Launches the same launcher this process was launched as, in <c>--worker</c> mode.</summary>
-    public static WorkerProcess Launch(IReadOnlyList<string> forwardedArguments)
+    /// <summary>Launches the worker executable beside <paramref name="supervisorExecutable"/> (the running
+    /// supervisor's own), marked as launched by the supervisor and given the supervisor's arguments after that.</summary>
+    public static WorkerProcess Launch(string? supervisorExecutable, IReadOnlyList<string> forwardedArguments)
     {
         var startInfo = new ProcessStartInfo
         {
-            FileName = DeploymentLayout.WorkerBeside(Environment.ProcessPath),
+            FileName = DeploymentLayout.WorkerBeside(supervisorExecutable),
             UseShellExecute = true,
         };
-        startInfo.ArgumentList.Add("--worker");
+        startInfo.ArgumentList.Add(WorkerLaunchArguments.LaunchedBySupervisor);
         foreach (var argument in forwardedArguments)
         {
             startInfo.ArgumentList.Add(argument);
@@ -99,8 +100,8 @@ internal sealed class WorkerProcess : IDisposable
         // Only 0 and 10 carry meaning; any other code, negative ones included, counts as a crash.
         return exitCode switch
         {
-            0 => WorkerOutcome.QuitForGood,
-            10 => WorkerOutcome.Restart,
+            WorkerExitCode.QuitForGood => WorkerOutcome.QuitForGood,
+            WorkerExitCode.Restart => WorkerOutcome.Restart,
             _ => WorkerOutcome.Crashed,
         };
     }

@@ -85,15 +85,20 @@ public sealed class SlionsVirtualDesktops : IVirtualDesktops
 
 	private Dictionary<DesktopId, int>? _positionById;
 
+	/// Counts the invalidations, so an order read from the system while one happened is handed back but not kept.
+	private int _invalidations;
+
 	/// The one place the desktop order is read from the system, so every reader shares a cached answer.
 	private (IReadOnlyList<DesktopId> Ids, IReadOnlyDictionary<DesktopId, int> PositionById) CachedOrder()
 	{
+		int invalidations;
 		lock (this._cacheLock)
 		{
 			if (this._orderedIds is { } ids && this._positionById is { } positions)
 			{
 				return (ids, positions);
 			}
+			invalidations = this._invalidations;
 		}
 		var enumerated = _apartmentThread.Run(ReadDesktopIdsFromSystem);
 		lock (this._cacheLock)
@@ -107,6 +112,10 @@ public sealed class SlionsVirtualDesktops : IVirtualDesktops
 			{
 				// A duplicate id would keep its last position.
 				positionById[enumerated[position]] = position;
+			}
+			if (invalidations != this._invalidations)
+			{
+				return (enumerated, positionById);
 			}
 			this._orderedIds = enumerated;
 			this._positionById = positionById;
@@ -124,6 +133,7 @@ public sealed class SlionsVirtualDesktops : IVirtualDesktops
 		{
 			this._orderedIds = null;
 			this._positionById = null;
+			this._invalidations++;
 		}
 	}
 
