@@ -117,9 +117,10 @@ public sealed class WorkerStartTests
     /// <summary>
     /// The worker's own registrations over the stand-in desktop. Two of the process's Windows services reach what this
     /// host has not got, and are read from the stand-in desktop instead: the immersive shell's view collection (COM) and
-    /// the background mode Windows keeps in its registry. Every other service is the one the process registrar names.
+    /// the background mode Windows keeps in its registry. A third, the snap-suggestions setting, is kept in memory. Every
+    /// other service is the one the process registrar names.
     /// </summary>
-    private sealed class StandInWorkerRegistrar : QuavirenComponentRegistrar
+    internal class StandInWorkerRegistrar : QuavirenComponentRegistrar
     {
         public override IComponentRegistrar Clone() => new StandInWorkerRegistrar();
 
@@ -131,7 +132,7 @@ public sealed class WorkerStartTests
                 .CreatedBy((Quaviren.Foundation.COM.IApartmentThread apartmentThread, VirtualDesktopCapabilities capabilities, EventBus eventBus) =>
                     new SlionsVirtualDesktops(apartmentThread, capabilities, eventBus)),
             Singleton.For<IMachineBackgroundSystem>().CreatedBy(() => new StandInMachineBackground()),
-            Singleton.For<ISnapSuggestionsSetting>().CreatedBy(() => new SettingsHandlerSnapSuggestionsSetting()),
+            Singleton.For<ISnapSuggestionsSetting>().CreatedBy(() => new StandInSnapSuggestions()),
             Singleton.For<IShowShadowsUnderWindowsSetting>().CreatedBy(() => new Win32ShowShadowsUnderWindowsSetting()),
             Singleton.For<IDisplays>().CreatedBy((EventBus eventBus) => new Win32Displays(eventBus)),
             Singleton.For<IForegroundFullScreenExperience>().CreatedBy(() => new Shell32ForegroundFullScreenExperience()),
@@ -141,6 +142,17 @@ public sealed class WorkerStartTests
             Singleton.For<ILowLevelInputHooks>().CreatedBy(() => new SetWindowsHookExInputHooks()),
             Singleton.For<IInputState>().CreatedBy(() => new Win32InputState()),
             Singleton.For<IInputInjector>().CreatedBy(() => new InputInjector()));
+    }
+
+    /// <summary>
+    /// Windows' "suggest what I can snap next to it" setting, kept in memory: the product reads it from the registry and
+    /// changes it through the Settings app's own handler (combase), neither of which this host has. On, as Windows ships it.
+    /// </summary>
+    internal sealed class StandInSnapSuggestions : ISnapSuggestionsSetting
+    {
+        public bool IsOn { get; private set; } = true;
+
+        public void SetIsOn(bool on) => IsOn = on;
     }
 
     /// <summary>Every top-level window the stand-in desktop places on a virtual desktop is a view, in z-order.</summary>

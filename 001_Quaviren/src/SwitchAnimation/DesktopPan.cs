@@ -148,7 +148,12 @@ internal sealed class DesktopPan : IDisposable
         using var _ = glide.SwitchActivity.MakeCurrent();
         // Extensions never wrap; a direction that leaves the grid is ignored and the current glide
         // keeps playing unchanged.
-        if (!glide.ExtendToward(direction)) return;
+        // The press is still answered, so the timing it started does not stay open.
+        if (!glide.ExtendToward(direction))
+        {
+            _analyticsEventBus.Publish(new AnalyticsEvent.DesktopSwitch.RequestToSwitchToDesktopOutsideGridAborted());
+            return;
+        }
         _glideEpoch++;
         _analyticsEventBus.Publish(new AnalyticsEvent.DesktopSwitch.Glide.Extended());
         PlayGlide(glide);
