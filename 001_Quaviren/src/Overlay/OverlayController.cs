@@ -99,6 +99,12 @@ internal abstract class OverlayController : IDisposable
     /// <summary>True from the moment the grid starts opening until it has finished closing.</summary>
     public bool IsVisible => _phase != OverlayPhase.Hidden;
 
+    /// <summary>True once the grid has finished opening, until it starts closing.</summary>
+    internal bool IsOpen => _phase == OverlayPhase.Open;
+
+    /// <summary>The overlay's window, once <see cref="Prewarm"/> has built it.</summary>
+    internal IOverlayWindow? Window => _window;
+
     public void Toggle()
     {
         switch (_phase)

@@ -28,6 +28,12 @@ internal sealed class OverlayWindow : Window, IOverlayWindow
     private readonly CompositionDevice _compositionDevice;
     private readonly NonManagedQuavirenWindows _nonManagedQuavirenWindows;
 
+    /// <summary>
+    /// The handle registered as this process's own when the window opened; kept, because once the
+    /// window has closed Avalonia no longer hands out its handle.
+    /// </summary>
+    private WindowHandle? _registeredHandle;
+
     public OverlayGrid? Grid => _host.OverlayGrid;
 
     /// <summary>
@@ -158,6 +164,7 @@ internal sealed class OverlayWindow : Window, IOverlayWindow
         Opened += (_, _) =>
         {
             if (Handle is not { } handle) return;
+            _registeredHandle = handle;
             _nonManagedQuavirenWindows.Register(new OwnHandle(handle));
             handle.MakeToolWindow();
             handle.DeclareNotAFullScreenApp();
@@ -171,7 +178,7 @@ internal sealed class OverlayWindow : Window, IOverlayWindow
         Closed += (_, _) =>
         {
             _host.Dispose();
-            if (Handle is { } handle) _nonManagedQuavirenWindows.Forget(handle);
+            if (_registeredHandle is { } handle) _nonManagedQuavirenWindows.Forget(handle);
         };
     }
 

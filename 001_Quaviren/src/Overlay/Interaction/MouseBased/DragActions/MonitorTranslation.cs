@@ -17,7 +17,7 @@ internal readonly struct MonitorTranslation(Monitor from, Monitor to)
 
     /// <summary>
     /// From a 1920×1040 work area at 0,0 to a 1280×976 one at 1920,0, a 600×400 window at (660, 320)
-    /// lands at (1920 + 340, 228): the same fraction of the free space on each axis.
+    /// lands at (1920 + 340, 288): the same fraction of the free space on each axis.
     /// </summary>
     public ScreenRect Reposition(ScreenRect window)
     {
