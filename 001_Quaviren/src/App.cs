@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using Compze.Internals.Logging;
 using Quaviren.Desktops.Grid;
 using Quaviren.Desktops.Windows;
+using Quaviren.Dev;
 using Quaviren.Diagnostics;
 using Quaviren.Foundation;
 using Quaviren.Input.Hotkeys;
@@ -42,13 +43,12 @@ public class App : Application
 		// Console echo is off only when running with --worker.
 		Quaviren.Diagnostics.Logging.Configure(echoToConsole: !args.Contains(WorkerLaunchArguments.LaunchedBySupervisor));
 
-		// The developer harness is composed by DevHarnessComponentRegistrar around DevHarness, which
-		// this build does not contain yet; it says so and ends rather than starting the worker in its
-		// place.
+		// The developer harness composes the same application around DevHarness in place of the
+		// shell; it returns before crash reporting and stall diagnostics, which stay off for it.
 		if (args.Contains("--harness"))
 		{
-			Log.Warning("The dev harness (--harness) is not available in this build.");
-			Quit(WorkerRequest.QuitForGood);
+			Log.Info($"Quaviren dev harness starting (args: [{string.Join(' ', args)}]).");
+			_application = ApplicationBootstrapper.Bootstrap(new DevHarnessComponentRegistrar(DevHarnessOptions.Parse(args)));
 			return;
 		}
 

@@ -6,6 +6,7 @@ using Quaviren.Settings;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using Compze.DependencyInjection;
 using Compze.DependencyInjection.Abstractions;
+using Compze.Utilities.Monads;
 using Quaviren.Overlay;
 using Quaviren.Overlay.PerMonitor;
 using Quaviren.Overlay.Stitched;

@@ -33,7 +33,7 @@ internal sealed class StitchedGridDragFreezes : DragFreezes
         // The drag begins at the monitor's centre in overlay space and is then moved by the ride
         // offset, so the frame freezes with the panel partway along its path.
         _surface.DragAffordances.BeginDrag(previews, new DesktopMonitorDragUnit(), grabAt);
-        _surface.DragAffordances.DragMove(previews, RideOffset);
+        _surface.DragAffordances.DragMove(previews, RideOffset, target: null);
     }
 
     public override void FreezeMidWindowDrag()
@@ -44,8 +44,8 @@ internal sealed class StitchedGridDragFreezes : DragFreezes
         var grabbed = previews.Desktop.Windows()[0];
         HarnessLog.Log($"window-drag (stitched): desktop {previews.Desktop.Index}, " +
             $"riding window '{grabbed.Title}'");
-        _surface.DragAffordances.BeginDrag(previews, new SingleWindowDragUnit(grabbed), previews.OverlayRectOf(grabbed).Center);
-        _surface.DragAffordances.DragMove(previews, RideOffset);
+        _surface.DragAffordances.BeginDrag(previews, new SingleWindowDragUnit(previews.Desktop.OwnerGroupOf(grabbed)), previews.OverlayRectOf(grabbed).Center);
+        _surface.DragAffordances.DragMove(previews, RideOffset, target: null);
     }
 
     public override void FreezeMidSettleDrop()
@@ -62,8 +62,8 @@ internal sealed class StitchedGridDragFreezes : DragFreezes
         var releaseDelta = DragFreezes.SettleReleaseDelta(source.Bounds, target.Bounds);
         _surface.DragAffordances.SettleDrop(
             source, target,
-            outcome: new DropOutcome(new DropArrivals(arrivingWindow, default)), releaseDelta: releaseDelta,
-            onSettled: () => { });
+            outcome: new DropOutcome(new DropArrivals([arrivingWindow], default), DropArrivals.None), releaseDelta: releaseDelta,
+            move: () => { });
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Quaviren.AvaloniaEX.ControlsEX;
 using Quaviren.Geometry;
 using Quaviren.Interop;
 using Quaviren.WindowsShellFacade.WindowHandles;
@@ -23,7 +22,7 @@ internal sealed class TriggerFileCapturePump
     /// <paramref name="area"/> is the screen region the capture reproduces.
     /// </summary>
     public static void Start(Window window, ScreenRect area) =>
-        Start(() => window.WindowHandle, area);
+        Start(() => window.TryGetPlatformHandle() is { HandleDescriptor: "HWND" } native ? (WindowHandle)new HWND(native.Handle) : null, area);
 
     /// <summary>
     /// The handle-taking form exists for a window that isn't an Avalonia <see cref="Window"/>.
@@ -31,7 +30,7 @@ internal sealed class TriggerFileCapturePump
     public static void Start(WindowHandle window, ScreenRect area) =>
         Start(() => window, area);
 
-    private static void Start(Func<WindowHandle> window, ScreenRect area)
+    private static void Start(Func<WindowHandle?> window, ScreenRect area)
     {
         var pump = new TriggerFileCapturePump(window, area);
         // Polling every 250 ms means a trigger is noticed within a quarter second, and the capture
@@ -41,11 +40,11 @@ internal sealed class TriggerFileCapturePump
         timer.Start();
     }
 
-    private readonly Func<WindowHandle> _window;
+    private readonly Func<WindowHandle?> _window;
     private readonly ScreenRect _area;
     private bool _armed;
 
-    private TriggerFileCapturePump(Func<WindowHandle> window, ScreenRect area)
+    private TriggerFileCapturePump(Func<WindowHandle?> window, ScreenRect area)
     {
         _window = window;
         _area = area;
@@ -79,7 +78,9 @@ internal sealed class TriggerFileCapturePump
             // Another writer holds the trigger; the capture goes ahead regardless.
         }
 
-        ForegroundForCapture.PinTopmostAndBringToForeground(_window());
+        // A window of another windowing platform, which the Windows shell doesn't know, can't be
+        // brought forward; the screen is captured as it is.
+        if (_window() is { } window) ForegroundForCapture.PinTopmostAndBringToForeground(window);
         _armed = true;
     }
 }

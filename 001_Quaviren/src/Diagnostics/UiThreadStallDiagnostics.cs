@@ -91,7 +91,10 @@ internal static class UiThreadStallDiagnostics
             using var target = DataTarget.CreateSnapshotAndAttach(Environment.ProcessId);
             // Uses the first CLR loaded in the process. If there is none, this throws and the
             // catch below handles it.
-            using var clr = target.ClrVersions[0].CreateRuntime();
+            var runtime = target.ClrVersions[0];
+            // The snapshot is of this very process, so the DAC beside the runtime it runs on is the
+            // matching one, whatever version the snapshot reports (a Linux core dump reports none).
+            using var clr = runtime.CreateRuntime(DacBesideThisRuntime(runtime), ignoreMismatch: true);
 
             var uiThread = clr.Threads.FirstOrDefault(t => t.OSThreadId == _uiThreadOsId);
             if (uiThread is null)
@@ -114,6 +117,10 @@ internal static class UiThreadStallDiagnostics
             Log.Warning($"UI stack capture failed after a {stall.TotalSeconds:F1}s stall: {captureFailed.GetType().Name}: {captureFailed.Message}", nameof(CaptureWedgedUiStack));
         }
     }
+
+    private static string DacBesideThisRuntime(ClrInfo runtime) => Path.Combine(
+        System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(),
+        Path.GetFileName(runtime.DebuggingLibraries.First(it => it.Kind == DebugLibraryKind.Dac).FileName));
 
     /// <summary>Human-readable one-liner for a single managed frame.</summary>
     private static string Describe(ClrStackFrame frame)
