@@ -192,6 +192,8 @@ internal sealed class GlobalHotkeys : IDisposable
 
             public override bool SwallowsForeignKey(KeyStroke stroke)
             {
+                // Keys sent through SendInput, the shell snap's own Win+arrow chords among them, are for the shell.
+                if (stroke.IsInjected) return false;
                 // Any stroke other than a Windows key is swallowed only on a press that forms a
                 // shell shortcut; releases of those keys pass on.
                 if (!IsWindowsKey(stroke.VirtualKey)) return stroke.IsPress && IsWindowsShellShortcut(stroke);

@@ -8,6 +8,7 @@ using Quaviren.WindowsShellFacade.Windows.Universal;
 using Quaviren.WindowsShellFacade.Windows.Universal.Positionable;
 using Quaviren.WindowsShellFacade.Windows.Universal.Resizable;
 using Quaviren.WindowsSubstrate.Abstractions.Input.Injection;
+using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 
 namespace Quaviren.WindowManagement.Snapping;
 
@@ -80,6 +81,14 @@ internal readonly record struct RequestedShellSnap(
 
     private void Perform()
     {
+        // The maps picture the whole-area cell of a window that already fills it as a centred floating window
+        // (HalvesAndQuartersMap.PictureOf), which no shell chord gives: the window is restored to that rectangle.
+        if (this.Target == SnapZone.Maximized && this.Window.IsMaximized)
+        {
+            this.Window.SetNormalBounds(ManagedWindow.CenteredFloatingRectIn(VirtualScreen.Current.MonitorOf(this.Window.Bounds).WorkArea));
+            return;
+        }
+
         // The suppression spans the desktop switch and every attempt, and it is released on each
         // return path.
         using (this.WindowWindowSnapsuggestionsSuppressor.Suppress())
