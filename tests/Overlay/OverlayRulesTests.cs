@@ -79,6 +79,9 @@ public sealed class OverlayRulesTests
         var dialog = worker.OpenDialog(onRight, 2100, 200, 300, 200);
         var other = worker.OpenWindow(2, "Other", 300, 300, 500, 300);
         var (leftPoint, rightPoint) = (new ScreenPoint(500, 500), new ScreenPoint(2500, 500));
+        // The registry learns of the windows and their desktops from the window events, after they open.
+        OverlayWorker.WaitUntil(() => worker.Resolve<DesktopGrid>().Desktops is var known && known[0].Windows().Count == 3 && known[1].Windows().Count == 1,
+            "the windows of desktops 1 and 2 are known");
 
         HeadlessUi.Run(() =>
         {

@@ -65,14 +65,15 @@ public class WinEventReportTests
             var inside = fabric.CreateWindow("STATIC", new WindowStyles(User32.WindowStyles.WS_CHILD, 0), frame, 5, 5, 50, 50);
             return (frame, inside);
         });
+        // The reports follow the windows' events on the hook thread; a window already gone by then has none.
+        var reports = heard.Until<IWinEventReport.Created>(it => it.Hwnd == frame).ToList();
         thread.Run(() =>
         {
             fabric.DestroyWindow(inside);
             fabric.DestroyWindow(frame);
         });
 
-        var reports = heard.Until<IWinEventReport.Destroyed>(it => it.Hwnd == frame);
-        Assert.Contains(reports, it => it is IWinEventReport.Created && it.Hwnd == frame);
+        reports.AddRange(heard.Until<IWinEventReport.Destroyed>(it => it.Hwnd == frame));
         Assert.DoesNotContain(reports, it => it.Hwnd == inside);
     }
 
