@@ -30,21 +30,21 @@ internal static class StandInRegistry
         desktop.Keep(WindowRegistry.InstallForCurrentTestContext(registry));
         return registry;
     }
+}
 
-    /// <summary>
-    /// The immersive shell's view collection as the stand-in desktop has it: it has no immersive-shell COM objects, so
-    /// ShellComApplicationViews cannot enumerate views here. Every top-level window the desktop places on a virtual desktop
-    /// is a view, in z-order; the per-window lookup the reader checks them against is the project's documented one.
-    /// </summary>
-    private sealed class StandInApplicationViews : IApplicationViews
-    {
-        private readonly ShellComApplicationViews _documented = new();
+/// <summary>
+/// The immersive shell's view collection as the stand-in desktop has it: it has no immersive-shell COM objects, so
+/// ShellComApplicationViews cannot enumerate views here. Every top-level window the desktop places on a virtual desktop
+/// is a view, in z-order; the per-window lookup the reader checks them against is the project's documented one.
+/// </summary>
+internal sealed class StandInApplicationViews : IApplicationViews
+{
+    private readonly ShellComApplicationViews _documented = new();
 
-        public IReadOnlyList<(HWND Window, Guid DesktopId)> ReadAllByZOrder() =>
-            [.. StandInDesktop.Host.TopLevelWindows().Where(it => it.VirtualDesktopId != Guid.Empty).Select(it => (it.Handle, it.VirtualDesktopId))];
+    public IReadOnlyList<(HWND Window, Guid DesktopId)> ReadAllByZOrder() =>
+        [.. StandInDesktop.Host.TopLevelWindows().Where(it => it.VirtualDesktopId != Guid.Empty).Select(it => (it.Handle, it.VirtualDesktopId))];
 
-        public Guid? GetWindowDesktopId(HWND window) => _documented.GetWindowDesktopId(window);
-    }
+    public Guid? GetWindowDesktopId(HWND window) => _documented.GetWindowDesktopId(window);
 }
 
 /// <summary>A UI thread of the test's own: an apartment thread with a message loop.</summary>

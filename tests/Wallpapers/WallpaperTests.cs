@@ -37,7 +37,7 @@ public sealed class WallpaperTests
         var monitor = screen.PrimaryMonitor.Bounds;
         foreach (var (picture, colour) in new[] { (one, 0xB22222), (two, 0x4682B4) })
         {
-            var plan = WallpaperScene.PlansFor(StandInSeams.ReadMachineWallpaper().CombinedWith(picture), screen).Single();
+            var plan = WallpaperScene.PlansFor(Quaviren.Tests.Worker.WorkerStartTests.StandInMachineBackground.Read().CombinedWith(picture), screen).Single();
             File.WriteAllBytes(Path.Combine(cache, plan.CacheEntryFileName(ContentHash(picture), WallpaperPixelDiskCache.FormatVersion)), Solid(colour, plan.Width * plan.Height));
         }
         var cachedBefore = Entries(cache);

@@ -106,7 +106,7 @@ internal sealed class WorkerOverStandIns : IDisposable
     {
         public override IComponentRegistrar Clone() => new Registrar();
         public override IWindowSystem CreateWindowSystem() => StandInSeams.WindowSystem();
-        public override IApplicationViews CreateApplicationViews() => new StandInSeams.ApplicationViews();
+        public override IApplicationViews CreateApplicationViews() => new Quaviren.Tests.Core.StandInApplicationViews();
         public override void RegisterWindowsShellComponents() => StandInSeams.RegisterShellComponents(this);
         public override QuavirenComponentRegistrar RegisterWindowMirrorVisualFactory() => StandInSeams.RegisterWindowMirrorVisualFactory(this);
     }
@@ -120,7 +120,7 @@ internal sealed class WorkerOverStandIns : IDisposable
 
         public override IComponentRegistrar Clone() => new HarnessRegistrar(_options);
         public override IWindowSystem CreateWindowSystem() => StandInSeams.WindowSystem();
-        public override IApplicationViews CreateApplicationViews() => new StandInSeams.ApplicationViews();
+        public override IApplicationViews CreateApplicationViews() => new Quaviren.Tests.Core.StandInApplicationViews();
         public override void RegisterWindowsShellComponents() => StandInSeams.RegisterShellComponents(this);
         public override QuavirenComponentRegistrar RegisterWindowMirrorVisualFactory() => StandInSeams.RegisterWindowMirrorVisualFactory(this);
     }
@@ -135,62 +135,19 @@ internal sealed class WorkerOverStandIns : IDisposable
 /// 3. user32's undocumented live-preview exclusion (a mirror host window's): left undone;
 /// 4. the DWM's undocumented shared-thumbnail visuals: an empty visual per mirrored window, remembered with the window
 ///    and the part of it that it would show (<see cref="MirrorVisuals"/>).
+/// The shell services themselves are those of <see cref="Quaviren.Tests.Worker.WorkerStartTests.StandInWorkerRegistrar"/>.
 /// </summary>
 internal static class StandInSeams
 {
     public static IWindowSystem WindowSystem() => Quaviren.Tests.Switching.SwitchingWorker.LivePreviewExclusionSkipped.Over(new Win32WindowSystem());
 
-    public static void RegisterShellComponents(ComponentRegistrar registrar) => registrar.Register(
-        Singleton.For<VirtualScreen>().CreatedBy(OsVirtualScreenReading.Take),
-        Singleton.For<IVirtualDesktops>()
-            .CreatedBy((IApartmentThread apartmentThread, VirtualDesktopCapabilities capabilities, Quaviren.Events.EventBus eventBus) =>
-                new SlionsVirtualDesktops(apartmentThread, capabilities, eventBus)),
-        Singleton.For<IMachineBackgroundSystem>().CreatedBy(() => new MachineBackground()),
-        Singleton.For<ISnapSuggestionsSetting>().CreatedBy(() => new SettingsHandlerSnapSuggestionsSetting()),
-        Singleton.For<IShowShadowsUnderWindowsSetting>().CreatedBy(() => new Win32ShowShadowsUnderWindowsSetting()),
-        Singleton.For<IDisplays>().CreatedBy((Quaviren.Events.EventBus eventBus) => new Win32Displays(eventBus)),
-        Singleton.For<IForegroundFullScreenExperience>().CreatedBy(() => new Shell32ForegroundFullScreenExperience()),
-        Singleton.For<INotifyIconSettings>().CreatedBy(() => new RegistryNotifyIconSettings()),
-        Singleton.For<IOwnedWindowFabric>().CreatedBy(() => new Win32OwnedWindowFabric()),
-        Singleton.For<IWallpaperDisplayTakeover>().CreatedBy(() => new WindowsWallpaperHijacker()),
-        Singleton.For<ILowLevelInputHooks>().CreatedBy(() => new SetWindowsHookExInputHooks()),
-        Singleton.For<IInputState>().CreatedBy(() => new Win32InputState()),
-        Singleton.For<IInputInjector>().CreatedBy(() => new InputInjector()));
+    public static void RegisterShellComponents(ComponentRegistrar registrar) =>
+        Quaviren.Tests.Worker.WorkerStartTests.StandInWorkerRegistrar.RegisterShellComponents(registrar);
 
     public static QuavirenComponentRegistrar RegisterWindowMirrorVisualFactory(QuavirenComponentRegistrar registrar)
     {
         registrar.Register(Singleton.For<IWindowMirrorVisualFactory>().CreatedBy((CompositionDevice device) => new MirrorVisuals(device)));
         return registrar;
-    }
-
-    /// <summary>The machine's background as the seam reads it: the stand-in shell's wallpaper settings, in picture mode with the Fill fit.</summary>
-    public static MachineWallpaper ReadMachineWallpaper()
-    {
-        IDesktopWallpaper shell = new DesktopWallpaper();
-        var colour = shell.GetBackgroundColor();
-        shell.GetWallpaper(null, out var picture);
-        return new MachineWallpaper(new Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds.MachineBackground(
-            BackgroundMode.Picture, WallpaperFit.Fill, new Colour(colour.R, colour.G, colour.B)), picture);
-    }
-
-    private sealed class MachineBackground : IMachineBackgroundSystem
-    {
-        MachineWallpaper IMachineBackgroundSystem.ReadMachineWallpaper() => StandInSeams.ReadMachineWallpaper();
-
-        public void EnterPictureMode(string picturePath) => throw new NotSupportedException();
-        public void EnterSolidColourMode(Colour colour) => throw new NotSupportedException();
-        public void SetFit(WallpaperFit fit) => throw new NotSupportedException();
-        public void Dispose() { }
-    }
-
-    internal sealed class ApplicationViews : IApplicationViews
-    {
-        private readonly ShellComApplicationViews _documented = new();
-
-        public IReadOnlyList<(HWND Window, Guid DesktopId)> ReadAllByZOrder() =>
-            [.. DesktopHost.Current.TopLevelWindows().Where(it => it.VirtualDesktopId != Guid.Empty).Select(it => (it.Handle, it.VirtualDesktopId))];
-
-        public Guid? GetWindowDesktopId(HWND window) => _documented.GetWindowDesktopId(window);
     }
 }
 

@@ -124,9 +124,12 @@ public sealed class WorkerStartTests
     {
         public override IComponentRegistrar Clone() => new StandInWorkerRegistrar();
 
-        public override IApplicationViews CreateApplicationViews() => new StandInApplicationViews();
+        public override IApplicationViews CreateApplicationViews() => new Quaviren.Tests.Core.StandInApplicationViews();
 
-        public override void RegisterWindowsShellComponents() => Register(
+        public override void RegisterWindowsShellComponents() => RegisterShellComponents(this);
+
+        /// <summary>The process registrar's shell services, with the stand-ins above for what this host has not got.</summary>
+        public static void RegisterShellComponents(ComponentRegistrar registrar) => registrar.Register(
             Singleton.For<VirtualScreen>().CreatedBy(OsVirtualScreenReading.Take),
             Singleton.For<IVirtualDesktops>()
                 .CreatedBy((Quaviren.Foundation.COM.IApartmentThread apartmentThread, VirtualDesktopCapabilities capabilities, EventBus eventBus) =>
@@ -155,23 +158,14 @@ public sealed class WorkerStartTests
         public void SetIsOn(bool on) => IsOn = on;
     }
 
-    /// <summary>Every top-level window the stand-in desktop places on a virtual desktop is a view, in z-order.</summary>
-    private sealed class StandInApplicationViews : IApplicationViews
-    {
-        private readonly ShellComApplicationViews _documented = new();
-
-        public IReadOnlyList<(HWND Window, Guid DesktopId)> ReadAllByZOrder() =>
-            [.. DesktopHost.Current.TopLevelWindows().Where(it => it.VirtualDesktopId != Guid.Empty).Select(it => (it.Handle, it.VirtualDesktopId))];
-
-        public Guid? GetWindowDesktopId(HWND window) => _documented.GetWindowDesktopId(window);
-    }
-
     /// <summary>The stand-in shell's wallpaper settings, shown in picture mode (the mode Windows keeps in its registry).</summary>
-    private sealed class StandInMachineBackground : IMachineBackgroundSystem
+    internal sealed class StandInMachineBackground : IMachineBackgroundSystem
     {
         private static readonly IDesktopWallpaper Shell = new DesktopWallpaper();
 
-        public MachineWallpaper ReadMachineWallpaper()
+        MachineWallpaper IMachineBackgroundSystem.ReadMachineWallpaper() => Read();
+
+        public static MachineWallpaper Read()
         {
             var colour = Shell.GetBackgroundColor();
             Shell.GetWallpaper(null, out var picture);
