@@ -18,7 +18,7 @@ internal sealed class DefaultBrowser : IDisposable
         Environment.SetEnvironmentVariable("PATH", _folder + Path.PathSeparator + _path);
     }
 
-    /// <summary>The addresses opened so far, in order.</summary>
+    /// <summary>The addresses opened so far, in the order the openers wrote them down.</summary>
     public IReadOnlyList<string> Opened =>
         File.Exists(Path.Combine(_folder, "opened")) ? File.ReadAllLines(Path.Combine(_folder, "opened")) : [];
 

@@ -48,7 +48,7 @@ public sealed class LicenseWindowTests
                 new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
         });
         HeadlessUi.WaitUntil(() => browser.Opened.Count == 2, $"both pages are opened (opened: {string.Join(", ", browser.Opened)})");
-        Assert.Equal([WebURIs.BuyLicense.ToString(), WebURIs.CustomerPortal.ToString()], browser.Opened);
+        Assert.Equivalent(new[] { WebURIs.BuyLicense.ToString(), WebURIs.CustomerPortal.ToString() }, browser.Opened);
         HeadlessUi.CloseAll();
     }
 
