@@ -223,6 +223,8 @@ internal sealed class OverlayWorker : IDisposable
     {
         var window = OpenWindow(title, left, top, width, height);
         Host.MoveWindowToVirtualDesktop(window, DesktopId(desktop));
+        // The worker learns of the window and its desktop from the window events, a moment later.
+        WaitUntil(() => Resolve<DesktopGrid>().Desktops[desktop - 1].Windows().Any(it => it.Handle.Hwnd == window), $"the worker knows {title} on desktop {desktop}");
         return window;
     }
 

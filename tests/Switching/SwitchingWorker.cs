@@ -5,6 +5,7 @@ using Compze.DependencyInjection;
 using Compze.DependencyInjection.Abstractions;
 using Quaviren.Composition.Mirrors.HostWindows;
 using Quaviren.Composition.Mirrors.Windows;
+using Quaviren.Core.Windows.Registry;
 using Quaviren.Desktops.Grid;
 using Quaviren.Desktops.Windows;
 using Quaviren.Settings;
@@ -106,6 +107,8 @@ internal sealed class SwitchingWorker : IDisposable
     {
         var window = Host.OpenWindow(title, new RECT(200, 150, 1000, 750));
         _openedWindows.Add(window);
+        // The worker learns of the window from its window events, a moment after it opens.
+        WaitUntil(() => Resolve<WindowRegistry>().ManagedWindows().Any(it => it.Handle.Hwnd == window), $"the worker knows the window {title}");
         return window;
     }
 
