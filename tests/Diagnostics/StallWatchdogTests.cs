@@ -19,16 +19,17 @@ public sealed class StallWatchdogTests
         Log.Logger = new LoggerConfiguration().WriteTo.Sink(logged).CreateLogger();
         try
         {
-            // Installed on the UI thread, which then wedges for six seconds.
+            // Installed on the UI thread, which then stays wedged until the watchdog has logged: its ticks
+            // and its snapshot of the process take as long as a busy machine makes them.
             HeadlessUi.Run(() =>
             {
                 UiThreadStallDiagnostics.Install();
-                WedgeForSixSeconds();
+                WedgeUntilTheWatchdogLogs(logged);
             });
 
             var stall = Assert.Single(logged.Lines, it => it.Contains("UI thread wedged for"));
             Assert.Contains("managed stack", stall);
-            Assert.Contains($"{nameof(StallWatchdogTests)}.{nameof(WedgeForSixSeconds)}", stall);
+            Assert.Contains($"{nameof(StallWatchdogTests)}.{nameof(WedgeUntilTheWatchdogLogs)}", stall);
         }
         finally
         {
@@ -39,7 +40,7 @@ public sealed class StallWatchdogTests
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void WedgeForSixSeconds() => Thread.Sleep(TimeSpan.FromSeconds(6));
+    private static void WedgeUntilTheWatchdogLogs(Logged logged) => logged.FromWatchdog.Wait(TimeSpan.FromMinutes(2));
 
     private sealed class Logged : ILogEventSink
     {
@@ -50,9 +51,14 @@ public sealed class StallWatchdogTests
             get { lock (_lines) return [.. _lines]; }
         }
 
+        /// <summary>Set once the watchdog has logged anything: the stall with its stack, or why it has none.</summary>
+        public ManualResetEventSlim FromWatchdog { get; } = new();
+
         public void Emit(LogEvent logEvent)
         {
             lock (_lines) _lines.Add(logEvent.RenderMessage());
+            if (logEvent.Properties.TryGetValue("SourceContext", out var source) && source.ToString().Contains(typeof(UiThreadStallDiagnostics).FullName!))
+                FromWatchdog.Set();
         }
     }
 }
