@@ -219,7 +219,7 @@ internal sealed class WindowDropShadowCalibration
                                       y < height - Margin;
             alpha[y * width + x] = insideFrameInterior
                 ? (byte)0
-                : (byte)Math.Clamp((int)Math.Round(premultiplied[y * width + x].Red * strength), 0, 255);
+                : (byte)Math.Clamp((int)Math.Round(premultiplied[y * width + x].Alpha * strength), 0, 255);
         }
         return alpha;
     }
