@@ -1,4 +1,5 @@
 using Vanara.PInvoke;
+using Vortice.InMemory;
 using static Quaviren.Tests.Overlay.OverlayWorker;
 
 namespace Quaviren.Tests.Overlay;
@@ -15,6 +16,7 @@ public sealed class DragTests
         var mail = worker.OpenWindow(3, "Mail", 300, 200, 800, 600);
         Type(Space, Win, Shift);
         WaitUntil(() => OpenOverlay is not null, "the grid is open");
+        var layersAtOpen = Layers(worker.Scene);
 
         Drag(PreviewCentre(1), PreviewCentre(3), Ctrl);
         WaitUntil(() => DesktopOf(mail) == 1, "the Ctrl drop has swapped desktop 1's and desktop 3's windows");
@@ -34,7 +36,13 @@ public sealed class DragTests
         Assert.NotNull(OpenOverlay);
         // Window layers and mirrors draw nothing of their own; none is left displaced.
         Assert.All(worker.Scene.SelfAndDescendants().Where(it => it.Content is null), it => Assert.Equal((0f, 0f), (it.OffsetX.Constant, it.OffsetY.Constant)));
+        // Back at rest, each preview's window layers lie between its wallpaper and its taskbar again.
+        Assert.Equal(layersAtOpen, Layers(worker.Scene));
     }
+
+    /// <summary>Each preview's layers, bottom to top, whichever preview a drag has raised.</summary>
+    private static nint[][] Layers(ComposedVisual scene) =>
+        [.. scene.Children.Where(it => it.Children.Count > 0).OrderBy(it => it.NativePointer).Select(preview => preview.Children.Select(layer => layer.NativePointer).ToArray())];
 
     [Fact]
     public void Shift_dragging_one_monitors_panel_onto_another_desktops_other_monitor_moves_only_its_windows_into_that_monitors_work_area()

@@ -221,10 +221,10 @@ internal sealed class DesktopRegionVisual : IDisposable
         }
     }
 
-    /// <summary>Back under this cell's frame, below its wash.</summary>
+    /// <summary>Back under this cell's taskbars, so under its frame and wash.</summary>
     private void PlaceFramed(IDCompositionVisual content)
     {
-        Restack(content, _frame.Visual, above: false);
+        Restack(content, _desktopMonitorMirrors[0].TaskbarVisual, above: false);
     }
 
     /// <summary>Above this cell's frame, below its wash, while offset

@@ -197,9 +197,9 @@ public sealed class DesktopMonitorListPreviewVisual : IDisposable
         }
     }
 
-    // Restacking a layer: remove it, then re-add it just above or just below the frame.
-    // Visual-tree order only; nothing here writes an offset.
-    private void PlaceFramed(Vortice.DirectComposition.IDCompositionVisual content) => Restack(content, _frame.Visual, above: false);
+    // Restacking a layer: remove it, then re-add it just above the frame, or just below the
+    // taskbar layers (which sit under the frame). Visual-tree order only; nothing here writes an offset.
+    private void PlaceFramed(Vortice.DirectComposition.IDCompositionVisual content) => Restack(content, _desktopMonitorMirrors[0].TaskbarVisual, above: false);
     private void PlaceLifted(Vortice.DirectComposition.IDCompositionVisual content) => Restack(content, _frame.Visual, above: true);
     private void Restack(Vortice.DirectComposition.IDCompositionVisual content, Vortice.DirectComposition.IDCompositionVisual reference, bool above)
     {
