@@ -29,12 +29,13 @@ internal sealed class KeyboardNavigation
     /// </summary>
     public void FocusFirstMatching(string query)
     {
-        var match = _keyboardNavigableGrid.PreviewsByGridIndex.FirstOrDefault(preview =>
-            preview.Desktop.Label.Matches(query));
-        if (match is null)
+        var match = _keyboardNavigableGrid.PreviewsByGridIndex
+            .Select((preview, gridIndex) => (Preview: preview, GridIndex: gridIndex))
+            .FirstOrDefault(entry => entry.Preview.Desktop.Label.Matches(query));
+        if (match.Preview is null)
             ClearFocus();
         else
-            Focus(match.Desktop.ZeroBasedIndex);
+            Focus(match.GridIndex);
     }
 
     /// <summary>
