@@ -40,9 +40,8 @@ public sealed class UpdateTests
         {
             supervisor.Choose("Install update 2.0.0…");
             // The applier is started elevated (Windows asks at its UAC prompt), which this host cannot do: the
-            // start throws, as a declined prompt does, and nothing is installed.
-            var handOff = Assert.Throws<InvalidOperationException>(() => supervisor.Ended());
-            Assert.IsType<System.ComponentModel.Win32Exception>(handOff.InnerException);
+            // start fails, as a declined prompt does: the supervisor ends and nothing is installed.
+            Assert.Equal(0, supervisor.Ended());
         }
 
         Assert.Equal([WorkerRequest.QuitForGood], worker.Heard);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -440,7 +441,7 @@ internal sealed class Supervisor : IDisposable
 
     /// <summary>
     /// Runs the installation's applier elevated, waits for it, then starts the installed app.
-    /// If the applier is missing the staged update stays pending.
+    /// If the applier is missing, or its start fails (the user declines elevation), the staged update stays pending.
     /// </summary>
     private static void ApplyUpdateAndRelaunch()
     {
@@ -454,11 +455,20 @@ internal sealed class Supervisor : IDisposable
         Log.Info("Applying the staged update via the elevated applier (UAC); it installs the new version and flips `current`.");
         // With UseShellExecute, Process.Start can return null, in which case there is nothing to
         // wait on and the app is relaunched immediately.
-        Process? applier = Process.Start(new ProcessStartInfo(installation.Applier)
+        Process? applier;
+        try
         {
-            UseShellExecute = true,
-            Verb = "runas", // UAC elevation
-        });
+            applier = Process.Start(new ProcessStartInfo(installation.Applier)
+            {
+                UseShellExecute = true,
+                Verb = "runas", // UAC elevation
+            });
+        }
+        catch (Win32Exception exception)
+        {
+            Log.Warning($"Cannot install the staged update now: the applier could not be started ({exception.Message}). It stays pending.");
+            return;
+        }
         // The wait keeps the relaunch from starting the app before the applier has finished
         // installing.
         applier?.WaitForExit();

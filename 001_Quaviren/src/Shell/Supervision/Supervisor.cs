@@ -170,8 +170,17 @@ internal sealed class Supervisor : IDisposable
 
 		Log.Info("Applying the staged update via the elevated applier (UAC); it installs the new version and flips `current`.");
 		// Starting with the runas verb shows UAC; if the user declines, Process.Start throws and
-		// neither the wait nor the relaunch happens.
-		Process? applier = Process.Start(new ProcessStartInfo(installation.Applier) { UseShellExecute = true, Verb = "runas" });
+		// neither the wait nor the relaunch happens: the update stays pending.
+		Process? applier;
+		try
+		{
+			applier = Process.Start(new ProcessStartInfo(installation.Applier) { UseShellExecute = true, Verb = "runas" });
+		}
+		catch (System.ComponentModel.Win32Exception exception)
+		{
+			Log.Warning($"Cannot install the staged update now: the applier could not be started ({exception.Message}). It stays pending.");
+			return;
+		}
 		applier?.WaitForExit();
 		Log.Info($"Applier exited with code {applier?.ExitCode}; relaunching {installation.App}.");
 		Process.Start(new ProcessStartInfo(installation.App) { UseShellExecute = true });
