@@ -30,7 +30,7 @@ public sealed class WallpaperTests
         var two = Picture(pictures, "two.png", new SKColor(0x46, 0x82, 0xB4));
         var gone = Path.Combine(pictures, "three.png");
         // The pixels of the two pictures as an earlier run left them in the disk cache: their decode goes through WinRT's
-        // BitmapDecoder (017), which only Windows has, so no run on this host can make them itself.
+        // BitmapDecoder (Quaviren.WindowsImaging), which only Windows has, so no run on this host can make them itself.
         var cache = Path.Combine(userData.Path, "Quaviren", "wallpaper-pixel-cache");
         Directory.CreateDirectory(cache);
         var screen = OsVirtualScreenReading.Take();

@@ -73,7 +73,7 @@ internal sealed class StandInDesktop : IDisposable
 
     /// <summary>
     /// A window system that answers every call through the one it wraps except the window-band query: Win32WindowSystem
-    /// reads bands through user32's undocumented GetWindowBand export, which 014 binds straight to user32.dll, absent on
+    /// reads bands through user32's undocumented GetWindowBand export, which Quaviren.UndocumentedDependencies.User32 binds straight to user32.dll, absent on
     /// this host. Here the query fails, an answer the code handles already (no band: the window does not follow every
     /// desktop by band).
     /// </summary>

@@ -9,7 +9,7 @@ using Quaviren.WindowsSubstrate.WindowSystem;
 using Vanara.PInvoke;
 using Vanara.Windows.Host;
 
-// The reports carry the raw handle they were made from; consumers read it through 004's WindowHandle
+// The reports carry the raw handle they were made from; consumers read it through Quaviren.Core's WindowHandle
 // extension, which is of no use here.
 #pragma warning disable CS0618
 

@@ -1,4 +1,4 @@
-// Stand-in for Vanara.PInvoke.Gdi32 (gdi32.dll) as 001 Interop/ScreenCapture calls it: memory device
+// Stand-in for Vanara.PInvoke.Gdi32 (gdi32.dll) as Quaviren's Interop/ScreenCapture calls it: memory device
 // contexts and bitmaps over the in-memory screen, BitBlt from the screen, GetDIBits.
 using System.Runtime.InteropServices;
 using Vanara.Windows.Host;
