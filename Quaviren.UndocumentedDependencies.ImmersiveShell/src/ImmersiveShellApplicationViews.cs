@@ -41,8 +41,8 @@ public static class ImmersiveShellApplicationViews
         Parallel.For(0, (int)count, index =>
         {
             // A fresh local is needed per iteration because GetAt takes the interface id by ref.
-            Guid uninknown = typeof(IApplicationView).GUID;
-            array.GetAt((uint)index, ref uninknown, out object element);
+            Guid iid = typeof(IApplicationView).GUID;
+            array.GetAt((uint)index, ref iid, out object element);
             IApplicationView view = (IApplicationView)element;
             view.GetThumbnailWindow(out nint thumbnailWindow);
             view.GetVirtualDesktopId(out Guid desktopId);

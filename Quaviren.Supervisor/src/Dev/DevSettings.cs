@@ -54,19 +54,19 @@ internal sealed class DevSettingsApp(IVirtualDesktops desktops, IMachineBackgrou
         Styles.Add(new FluentAvalonia.Styling.FluentAvaloniaTheme());
 
         IClassicDesktopStyleApplicationLifetime desktop = (IClassicDesktopStyleApplicationLifetime)ApplicationLifetime!;
-        AppSettings defaults = SettingsStore.Load();
+        AppSettings settings = SettingsStore.Load();
         // Profiles live under the temp folder so dev runs never touch the user's real profile
-        // library, while defaults still load from the real settings store.
+        // library, while settings still load from the real settings store.
         ProfileLibrary profiles = new(Path.Combine(Path.GetTempPath(), "quaviren-dev-settings", "profiles"));
         SettingsWindow window = new(
-            defaults,
+            settings,
             new HotkeyInterceptionSuspension(),
             DesktopBackgroundsSeed.FromSavedConfiguration(desktops, machineBackground),
             SavedDesktopConfiguration.Persist,
             profiles,
             () =>
             {
-                SettingsStore.Save(defaults);
+                SettingsStore.Save(settings);
             },
             () =>
             {

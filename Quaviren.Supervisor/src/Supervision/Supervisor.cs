@@ -155,10 +155,10 @@ internal sealed class Supervisor : IDisposable
                 return EnforceBuildExpiry();
             }
 
-            using var renderer = SupervisorBootstrapper.Bootstrap(arguments);
-            Supervisor supervisor = renderer.Supervisor;
+            using var bootstrapped = SupervisorBootstrapper.Bootstrap(arguments);
+            Supervisor supervisor = bootstrapped.Supervisor;
             // StartWithClassicDesktopLifetime blocks until the Avalonia app shuts down, so the
-            // renderer and telemetry stay alive for the whole supervised session.
+            // bootstrapped supervisor and telemetry stay alive for the whole supervised session.
             AppBuilder.Configure(() => new SupervisorApp(supervisor))
                       .UsePlatformDetect()
                       .StartWithClassicDesktopLifetime(arguments);

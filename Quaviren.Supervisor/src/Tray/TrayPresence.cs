@@ -16,7 +16,7 @@ using Quaviren.Updating;
 using System;
 using SupervisorDomain = Quaviren.Supervisor.Supervision.Supervisor;
 using DesktopEvent = Quaviren.WindowsSubstrate.Abstractions.Events.VirtualDesktops.IVirtualDesktopEvent;
-using IVirtualDesktopsStub = Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops.IVirtualDesktops;
+using IVirtualDesktops = Quaviren.WindowsSubstrate.Abstractions.VirtualDesktops.IVirtualDesktops;
 
 namespace Quaviren.Supervisor.Tray;
 
@@ -27,7 +27,7 @@ namespace Quaviren.Supervisor.Tray;
 internal sealed class TrayPresence : IDisposable
 {
     private readonly SupervisorDomain _supervisor;
-    private readonly IVirtualDesktopsStub _desktops;
+    private readonly IVirtualDesktops _desktops;
     private readonly IDisposable _desktopEventSubscription;
     private readonly TrayIcon _icon;
     private readonly Entitlement _entitlement;

@@ -24,13 +24,13 @@ public sealed class VirtualScreen
     {
         get
         {
-            // Topmost is the largest Top and bottommost the smallest Bottom, so these are the
+            // The largest Top and the smallest Bottom (and likewise Left and Right) are the
             // edges of the common intersection. With an empty monitor list, Max and Min throw.
-            double topmost = Monitors.Max(m => m.Bounds.Top), bottommost = Monitors.Min(m => m.Bounds.Bottom), leftmost = Monitors.Max(m => m.Bounds.Left), rightmost = Monitors.Min(m => m.Bounds.Right);
-            bool yOverlaps = topmost < bottommost, xOverlaps = leftmost < rightmost;
+            double intersectionTop = Monitors.Max(m => m.Bounds.Top), intersectionBottom = Monitors.Min(m => m.Bounds.Bottom), intersectionLeft = Monitors.Max(m => m.Bounds.Left), intersectionRight = Monitors.Min(m => m.Bounds.Right);
+            bool yOverlaps = intersectionTop < intersectionBottom, xOverlaps = intersectionLeft < intersectionRight;
             // Each axis falls back on its own. Example: monitors at x 0–1920 and 1920–3840, both y
             // 0–1080, overlap in y only, so the result is y 0–1080 and x taken from Bounds.
-            double top = yOverlaps ? topmost : Bounds.Top, bottom = yOverlaps ? bottommost : Bounds.Bottom, left = xOverlaps ? leftmost : Bounds.Left, right = xOverlaps ? rightmost : Bounds.Right;
+            double top = yOverlaps ? intersectionTop : Bounds.Top, bottom = yOverlaps ? intersectionBottom : Bounds.Bottom, left = xOverlaps ? intersectionLeft : Bounds.Left, right = xOverlaps ? intersectionRight : Bounds.Right;
             return ScreenRect.FromEdges(left, top, right, bottom);
         }
     }

@@ -153,10 +153,10 @@ internal abstract class OverlayGrid : IKeyboardNavigableGrid
     /// </summary>
     public void Attach()
     {
-        var third = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
+        var liveWallpaper = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
         foreach (DesktopMonitorListPreview preview in Previews)
         {
-            preview.Attach(third);
+            preview.Attach(liveWallpaper);
         }
         _memberWindowChangesEventSubscription = _eventBus.Subscribe().For<IWindowEvent.DesktopMembershipChanged>(_ => UpdateDisplayedWindows());
     }
@@ -180,19 +180,19 @@ internal abstract class OverlayGrid : IKeyboardNavigableGrid
 
     public void RefreshAllPreviews()
     {
-        var third = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
+        var liveWallpaper = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
         foreach (DesktopMonitorListPreview preview in Previews)
         {
-            preview.Refresh(third);
+            preview.Refresh(liveWallpaper);
         }
     }
 
     public void RefreshAllButWindowMirrors()
     {
-        var third = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
+        var liveWallpaper = _wallpaperLayer.Read().ForeignWallpaperOnDisplay;
         foreach (DesktopMonitorListPreview preview in Previews)
         {
-            preview.RefreshAllButWindowMirror(third);
+            preview.RefreshAllButWindowMirror(liveWallpaper);
         }
     }
 

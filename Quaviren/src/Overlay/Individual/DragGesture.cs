@@ -208,12 +208,12 @@ internal sealed partial class DragGesture
 
             // The consumer returns the outcome the surface animates toward and the commit it runs
             // when the settle ends.
-            PendingDrop id = _drop(new DesktopDrop(
+            PendingDrop pending = _drop(new DesktopDrop(
                 source.Desktop, target.Desktop,
                 source.ScreenPointAt(origin), target.ScreenPointAt(p),
                 unit, _swap));
 
-            _surface.SettleDrop(source, target, id.Outcome, adjustment, id.Commit);
+            _surface.SettleDrop(source, target, pending.Outcome, adjustment, pending.Commit);
         }
         else
         {

@@ -390,7 +390,7 @@ internal sealed partial class Surface : IOverlaySurface, IDisposable
     /// just lets go of what it gave away and is not added to the settle.
     /// </summary>
     private void GlidePreview(DesktopMonitorPreview preview, DropArrivals receives,
-        IReadOnlyList<ManagedWindow> gives, DesktopMonitorPreview comingFrom, OverlayPoint releasePoint)
+        IReadOnlyList<ManagedWindow> gives, DesktopMonitorPreview comingFrom, OverlayPoint releaseDelta)
     {
         var remain = preview.Desktop.Windows().Where(window =>
             !gives.Contains(window) && !receives.Windows.Contains(window)).ToList();
@@ -405,7 +405,7 @@ internal sealed partial class Surface : IOverlaySurface, IDisposable
         var rest = SettleRest(receives.SettleTranslation, preview, comingFrom);
         // With animation, the ride starts at the release point and glides to rest; without it, the
         // ride starts at rest.
-        var ride = settlesMove ? preview.ToSourceOffset(releasePoint) : rest;
+        var ride = settlesMove ? preview.ToSourceOffset(releaseDelta) : rest;
 
         preview.BeginRide(receives.Windows, remain, comingFrom.Source, ride);
         if (settlesMove)

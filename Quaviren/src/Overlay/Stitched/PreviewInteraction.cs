@@ -305,7 +305,7 @@ internal sealed partial class DragGesture
         }
 
         var target = _surface.PreviewAt(p);
-        var releasePoint = new OverlayPoint(p.X - origin.X, p.Y - origin.Y);
+        var releaseDelta = new OverlayPoint(p.X - origin.X, p.Y - origin.Y);
 
         if (target is not null && IsRealDrop(unit, source, origin, target, p))
         {
@@ -317,16 +317,16 @@ internal sealed partial class DragGesture
             if (ReferenceEquals(target, source))
             {
                 // Within the same preview: a move across monitors.
-                _surface.SettleMonitorMove(source, drop.Outcome.Target, releasePoint, drop.Commit);
+                _surface.SettleMonitorMove(source, drop.Outcome.Target, releaseDelta, drop.Commit);
                 return true;
             }
 
-            _surface.SettleDrop(source, target, drop.Outcome, releasePoint, drop.Commit);
+            _surface.SettleDrop(source, target, drop.Outcome, releaseDelta, drop.Commit);
             return true;
         }
 
         Log.Info($"settle-back: desktop={source.Desktop.Index} (no real drop) unit={unit.Label}");
-        _surface.SettleBack(source, releasePoint);
+        _surface.SettleBack(source, releaseDelta);
         return true;
     }
 

@@ -311,7 +311,7 @@ internal sealed partial class Surface : IOverlaySurface
     /// they were released and ease onto their rest. With nothing arriving, it just lets go of what it gave.
     /// </summary>
     private void GlidePreview(DesktopPreview preview, DropArrivals receives,
-        IReadOnlyList<ManagedWindow> gives, DesktopPreview comingFrom, OverlayPoint releasePoint)
+        IReadOnlyList<ManagedWindow> gives, DesktopPreview comingFrom, OverlayPoint releaseDelta)
     {
         // The windows that stay: everything on this desktop except those it gives away and those
         // it receives.
@@ -327,7 +327,7 @@ internal sealed partial class Surface : IOverlaySurface
         VisualOffset rest = SettleRest(receives.SettleTranslation, preview, comingFrom);
         // A sudden move stitches in at its settled place instead of at the release and then jumping: its first
         // mirrored frame is already where it will be, so the settle has nothing extra to undo.
-        VisualOffset fromSourcePosition = animates ? preview.ToSourceOffset(releasePoint) : rest;
+        VisualOffset fromSourcePosition = animates ? preview.ToSourceOffset(releaseDelta) : rest;
         // The ride is begun before the animation so the arriving windows already exist at the
         // start offset when the glide is set up.
         preview.BeginRide(receives.Windows, left, comingFrom.Source, fromSourcePosition);

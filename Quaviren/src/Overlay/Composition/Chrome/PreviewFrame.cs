@@ -74,13 +74,13 @@ internal sealed class PreviewFrame : IDisposable
             var height = contentHeight + 2 * ring;
             // With even-odd fill, the rounded content rect cuts a hole in the outer rect, so only
             // the band around the content gets painted.
-            using var ring2 = new SKPath { FillType = SKPathFillType.EvenOdd };
-            ring2.AddRect(new SKRect(0, 0, width, height));
-            ring2.AddRoundRect(
+            using var band = new SKPath { FillType = SKPathFillType.EvenOdd };
+            band.AddRect(new SKRect(0, 0, width, height));
+            band.AddRoundRect(
                 new SKRoundRect(SKRect.Create(ring, ring, contentWidth, contentHeight),
                     (float)_cornerRadius));
             using var clear = SkiaPaint.Fill(SKColors.Black);
-            canvas.DrawPath(ring2, clear);
+            canvas.DrawPath(band, clear);
             using var outline = SkiaPaint.Stroke(OutlineColour, Thickness);
             // The stroke is centred on its path, so the rect is pushed out by half the thickness
             // and the radius grows by the same amount. That way the whole stroke lies outside the

@@ -118,26 +118,26 @@ internal sealed class GridZoom : IDisposable
         var duration = scaleDurationToRemainingSpan
             ? ScaledDuration(style.Duration, Math.Abs(zoomTo - zoomFrom))
             : style.Duration;
-        var style1 = style with { Duration = duration };
+        var legStyle = style with { Duration = duration };
 
         // Both opacity animations are released at the end of this method; each cell holds the
         // curve once it has been handed over.
         using var chromeOpacity = CompositionAnimation.CreateCurve(
-            _compositionDevice, ChromeOpacityAt(zoomFrom), ChromeOpacityAt(zoomTo), style1);
-        var outlineWindow = OutlineFadeWindow(zoomFrom, zoomTo, style1.Easing);
+            _compositionDevice, ChromeOpacityAt(zoomFrom), ChromeOpacityAt(zoomTo), legStyle);
+        var outlineWindow = OutlineFadeWindow(zoomFrom, zoomTo, legStyle.Easing);
         // With no outline window there is nothing to ramp, and the outlines are set directly to
         // their target opacity instead.
         using var outlinesOpacity = outlineWindow is { } window
             ? _compositionDevice.CreateRampOverPortionAnimation(
                 OutlineOpacityAt(zoomFrom), OutlineOpacityAt(zoomTo),
-                window.Start, window.End, style1.Duration)
+                window.Start, window.End, legStyle.Duration)
             : null;
         foreach (var group in _groups)
         {
             // Any target below one aims at identity; only a target of one or more aims at the
             // group's current full-zoom fit.
             group.ContinueLegTo(
-                zoomTo >= 1 ? group.FullZoomFit : ZoomFit.Identity, progress, style1);
+                zoomTo >= 1 ? group.FullZoomFit : ZoomFit.Identity, progress, legStyle);
             group.FadeChromeOverPreviews(chromeOpacity);
             if (outlinesOpacity is { } outlines)
             {
@@ -154,12 +154,12 @@ internal sealed class GridZoom : IDisposable
         _compositionDevice.Commit();
         _zoomFrom = zoomFrom;
         _zoomTo = zoomTo;
-        _currentStyle = style1;
+        _currentStyle = legStyle;
         _playClock.Restart();
         // The settle margin lets the composition clock finish its last frame before completion
         // fires. Scheduling again replaces the earlier callback, so a superseded leg never reports
         // completion.
-        _completion.Schedule(style1.Duration + SettleMargin, () =>
+        _completion.Schedule(legStyle.Duration + SettleMargin, () =>
         {
             // Stopping the clock makes CurrentProgress read one afterwards, so the next leg starts
             // from this leg's target.
