@@ -109,8 +109,7 @@ internal static class Program
     private static int RegisterInstalledVersion(UpdateLog log)
     {
         var version = QuavirenVersion.OfExecutable(QuavirenInstallation.OfRunningComponent().App);
-        var registration = new InstalledProgramRegistration();
-        var written = registration.UpdateDisplayedVersion(version);
+        var written = new InstalledProgramRegistration().UpdateDisplayedVersion(version);
         log.Write(written
             ? $"registered installed version {version} in the programs list"
             : $"no programs-list entry to register (version {version})");

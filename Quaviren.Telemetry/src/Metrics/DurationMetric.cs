@@ -123,8 +123,7 @@ public abstract class DurationMetric
     private void WarnIfPendingTimingIsStale()
     {
         // Only called from inside the gate, by Start and Cancel.
-        long? pendingStartedAt = _pendingStartedAt;
-        if (pendingStartedAt is { } startedAt)
+        if (_pendingStartedAt is { } startedAt)
         {
             TimeSpan age = Stopwatch.GetElapsedTime(startedAt);
             if (age > _warnWhenUnresolvedAfter)

@@ -10,7 +10,7 @@ public sealed partial class Win32InputState
     {
         // Coordinates come in virtual-screen space, so they can be negative on monitors left of or
         // above the primary one.
-        var cursor = CursorNative.CursorPosition(); return cursor;
+        return CursorNative.CursorPosition();
     }
 
     [AntiCorruptionLayer]

@@ -50,9 +50,8 @@ public abstract class DesktopMonitorListPreview : ISettlingPreview, IDisposable
 
     public ScreenPoint ScreenPointAt(OverlayPoint at)
     {
-        ScreenRect region = MirroredRegion;
         // Clamped so a point in the cell's inset margin still maps inside the mirrored region.
-        return region.ClampInterior(Placement.ToScreen(at));
+        return MirroredRegion.ClampInterior(Placement.ToScreen(at));
     }
 
     /// <summary>

@@ -291,8 +291,7 @@ internal abstract class OverlayGrid : IKeyboardNavigableGrid
 
     private OverlayRect PointerMonitorArea()
     {
-        OverlayProjection projection = Projection;
-        return projection.Project(VirtualScreen.MonitorAt(MouseCursor.Position).Bounds);
+        return Projection.Project(VirtualScreen.MonitorAt(MouseCursor.Position).Bounds);
     }
 
     /// <summary>

@@ -45,12 +45,9 @@ public static class WindowReadOperations
         {
             get
             {
-                var processId = @this.ProcessId;
-                var thisProcessId = Environment.ProcessId;
-
                 // Environment.ProcessId is an int while the handle reports a uint, so the cast
                 // lets the two be compared.
-                return (int)processId == thisProcessId;
+                return (int)@this.ProcessId == Environment.ProcessId;
             }
         }
         public bool IsInSameProcessAs(IWindow other) =>

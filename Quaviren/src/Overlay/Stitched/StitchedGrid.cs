@@ -111,10 +111,9 @@ internal sealed class StitchedGrid : OverlayGrid
 
     private DesktopMonitorListPreview PrimaryMonitorTopLeftPreview()
     {
-        var projection       = Projection;
         // The primary monitor is projected into overlay space so it can be compared against
         // preview bounds, which live in that space.
-        var primaryInOverlay = projection.Project(VirtualScreen.PrimaryMonitor.Bounds);
+        var primaryInOverlay = Projection.Project(VirtualScreen.PrimaryMonitor.Bounds);
         // Previews whose centre falls on the primary monitor are sorted first, then ordered by top
         // and then left. If none does, the top-left preview overall is picked. First throws when
         // there are no previews.

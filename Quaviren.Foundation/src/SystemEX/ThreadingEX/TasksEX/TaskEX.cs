@@ -11,13 +11,11 @@ public static class TaskEX
     {
         // Runs on the thread pool so a blocking wait does not deadlock a caller whose
         // synchronization context the work would need.
-        var task = Task.Run(func);
-        return task.GetAwaiter().GetResult();
+        return Task.Run(func).GetAwaiter().GetResult();
     }
 
     public static T RunSync<T>(Func<Task<T>> func)
     {
-        var task = Task.Run(func);
-        return task.GetAwaiter().GetResult();
+        return Task.Run(func).GetAwaiter().GetResult();
     }
 }

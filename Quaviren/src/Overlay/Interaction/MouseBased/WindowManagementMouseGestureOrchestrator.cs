@@ -144,11 +144,10 @@ internal sealed class WindowManagementMouseGestureOrchestrator : IDisposable
     public bool BeginMoveDrag(OverlayPoint at)
     {
         var preview = _overlayGrid.PreviewAt(at);
-        var maybeWindow = preview?.WindowAt(at);
-        if (preview is null || maybeWindow is null)
+        var window = preview?.WindowAt(at);
+        if (preview is null || window is null)
             return false;
 
-        var window = maybeWindow;
         var grabPoint = preview.ScreenPointAt(at);
         var bounds = window.Bounds;
         // A maximized window is first given restored bounds under the grab point, so the move
@@ -173,11 +172,10 @@ internal sealed class WindowManagementMouseGestureOrchestrator : IDisposable
             return false;
 
         var preview = _overlayGrid.PreviewAt(at);
-        var maybeWindow = preview?.WindowAt(at);
-        if (preview is null || maybeWindow is null)
+        var window = preview?.WindowAt(at);
+        if (preview is null || window is null)
             return false;
 
-        var window = maybeWindow;
         var grabPoint = preview.ScreenPointAt(at);
         // The grip is chosen from the current bounds before any maximized adjustment.
         var grip = ResizeGrip.Nearest(window.Bounds, grabPoint);
