@@ -7,7 +7,7 @@ using Quaviren.Updating;
 namespace Quaviren.UpdateApplier;
 
 /// <summary>
-/// The visible update applier (design §6.2, §8). A tiny console the desktop launches when an
+/// The visible update applier. A tiny console the desktop launches when an
 /// update is ready: it reads the staging area, verifies the package against the pinned
 /// publisher identity, copies it into a fresh <c>app\{version}</c>, repoints the <c>current</c>
 /// junction, registers the new version, prunes what's superseded, and clears staging. Every
@@ -16,15 +16,15 @@ namespace Quaviren.UpdateApplier;
 /// <remarks>
 /// Exit codes: 0 = nothing pending or installed successfully; 2 = refused (verification
 /// failed); 1 = failed. <c>--register-installed-version</c> instead makes the applier a fallback
-/// writer of the installed-version registration (design §6.4) — the applier is the elevated
-/// component, so it is the one that can write the machine-hive programs-list entry (audit F2);
+/// writer of the installed-version registration — the applier is the elevated
+/// component, so it is the one that can write the machine-hive programs-list entry;
 /// the must-apply launch gate and the installer's own first-run step both use it.
 /// </remarks>
 internal static class Program
 {
     /// <summary>
     /// The Enhanced Key Usage OID of this deployment's publisher identity — the code-signing usage
-    /// every certificate in its release chain carries — that the package catalog pins (design §6.2).
+    /// every certificate in its release chain carries — that the package catalog pins.
     /// Kept beside <c>Resources/QuavirenPublisher.cer</c>; the user changing it only makes every
     /// update refuse until the release pipeline's anchor is updated to match.
     /// </summary>
@@ -54,7 +54,7 @@ internal static class Program
             var installation = QuavirenInstallation.OfRunningComponent();
             var staged = ExtractFreshly(staging.PackagePath, pending.Version, installation);
 
-            // The package catalog (design §6.2) is the single identity for the whole update,
+            // The package catalog is the single identity for the whole update,
             // replacing the old per-file embedded signature checks: the catalog's own signature
             // chains to the pinned publisher anchor, and its per-file hashes tie the staged tree
             // to them. Either failure refuses before anything of the installed version is touched
@@ -121,7 +121,7 @@ internal static class Program
 
     /// <summary>
     /// Extracts the staged package into (a freshly emptied) app\{version} — never over a folder
-    /// that already holds a version, because a folder's content is immutable (design §6.1; the
+    /// that already holds a version, because a folder's content is immutable (the
     /// downloader already refuses that combination, this is the belt to its braces).
     /// </summary>
     private static string ExtractFreshly(string packageZip, QuavirenVersion version, QuavirenInstallation installation)
@@ -143,14 +143,14 @@ internal static class Program
     }
 
     /// <summary>
-    /// Two moves (design §6.1): (1) repoint 'current' at the incoming folder, then (2) delete the
+    /// Two moves: (1) repoint 'current' at the incoming folder, then (2) delete the
     /// folders that are neither the new version nor the version the 'current' junction <i>still pointed at
     /// just before the repoint</i> (read from the installation, not from the spawn-handshake env
     /// var) — i.e. everything already superseded at this moment. After this, at most two folders
     /// live: the new version and whatever the old 'current' pointed at.
     ///
-    /// Deliberately does NOT reap the version a running Quaviren instance may still be using
-    /// (design §12): that instance belongs to the version that was current before this apply,
+    /// Deliberately does NOT reap the version a running Quaviren instance may still be using:
+    /// that instance belongs to the version that was current before this apply,
     /// which isn't superseded yet at this moment, because its 'current' link still pointed at it
     /// until the repoint just above. So it isn't touched by the sweep below; it ages out naturally
     /// on a later apply.

@@ -5,7 +5,7 @@ using static Quaviren.Updating.WinTrustInterop;
 namespace Quaviren.Updating;
 
 /// <summary>
-/// Verifies a staged package against its signed catalog (design §6.2): the catalog's signer must
+/// Verifies a staged package against its signed catalog: the catalog's signer must
 /// carry the pinned publisher usage, and every file of the tree must be a member of the catalog
 /// whose signature Windows trusts.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Quaviren.Updating;
 
 /// <summary>
-/// The installed layout (design §6.1): the launcher at the root, every version in its own
+/// The installed layout: the launcher at the root, every version in its own
 /// <c>app\{version}</c> folder with the programs in its <c>Supervisor</c> folder, and the
 /// <c>current</c> junction pointing at the live version. The app and its applier sit side by side.
 /// </summary>

@@ -38,7 +38,7 @@ public abstract class AmbientInstance
 /// <summary>
 /// A reconciled door for ambiently threaded per-process state: exactly one composition root installs the
 /// process-wide instance at bootstrap, and a Specification stands in for the composition root by installing its
-/// own instance for its async context (see teams/Parapet/test-strategy.md's "Process-wide mechanics"). The
+/// own instance for its async context. The
 /// process-wide instance is the fallback and the current-test-context instance takes precedence — reads prefer
 /// the latter — and reaching the door with neither installed is loud, since it names exactly which installation
 /// step was missed.

@@ -16,7 +16,7 @@ namespace Quaviren.Supervisor.Supervision;
 /// kill-on-close job that owns it) is gone by the time it needs to be killed, is
 /// the <i>expected</i> slow path, not an exceptional one: the supervised loop must
 /// be able to route it to force-kill without unwinding through an exception to find
-/// out it happened. ADR-0117.
+/// out it happened.
 /// </remarks>
 internal sealed class WorkerProcess : IDisposable
 {
@@ -145,8 +145,7 @@ internal sealed class WorkerProcess : IDisposable
     /// Kills a worker that is NOT heeding a graceful stop, by whatever means the OS offers:
     /// <see cref="Process.Kill()"/> first (TerminateProcess), then, if that fails, the
     /// kill-on-close job's TerminateJobObject, which acts on the job rather than the
-    /// process's own handle, so it can land on a process that refuses to be killed directly
-    /// (ADR-0116).
+    /// process's own handle, so it can land on a process that refuses to be killed directly.
     /// </summary>
     public void ForceKill()
     {

@@ -52,7 +52,7 @@ public sealed class SlionsVirtualDesktops : IVirtualDesktops
 		// Reading the current desktop once makes the library connect now rather than on first use.
 		_ = VirtualDesktop.Current;
 	}
-	/// AI: The memoized left-to-right desktop ids, refreshed only when the set or order changes
+	/// The memoized left-to-right desktop ids, refreshed only when the set or order changes
 	public IReadOnlyList<DesktopId> OrderedDesktopIds() =>
 		this.CachedOrder().Ids;
 

@@ -10,13 +10,13 @@ namespace Quaviren.Supervisor.Supervision.DisplayReconfiguration;
 /// <summary>
 /// Restarts the worker when the display configuration has genuinely changed from the one the
 /// running worker booted against, once a disruption that several events can make look like one
-/// has settled. ADR-0131.
+/// has settled.
 /// </summary>
 internal sealed class DisplayReconfigurationPolicy : IDisposable
 {
     /// <summary>
     /// How long the display configuration must sit still before it is trusted as a settled
-    /// answer, not a mid-change reading. ADR-0131.
+    /// answer, not a mid-change reading.
     /// </summary>
     private static readonly TimeSpan SettleQuietPeriod = TimeSpan.FromMilliseconds(750);
 
@@ -83,7 +83,7 @@ internal sealed class DisplayReconfigurationPolicy : IDisposable
     // Marshaled to the UI thread because several configuration-changed events can identify
     // the same physical disruption and land here within one short window. Coalescing them
     // into one settle timer is what turns that into one comparison instead of racing
-    // restarts. ADR-0131.
+    // restarts.
     private void OnDisplayChanged()
     {
         _settle.Stop();

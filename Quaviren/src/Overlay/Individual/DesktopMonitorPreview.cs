@@ -8,8 +8,8 @@ using Quaviren.Windowing;
 namespace Quaviren.Overlay.Individual;
 
 /// <summary>
-/// One individual-overlay panel — ONE desktop's ONE monitor (PLAN §5.3,
-/// §8.2). Complete geometric identity: a desktop × monitor SLOT (its
+/// One individual-overlay panel — ONE desktop's ONE monitor.
+/// Complete geometric identity: a desktop × monitor SLOT (its
 /// <see cref="Surface" />), which may be empty. The renderable and the
 /// identity are SEPARATE: <see cref="DesktopRegionPreview" /> is the
 /// renderable any desktop's monitor panel is, and this binds the current

@@ -12,8 +12,8 @@ using Quaviren.Windowing;
 namespace Quaviren.Overlay.Individual;
 
 /// <summary>
-/// A drag gesture's full state: Idle → Pressed → Dragging AND its release
-/// (PLAN §9.6, §10). A press with no motion is a click that navigates to the
+/// A drag gesture's full state: Idle → Pressed → Dragging AND its release.
+/// A press with no motion is a click that navigates to the
 /// pressed desktop; a drag moves windows between the panels of the
 /// <see cref="Surface" />. A release with no real drop settles back onto the
 /// source panel and commits nothing. The OS owns the pointer; this class is
@@ -50,12 +50,12 @@ internal sealed partial class DragGesture
     private OverlayPoint _origin;
     private DesktopMonitorPreview? _source;
     /// <summary>
-    /// Which windows the gesture rides — resolved once when the drag begins
-    /// (PLAN §6, §10.1). Plain press on a panel: the monitor's whole panel.
+    /// Which windows the gesture rides — resolved once when the drag begins.
+    /// Plain press on a panel: the monitor's whole panel.
     /// </summary>
     private DragUnit? _unit;
     /// <summary>
-    /// LATCHED ONCE at drag BEGIN from the Ctrl key state (PLAN §10.1) — a
+    /// LATCHED ONCE at drag BEGIN from the Ctrl key state — a
     /// mid-drag tap must not flip what the drag MEANS. Only honored where the
     /// unit allows a swap (there is no swap for one window).
     /// </summary>
@@ -71,7 +71,7 @@ internal sealed partial class DragGesture
     }
 
     /// <summary>
-    /// Grab — <b>possession</b> (PLAN §10.1): the gesture arms on the panel
+    /// Grab — <b>possession</b>: the gesture arms on the panel
     /// under the cursor whether or not a window is there. A press with no
     /// panel at all (a gap or the desktop backdrop) arms nothing. Returns
     /// whether the gesture is armed, so the caller knows to TAKE the pointer.
@@ -137,7 +137,7 @@ internal sealed partial class DragGesture
     }
 
     /// <summary>
-    /// The unit for a NEW drag, latched once (PLAN §10.1) — the single source
+    /// The unit for a NEW drag, latched once — the single source
     /// of truth the rest of the gesture follows (Ctrl-swap, the drag-end
     /// riders). Alt on a window rides that window's owner group; everything
     /// else rides the monitor's whole panel.
@@ -252,7 +252,7 @@ internal sealed partial class DragGesture
     }
 
     /// <summary>
-    /// A drop settles only on ACTUAL movement (PLAN §10.3): a different
+    /// A drop settles only on ACTUAL movement: a different
     /// desktop is always movement; the SAME desktop is movement only when
     /// the cursor crossed a monitor boundary inside that panel (a drag that
     /// stays on its own monitor is a no-op).

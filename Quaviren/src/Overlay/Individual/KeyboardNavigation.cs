@@ -34,7 +34,7 @@ internal sealed class KeyboardNavigation
     /// <summary>The current desktop's panel is focused first.</summary>
     public void FocusCurrent() => Focus(CurrentIndex());
 
-    /// <summary>The very start of Exposé mode: focus on the current desktop (PLAN §9.4).</summary>
+    /// <summary>The very start of Exposé mode: focus on the current desktop.</summary>
     public void FadeInCurrent()
     {
         _focusedIndex = CurrentIndex();

@@ -4,7 +4,7 @@ using Quaviren.Geometry.VirtualScreenSpace;
 namespace Quaviren.Overlay.Individual;
 
 /// <summary>
-/// One physical monitor's column of desktop panels (PLAN §9.5, §13), EMPTY
+/// One physical monitor's column of desktop panels, EMPTY
 /// panels included.
 /// </summary>
 internal sealed class MonitorGrid

@@ -7,7 +7,7 @@ namespace Quaviren.Overlay.Interaction;
 
 /// <summary>
 /// Drag the <b>monitor's</b> windows — the panel the cursor landed in, at
-/// that monitor's own corner of the desktop (PLAN §6). Plain grab only.
+/// that monitor's own corner of the desktop. Plain grab only.
 /// </summary>
 public sealed class MonitorPanelDrag : DragUnit
 {

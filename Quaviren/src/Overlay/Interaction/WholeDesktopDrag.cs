@@ -6,7 +6,7 @@ using Quaviren.Windowing;
 namespace Quaviren.Overlay.Interaction;
 
 /// <summary>
-/// Move EVERY window of the desktop (ALT super-drag, PLAN §10.1):
+/// Move EVERY window of the desktop (ALT super-drag):
 /// wholesale-move — every window, not a slice. Swap stays open: swapping
 /// exchanges two whole arrangements, and this is one.
 /// </summary>
