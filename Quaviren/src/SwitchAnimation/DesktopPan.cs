@@ -317,8 +317,8 @@ internal sealed class GlideMotion
             var seconds = leg.Seconds;
             if (leg.IsFinal)
             {
-                var (a1, b2, d3) = FinalLegEasing.PolynomialFor(delta, seconds);
-                animation.AddCubic(elapsed, (float)value, (float)a1, (float)b2, (float)d3);
+                var (linear, quadratic, cubic) = FinalLegEasing.PolynomialFor(delta, seconds);
+                animation.AddCubic(elapsed, (float)value, (float)linear, (float)quadratic, (float)cubic);
             }
             else
             {

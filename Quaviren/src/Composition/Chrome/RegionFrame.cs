@@ -83,8 +83,8 @@ internal sealed class RegionFrame(
                     SKRect.Create(ring, ring, contentWidth, contentHeight),
                     (float) cornerRadius));
 
-                using var canvasColour = SkiaPaint.Fill(SKColors.Black);
-                canvas.DrawPath(band, canvasColour);
+                using var bandPaint = SkiaPaint.Fill(SKColors.Black);
+                canvas.DrawPath(band, bandPaint);
 
                 // A 2px stroke centred 1px outside the artwork's own edge.
                 using var paint = SkiaPaint.Stroke(_isCurrent ? CurrentOutlineColour : StandardOutlineColour, Thickness);

@@ -15,12 +15,12 @@ internal static class CompositionAnimation
         var secondsLong = style.Duration.TotalSeconds;
         var distance = to - from;
 
-        var (coefficient, first, second) = style.Easing.PolynomialFor(distance, secondsLong);
+        var (linear, quadratic, cubic) = style.Easing.PolynomialFor(distance, secondsLong);
 
-        var composition = @this.CreateAnimation();
+        var animation = @this.CreateAnimation();
         // Starts at time zero at the from value.
-        composition.AddCubic(0, (float)from, (float)coefficient, (float)first, (float)second);
-        composition.End(secondsLong, (float)to);
-        return composition;
+        animation.AddCubic(0, (float)from, (float)linear, (float)quadratic, (float)cubic);
+        animation.End(secondsLong, (float)to);
+        return animation;
     }
 }

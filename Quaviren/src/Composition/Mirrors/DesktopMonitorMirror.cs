@@ -69,7 +69,7 @@ internal sealed class DesktopMonitorMirror : IDisposable
     private readonly IDCompositionVisual _taskbarLayerCompositionVisual;
 
     private IDCompositionVisual? _taskbarCompositionVisual;
-    private IDCompositionSurface? _taskbarSurfaceCompositionVisual;
+    private IDCompositionSurface? _taskbarSurface;
     private TaskbarCapture? _taskbarCapture;
 
     /// <summary>The taskbar in the composition, or none once it is <see langword="null"/>; taskbars equal by reference kept.</summary>
@@ -92,7 +92,7 @@ internal sealed class DesktopMonitorMirror : IDisposable
             return;
         }
 
-        _taskbarCompositionVisual = _contentFactory.CreateTaskbarVisual(taskbar, out _taskbarSurfaceCompositionVisual);
+        _taskbarCompositionVisual = _contentFactory.CreateTaskbarVisual(taskbar, out _taskbarSurface);
         // The taskbar is offset within the monitor, since the layer itself is already translated
         // to the monitor's position.
         _taskbarCompositionVisual.SetOffsetX((float)(taskbar.Region.Left - Monitor.Bounds.Left));
@@ -110,8 +110,8 @@ internal sealed class DesktopMonitorMirror : IDisposable
             _taskbarCompositionVisual = null;
         }
 
-        _taskbarSurfaceCompositionVisual?.Dispose();
-        _taskbarSurfaceCompositionVisual = null;
+        _taskbarSurface?.Dispose();
+        _taskbarSurface = null;
     }
 
     /// <summary>The monitor's position in a window's view: its bounds minus the window's, device pixels.</summary>
@@ -253,7 +253,7 @@ internal sealed class DesktopMonitorMirror : IDisposable
         _staticBackdrop.Dispose();
         _wallpaperHolder.Dispose();
         _taskbarCompositionVisual?.Dispose();
-        _taskbarSurfaceCompositionVisual?.Dispose();
+        _taskbarSurface?.Dispose();
         _taskbarLayerCompositionVisual.Dispose();
         _windowListMirror.Dispose();
     }

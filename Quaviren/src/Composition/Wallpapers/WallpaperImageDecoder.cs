@@ -24,8 +24,8 @@ internal static class WallpaperImageDecoder
     {
         // The surface's pixels per device pixel across; with a 3840-wide monitor and a 1920-wide
         // surface this is 0.5.
-        double monitorWidth = width / monitor.Width;
-        double monitorHeight = height / monitor.Height;
+        double scaleX = width / monitor.Width;
+        double scaleY = height / monitor.Height;
 
         try
         {
@@ -48,19 +48,19 @@ internal static class WallpaperImageDecoder
                 {
                     (int naturalWidth, int naturalHeight) = NativePixelSize(image.Path);
                     return new WallpaperPlan(image.Path, image.Fit, width, height,
-                        AtLeastOnePixel(naturalWidth * monitorWidth), AtLeastOnePixel(naturalHeight * monitorHeight), 0, 0, background);
+                        AtLeastOnePixel(naturalWidth * scaleX), AtLeastOnePixel(naturalHeight * scaleY), 0, 0, background);
                 }
                 // Span treats the whole virtual screen as one picture and plans the cover size for
                 // all of it.
                 case WallpaperFit.Span:
                 {
                     // The picture covers the whole desktop; this monitor shows the slice that lies over it.
-                    int pixelWidth = Math.Max(width, AtLeastOnePixel(virtualScreen.Width * monitorWidth));
-                    int pixelHeight = Math.Max(height, AtLeastOnePixel(virtualScreen.Height * monitorHeight));
+                    int pixelWidth = Math.Max(width, AtLeastOnePixel(virtualScreen.Width * scaleX));
+                    int pixelHeight = Math.Max(height, AtLeastOnePixel(virtualScreen.Height * scaleY));
                     // The monitor's offset from the virtual screen's top-left, in surface pixels;
                     // a monitor at x 1920 on a half-scale surface starts its slice at 960.
-                    int sliceX = (int)Math.Round((monitor.Left - virtualScreen.Left) * monitorWidth);
-                    int sliceY = (int)Math.Round((monitor.Top - virtualScreen.Top) * monitorHeight);
+                    int sliceX = (int)Math.Round((monitor.Left - virtualScreen.Left) * scaleX);
+                    int sliceY = (int)Math.Round((monitor.Top - virtualScreen.Top) * scaleY);
                     return new WallpaperPlan(image.Path, image.Fit, width, height, pixelWidth, pixelHeight, sliceX, sliceY, background);
                 }
                 // Fill, Stretch and any other fit are drawn at exactly the surface's size.
@@ -176,7 +176,7 @@ internal static class WallpaperImageDecoder
     }
 
     /// <summary>The content repeated edge to edge, the last row and column cut at the surface.</summary>
-    private static byte[] TiledInto(byte[] preview, int tileWidth, int tileHeight, int width, int height)
+    private static byte[] TiledInto(byte[] tile, int tileWidth, int tileHeight, int width, int height)
     {
         byte[] target = new byte[width * height * 4];
         // Offsets step by whole tiles from the top-left; BlitClipped cuts the partial last ones.
@@ -184,7 +184,7 @@ internal static class WallpaperImageDecoder
         {
             for (int x = 0; x < width; x += tileWidth)
             {
-                BlitClipped(target, width, height, preview, tileWidth, tileHeight, x, y);
+                BlitClipped(target, width, height, tile, tileWidth, tileHeight, x, y);
             }
         }
         return target;
