@@ -125,7 +125,7 @@ public sealed class Desktop
 
 		// Claims the foreground before switching, so the restore after the switch is allowed to
 		// bring a window forward.
-		_focusRestorer.TakeOverRestoreOf();
+		_focusRestorer.SeizeForegroundForRestore();
 		_desktops.Switch(Id);
 		_focusRestorer.RestoreFocusOf(this);
 	}

@@ -47,7 +47,7 @@ internal sealed class ForegroundRestorer
 	/// Takes the foreground with the foothold, so the restore after a switch is allowed to bring a
 	/// window forward.
 	/// </summary>
-	internal void TakeOverRestoreOf() => _foregroundSeizer.Seize();
+	internal void SeizeForegroundForRestore() => _foregroundSeizer.Seize();
 
 	internal void RestoreFocusOf(Desktop desktop)
 	{

@@ -35,7 +35,7 @@ internal readonly record struct RequestedShellSnap(
     Action? BringItsDesktopToTheFront,
 
     /// <summary>Suppression held while the snap is performed</summary>
-    WindowSnapsuggestionsSuppressor WindowWindowSnapsuggestionsSuppressor,
+    WindowSnapsuggestionsSuppressor SnapSuggestionsSuppressor,
 
     /// <summary>Posts the chords</summary>
     IInputInjector Injector,
@@ -91,7 +91,7 @@ internal readonly record struct RequestedShellSnap(
 
         // The suppression spans the desktop switch and every attempt, and it is released on each
         // return path.
-        using (this.WindowWindowSnapsuggestionsSuppressor.Suppress())
+        using (this.SnapSuggestionsSuppressor.Suppress())
         {
             if (this.BringItsDesktopToTheFront is not null)
             {
