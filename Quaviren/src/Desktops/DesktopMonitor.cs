@@ -20,11 +20,6 @@ public sealed class DesktopMonitor(Desktop desktop, Monitor monitor)
 	public DesktopBackground Background => Desktop.Background;
 
 	public TaskbarCapture? Taskbar => Desktop.Taskbars
-		.FirstOrDefault(taskbar =>
-		{
-			ScreenRect r = taskbar.Bounds;
-
-			// Picks the first taskbar that overlaps this monitor by any area; null when none does.
-			return r.IntersectionArea(Monitor.Bounds) > 0;
-		});
+		// Picks the first taskbar that overlaps this monitor by any area; null when none does.
+		.FirstOrDefault(taskbar => taskbar.Bounds.IntersectionArea(Monitor.Bounds) > 0);
 }

@@ -59,10 +59,9 @@ internal sealed class StitchedGridDragFreezes : DragFreezes
         var arrivingWindow = target.Desktop.Windows()[0];
         HarnessLog.Log($"settle-drop (stitched): target desktop {target.Desktop.Index} " +
             $"({target.Desktop.Windows().Count} windows), arriving '{arrivingWindow.Title}' eases in; the rest stay at rest");
-        var releaseDelta = DragFreezes.SettleReleaseDelta(source.Bounds, target.Bounds);
         _surface.DragAffordances.SettleDrop(
             source, target,
-            outcome: new DropOutcome(new DropArrivals([arrivingWindow], default), DropArrivals.None), releaseDelta: releaseDelta,
+            outcome: new DropOutcome(new DropArrivals([arrivingWindow], default), DropArrivals.None), releaseDelta: DragFreezes.SettleReleaseDelta(source.Bounds, target.Bounds),
             move: () => { });
     }
 
