@@ -361,7 +361,7 @@ namespace Quaviren.Supervisor.SettingsEditor
         /// <summary>
         /// Inclusive on both ends; keep in step with the "1 to 6" warning in TryApply.
         /// </summary>
-        internal static bool InRange(int dimension) => dimension is >= 1 and <= 6;
+        internal static bool InRange(int dimension) => dimension is >= 1 and <= AppSettings.MaxGridDimension;
 
         private bool TryParseGeometry(out double parsedMargin, out double parsedRadius)
         {

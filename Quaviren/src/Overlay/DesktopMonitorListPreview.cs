@@ -6,6 +6,7 @@ using Compze.Internals.Logging;
 using Quaviren.Geometry.CoordinateSystems.MirroredRegionSpace;
 using Quaviren.Geometry.CoordinateSystems.OverlaySpace;
 using Quaviren.Overlay.Composition;
+using Quaviren.Overlay.Composition.Chrome;
 using Quaviren.Settings.Animations;
 using Quaviren.WindowsShellFacade.Windows.Universal;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
@@ -171,9 +172,9 @@ public abstract class DesktopMonitorListPreview : ISettlingPreview, IDisposable
 
     private void ApplyPlacement(OverlayRect cell)
     {
-        // Inset by 3 on each side, so a cell whose width is W leaves W - 6 of width for the
-        // preview content.
-        Placement = Placement.Fill(MirroredRegion, cell.Inset(3));
+        // Inset by the frame's outline room (3) on each side, so a cell whose width is W leaves W - 6
+        // of width for the preview content.
+        Placement = Placement.Fill(MirroredRegion, cell.Inset(PreviewFrame.OutlineRoom));
         _visual.SetPlacement(Placement);
     }
 }

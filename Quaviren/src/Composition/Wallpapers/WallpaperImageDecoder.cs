@@ -6,6 +6,7 @@ using Quaviren.WindowsImaging;
 using Quaviren.WindowsSubstrate.Abstractions.MachineBackgrounds;
 using Quaviren.WindowsSubstrate.Abstractions.VirtualScreenSpace;
 using SkiaSharp;
+using VorticeEX.DirectCompositionEX;
 
 namespace Quaviren.Composition.Wallpapers;
 
@@ -169,7 +170,7 @@ internal static class WallpaperImageDecoder
     private static byte[] CentredInto(byte[] content, int contentWidth, int contentHeight, int width, int height)
     {
         // Four bytes per BGRA pixel; zeroed bytes are transparent in premultiplied form.
-        byte[] target = new byte[width * height * 4];
+        byte[] target = new byte[width * height * PremultipliedBgraPixelBuffer.BytesPerPixel];
         BlitClipped(target, width, height, content, contentWidth, contentHeight,
             destinationX: (width - contentWidth) / 2, destinationY: (height - contentHeight) / 2);
         return target;
@@ -178,7 +179,7 @@ internal static class WallpaperImageDecoder
     /// <summary>The content repeated edge to edge, the last row and column cut at the surface.</summary>
     private static byte[] TiledInto(byte[] tile, int tileWidth, int tileHeight, int width, int height)
     {
-        byte[] target = new byte[width * height * 4];
+        byte[] target = new byte[width * height * PremultipliedBgraPixelBuffer.BytesPerPixel];
         // Offsets step by whole tiles from the top-left; BlitClipped cuts the partial last ones.
         for (int y = 0; y < height; y += tileHeight)
         {
@@ -197,7 +198,7 @@ internal static class WallpaperImageDecoder
     private static byte[] SlicedFrom(byte[] cover, int coverWidth, int coverHeight, int sliceX, int sliceY,
         int width, int height)
     {
-        byte[] target = new byte[width * height * 4];
+        byte[] target = new byte[width * height * PremultipliedBgraPixelBuffer.BytesPerPixel];
 
         // The source starts as far before the target as the slice reaches: the visible range is
         // then [max(0, -sliceX), min(width, coverWidth - sliceX)] for that axis.
@@ -232,11 +233,11 @@ internal static class WallpaperImageDecoder
         {
             // Byte offset of the first visible source pixel in this row: the clip from the left
             // skips left - destinationX columns.
-            int sourceRow = ((y - destinationY) * sourceWidth + (left - destinationX)) * 4;
-            int destinationRow = (y * destinationWidth + left) * 4;
+            int sourceRow = ((y - destinationY) * sourceWidth + (left - destinationX)) * PremultipliedBgraPixelBuffer.BytesPerPixel;
+            int destinationRow = (y * destinationWidth + left) * PremultipliedBgraPixelBuffer.BytesPerPixel;
             // Source and destination rows are contiguous, so one copy per row moves the visible
             // span.
-            Buffer.BlockCopy(source, sourceRow, destination, destinationRow, (right - left) * 4);
+            Buffer.BlockCopy(source, sourceRow, destination, destinationRow, (right - left) * PremultipliedBgraPixelBuffer.BytesPerPixel);
         }
     }
 

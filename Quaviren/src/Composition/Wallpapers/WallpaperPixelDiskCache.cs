@@ -130,7 +130,7 @@ public sealed class WallpaperPixelDiskCache
             var bytesOnDisk = File.ReadAllBytes(entryFile);
             // Four bytes per pixel. A 1920×1080 plan expects exactly 8,294,400 bytes, and any
             // other length is a miss.
-            if (bytesOnDisk.Length != plan.Size.Width * plan.Size.Height * 4)
+            if (bytesOnDisk.Length != plan.Size.Width * plan.Size.Height * PremultipliedBgraPixelBuffer.BytesPerPixel)
             {
                 // A torn or foreign entry: never trusted, never resurrected as pixels.
                 return null;

@@ -62,7 +62,7 @@ public readonly record struct WallpaperPlan(
     var alpha = Background.Alpha;
     // The background premultiplied once, in BGRA order.
     byte blue = (byte)(Background.Blue * alpha / 255), green = (byte)(Background.Green * alpha / 255), red = (byte)(Background.Red * alpha / 255);
-    for (var at = 0; at + 3 < pixels.Length; at += 4)
+    for (var at = 0; at + 3 < pixels.Length; at += PremultipliedBgraPixelBuffer.BytesPerPixel)
     {
       var room = 255 - pixels[at + 3];
       if (room == 0) continue;

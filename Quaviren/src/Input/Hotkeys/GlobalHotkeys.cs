@@ -9,6 +9,7 @@ using Quaviren.Diagnostics;
 using Quaviren.Settings;
 using Quaviren.Telemetry.Analytics;
 using Quaviren.Telemetry.Analytics.Events;
+using Quaviren.WindowManagement;
 using Quaviren.WindowsSubstrate.Abstractions.Input;
 
 namespace Quaviren.Input.Hotkeys;
@@ -208,9 +209,9 @@ internal sealed class GlobalHotkeys : IDisposable
             /// </summary>
             private bool SwallowWindowsKey(KeyStroke stroke)
             {
-                // 91 is the left Windows key; 92, the only other value IsWindowsKey admits, is
-                // taken as the right one.
-                var left = stroke.VirtualKey == 91;
+                // VK_LWIN is the left Windows key; VK_RWIN, the only other value IsWindowsKey admits,
+                // is taken as the right one.
+                var left = stroke.VirtualKey == VirtualKeyCodes.VK_LWIN;
                 var alreadySwallowed = left ? _leftWinPressSwallowed : _rightWinPressSwallowed;
                 // Every press is swallowed; a release is swallowed only when the press on that
                 // same side was swallowed, and each stroke overwrites the side's flag.
@@ -227,7 +228,7 @@ internal sealed class GlobalHotkeys : IDisposable
                 stroke.Modifiers.Win || stroke.Modifiers.Alt && stroke.VirtualKey is 9 or 27 ||
                 stroke.Modifiers.Ctrl && stroke.Modifiers.Shift && stroke.VirtualKey is 27;
 
-            private static bool IsWindowsKey(int virtualKey) => virtualKey is >= 91 and <= 92;
+            private static bool IsWindowsKey(int virtualKey) => virtualKey is >= VirtualKeyCodes.VK_LWIN and <= VirtualKeyCodes.VK_RWIN;
         }
     }
 

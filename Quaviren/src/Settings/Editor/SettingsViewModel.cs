@@ -331,7 +331,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// warning text.
     /// </summary>
     internal static bool IsValidDimension(int dimension) =>
-        dimension is >= 1 and <= 6;
+        dimension is >= 1 and <= AppSettings.MaxGridDimension;
 
     private bool TryParseNonNegative(out double parsedMargin, out double parsedRadius)
     {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 
 using Compze.Internals.Logging;
+using Quaviren.Foundation;
 
 namespace Quaviren.Shell.Supervision;
 
@@ -74,8 +75,8 @@ internal sealed class WorkerProcess
 		// with.
 		return exitCode switch
 		{
-			0 => WorkerOutcome.QuitForGood,
-			10 => WorkerOutcome.Restart,
+			WorkerExitCode.QuitForGood => WorkerOutcome.QuitForGood,
+			WorkerExitCode.Restart => WorkerOutcome.Restart,
 			11 => WorkerOutcome.RestartShowingResetNotice,
 			12 => WorkerOutcome.ApplyUpdateAndRelaunch,
 			_ => WorkerOutcome.Crashed,

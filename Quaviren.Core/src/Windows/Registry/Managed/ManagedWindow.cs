@@ -41,6 +41,6 @@ public sealed class ManagedWindow : RegistryWindow, IMutableManagedWindow
     /// The offsets 0.2 plus width 0.6 leave a 0.2 margin on each side, so a 1000-wide work area
     /// gives a 600-wide rect starting 200 in.
     /// </summary>
-    public static ScreenRect CenteredFloatingUnitRegion { get; } = new ScreenRect(new ScreenPoint(0.2, 0.2), new ScreenSize(0.6, 0.6));
+    public static ScreenRect CenteredFloatingUnitRegion { get; } = new ScreenRect(new ScreenPoint(0.2, 0.2), new ScreenSize(CenteredFloatingFraction, CenteredFloatingFraction));
     private const double CenteredFloatingFraction = 0.6;
 }

@@ -143,7 +143,7 @@ internal sealed class WindowDropShadowCalibration
     {
         var profile = mapTop == 0 ? _settledTop : _settledBottom;
         // One pixel per profile entry, four bytes each.
-        var pixels = new byte[Margin * 4];
+        var pixels = new byte[Margin * PremultipliedBgraPixelBuffer.BytesPerPixel];
         for (var y = 0; y < Margin; y++)
             pixels[y * PremultipliedBgraPixelBuffer.BytesPerPixel + 3] = profile[y];
         return new PremultipliedBgraPixelBuffer(pixels, width: 1, height: Margin);
@@ -152,7 +152,7 @@ internal sealed class WindowDropShadowCalibration
     private PremultipliedBgraPixelBuffer VerticalEdgeSlice(int mapLeft)
     {
         var profile = mapLeft == 0 ? _settledLeft : _settledRight;
-        var pixels = new byte[Margin * 4];
+        var pixels = new byte[Margin * PremultipliedBgraPixelBuffer.BytesPerPixel];
         for (var x = 0; x < Margin; x++)
             pixels[x * PremultipliedBgraPixelBuffer.BytesPerPixel + 3] = profile[x];
         return new PremultipliedBgraPixelBuffer(pixels, width: Margin, height: 1);
