@@ -84,8 +84,7 @@ internal static class ApplicationBootstrapper
 		// it inertly as a "desktop abstainer" while the answer says it left this
 		// grid (the Edge-PWA trap). One broker instance receives both call sites'
 		// calls; it holds no thread affinity, so constructing it here on the main
-		// thread is safe and builds no collection graph. See
-		// docs/DesktopGridInsufficientVirtualizationSoWeBuildAxDFarrangementOnTopSadlyAs.md'Returning Abstainers'.
+		// thread is safe and builds no collection graph.
 		var desktopAffinitySweep = new DesktopAffinitySweep(new ApplicationViewReader(registrar.CreateApplicationViews()));
 		// This depends on owned, windowSystem and desktopAffinitySweep, so it has to stay below
 		// all three. The instance is installed process-wide and also registered as the container's
@@ -226,28 +225,27 @@ internal static class ApplicationBootstrapper
 					uiThread)),
 
 #region Metrics.
-			// 9v+: The event bus the MetricsDispatchStack.Value fork points subscribe their pipelines to.
-			// Singleton registration 30v20a: AnalyticsEventBus is mostly a class, so substitutability is near-free —
+			// The event bus the MetricsDispatchStack.Value fork points subscribe their pipelines to.
+			// Singleton registration: AnalyticsEventBus is mostly a class, so substitutability is near-free —
 			// kept for the visibility in the container as a way to monitor the exact types of data in our data.
 			// Singleton so the pipeline forks find the ONE bus the lifecycle events were published on;
 			// the sink is a process counter, nothing per-subscriber lives on the bus.
 			Singleton.For<AnalyticsEventBus>()
 				.CreatedBy(() => new AnalyticsEventBus()),
 			// MetricResultsPublisher is the new primitives' emit target —
-			// no framework type acts as one (9v2 'Emission'), so it ships the in-process
+			// no framework type acts as one, so it ships the in-process
 			// one; routing to EF and non-EF endpoints is a later fork of this instance.
 			Singleton.For<MetricResultsPublisher>()
 				.CreatedBy(() => new MetricResultsPublisher()),
-			// The 9v2 metric-info-lifetime pilot — chosen because it has zero existing
+			// The metric-info-lifetime pilot — chosen because it has zero existing
 			// consumers: no object reads toggle latency, so its bus never carried it. Its
 			// relationship to the event bus is PUBLISH-ONLY by design: a metric DECLARES the
-			// lifetime but ships no analysis surface (see ToggleOverlayGridHotkeyTriggeredToZoomStart's
-			// OPTION 2 doc). Held here only so a later fork, which delineates the meaning of
+			// lifetime but ships no analysis surface. Held here only so a later fork, which delineates the meaning of
 			// the data it collects, can subscribe it when that data finally exists.
 			Singleton.For<ToggleOverlayGridHotkeyTriggeredToZoomStart>()
 				.CreatedBy((AnalyticsEventBus analyticsEventBus, MetricResultsPublisher metricResultsPublisher) => new ToggleOverlayGridHotkeyTriggeredToZoomStart(analyticsEventBus, metricResultsPublisher)),
 			// The desktop-TRANSITION-start instrument — two hotkey triggers give it two chains:
-			// this 9v4 chain (switch → glide start) and the legacy latency one (→ latched frame).
+			// this chain (switch → glide start) and the legacy latency one (→ latched frame).
 			Singleton.For<SwitchOneDesktopOverHotkeyTriggeredToGlideStart>()
 				.CreatedBy((AnalyticsEventBus analyticsEventBus, MetricResultsPublisher metricResultsPublisher) => new SwitchOneDesktopOverHotkeyTriggeredToGlideStart(analyticsEventBus, metricResultsPublisher)),
 #endregion
