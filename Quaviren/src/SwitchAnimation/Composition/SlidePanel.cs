@@ -13,7 +13,7 @@ using Vortice.DirectComposition;
 
 namespace Quaviren.SwitchAnimation.Composition;
 
-// Composition state. One mirror of a captured desktop, parented under a shared slideVisual. Release detaches it; Dispose releases the composition visual.
+// Composition state. One mirror of a captured desktop, parented under the scene's shared sliding root. Release detaches it; Dispose releases the composition visual.
 internal sealed class SlidePanel : IDisposable
 {
     private readonly DesktopMonitorMirrorCache _cache;

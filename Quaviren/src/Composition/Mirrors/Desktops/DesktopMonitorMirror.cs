@@ -81,7 +81,7 @@ using VorticeEX.DirectCompositionEX;
             _wallpaperLayer.Visual.SetTransform(Position);
             _taskbarLayer.Visual.SetTransform(Position);
 
-            // Let's initialize this
+            // Placing also shows the monitor's current taskbar and windows.
             ShowTaskbar(_desktopMonitor.Taskbar);
             // Windows are filtered to the monitor's bounds by the window list mirror.
             ShowWindows(_desktopMonitor.Windows);
