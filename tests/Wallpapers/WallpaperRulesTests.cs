@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using Quaviren.Composition.Wallpapers;
+using Quaviren.Desktops.Backgrounds;
 using Quaviren.Desktops.Backgrounds.Wallpapers;
 using Quaviren.Foundation.Appearance;
 using Quaviren.Geometry;
@@ -10,7 +12,7 @@ namespace Quaviren.Tests.Wallpapers;
 
 /// <summary>
 /// The rules of a wallpaper's pixels: where each fit puts the picture on a monitor's surface, and how the disk cache
-/// names, finds and ages the rendered pixels. (Decoding a picture goes through WinRT, which only Windows has, so these
+/// names, finds and ages the rendered pixels, and how the machine's background is re-read. (Decoding a picture goes through WinRT, which only Windows has, so these
 /// read only what is planned and what is cached.)
 /// </summary>
 public sealed class WallpaperRulesTests : IDisposable
@@ -100,6 +102,35 @@ public sealed class WallpaperRulesTests : IDisposable
         File.WriteAllBytes(entry, WallpaperTests.Solid(rgb, plan.Width * plan.Height));
         File.SetLastWriteTimeUtc(entry, DateTime.UtcNow - age);
         return entry;
+    }
+
+    [Fact]
+    public void A_machine_wallpaper_read_that_fails_does_not_stop_later_refreshes()
+    {
+        var reads = 0;
+        var machine = new ScriptedMachineBackground(() => ++reads switch
+        {
+            1 => new MachineWallpaper(new MachineBackground(BackgroundMode.Picture, WallpaperFit.Fill, Teal), "dunes.png"),
+            2 => throw new COMException("The wallpaper is being rewritten"),
+            _ => new MachineWallpaper(new MachineBackground(BackgroundMode.SolidColour, WallpaperFit.Fill, Teal), "dunes.png"),
+        });
+        var backgrounds = new DesktopBackgrounds(null!, null!, machine);
+        var changed = 0;
+        backgrounds.MachineBackgroundChanged += () => Interlocked.Increment(ref changed);
+
+        backgrounds.RefreshMachineWallpaper();
+        Assert.True(SpinWait.SpinUntil(() => { backgrounds.RefreshMachineWallpaper(); return Volatile.Read(ref changed) > 0; }, TimeSpan.FromSeconds(30)),
+            "a refresh after the failed read reads the solid colour");
+        Assert.Equal(BackgroundMode.SolidColour, backgrounds.Machine.Background.Mode);
+    }
+
+    private sealed class ScriptedMachineBackground(Func<MachineWallpaper> read) : IMachineBackgroundSystem
+    {
+        public MachineWallpaper ReadMachineWallpaper() => read();
+        public void EnterPictureMode(string picturePath) => throw new NotSupportedException();
+        public void EnterSolidColourMode(Colour colour) => throw new NotSupportedException();
+        public void SetFit(WallpaperFit fit) => throw new NotSupportedException();
+        public void Dispose() { }
     }
 
     private static ScreenRect Rect(double left, double top, double width, double height) => new(new ScreenPoint(left, top), new ScreenSize(width, height));

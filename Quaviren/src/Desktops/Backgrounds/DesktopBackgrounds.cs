@@ -143,7 +143,14 @@ internal sealed class DesktopBackgrounds
         bool genuine = false;
         while (true)
         {
-            MachineWallpaper read = _machineBackground.ReadMachineWallpaper();
+            MachineWallpaper read;
+            try { read = _machineBackground.ReadMachineWallpaper(); }
+            catch
+            {
+                // A failed read ends the loop, so the next request starts a new one.
+                using (_machineLock.EnterScope()) { _refreshingMachineWallpaper = false; }
+                throw;
+            }
             using (_machineLock.EnterScope())
             {
                 genuine |= read.IsGenuineChangeFrom(_machine);
