@@ -123,9 +123,12 @@ public sealed class OverviewGridTests
         TypeInOverlay("mu");
         Assert.Equal(4, RingOn(worker));
         var shortQuery = SearchHudWidth(worker);
+        var shortQuerySurface = worker.Scene.Children[^1].Content!.NativePointer;
         TypeInOverlay("x");
         Assert.Null(RingOn(worker));
         Assert.True(SearchHudWidth(worker) > shortQuery);
+        // The surface of the query no longer shown is released, not kept for the worker's lifetime.
+        Assert.Throws<ArgumentException>(() => new Vortice.DirectComposition.IDCompositionSurface(shortQuerySurface));
         Press(AvaloniaKey.Back, PhysicalKey.Backspace);
         Assert.Equal((4, shortQuery), (RingOn(worker), SearchHudWidth(worker)));
         Press(AvaloniaKey.Escape, PhysicalKey.Escape);

@@ -130,6 +130,12 @@ public sealed class CompositionContentFactory : IDisposable
         return _bitmapSurfaces[key] = _compositionDevice.CreateSurfaceFromPixels(render());
     }
 
+    /// <summary>Releases the surface cached under <paramref name="key"/>, if there is one.</summary>
+    public void ReleaseBitmapSurface (string key)
+    {
+        if (_bitmapSurfaces.Remove(key, out var surface)) surface.Dispose();
+    }
+
 
     public void Dispose()
     {

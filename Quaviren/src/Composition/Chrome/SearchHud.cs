@@ -23,6 +23,7 @@ internal sealed class SearchHud : IDisposable
     private static readonly TextPillStyle Style = new(FontSize, SemiBold, PaddingX, PaddingY, CornerRadius, PillColour, TextColour);
     private readonly CompositionContentFactory _contentFactory;
     private readonly IDCompositionVisual _visual;
+    private string? _shownKey;
 
     public IDCompositionVisual Visual => _visual;
 
@@ -39,6 +40,10 @@ internal sealed class SearchHud : IDisposable
         // on the query.
         using var pill = new TextPill($"Find: {query}", Style);
         _visual.SetContent(_contentFactory.BitmapSurface(Key(query), pill.Width, pill.Height, pill.Render));
+        // The surface of the query shown before is released, so a typed search does not leave one
+        // cached surface per query behind.
+        if (_shownKey is { } shown && shown != Key(query)) _contentFactory.ReleaseBitmapSurface(shown);
+        _shownKey = Key(query);
 
         // Centred on the area. Example: a 300-wide pill in a 1000-wide area at left 0 starts at
         // 350. A pill wider than the area gets a negative offset and overhangs both edges.
@@ -61,5 +66,6 @@ internal sealed class SearchHud : IDisposable
     public void Dispose()
     {
         _visual.Dispose();
+        if (_shownKey is { } shown) _contentFactory.ReleaseBitmapSurface(shown);
     }
 }

@@ -32,6 +32,7 @@ internal sealed class SearchHud : IDisposable
 
     private readonly CompositionContentFactory _contentFactory;
     private readonly Vortice.DirectComposition.IDCompositionVisual _visual;
+    private string? _shownKey;
 
     public Vortice.DirectComposition.IDCompositionVisual Visual => _visual;
 
@@ -41,6 +42,10 @@ internal sealed class SearchHud : IDisposable
         // The cache key depends only on the query, and the prefix and style are fixed, so an equal
         // query can reuse its surface.
         _visual.SetContent(_contentFactory.BitmapSurface(Key(query), pill.Render));
+        // The surface of the query shown before is released, so a typed search does not leave one
+        // cached surface per query behind.
+        if (_shownKey is { } shown && shown != Key(query)) _contentFactory.ReleaseBitmapSurface(shown);
+        _shownKey = Key(query);
         // Centred in the given area.
         var left = area.Left + (area.Width - pill.Width) / 2d;
         var top = area.Top + (area.Height - pill.Height) / 2d;
@@ -58,5 +63,6 @@ internal sealed class SearchHud : IDisposable
     public void Dispose()
     {
         _visual.Dispose();
+        if (_shownKey is { } shown) _contentFactory.ReleaseBitmapSurface(shown);
     }
 }
