@@ -10,8 +10,8 @@ namespace Quaviren.Desktops.Grid.Configuration;
 /// The name is compared only when naming desktops is possible at all; a mismatch where the
 /// name could not be written is not an external change.
 ///
-/// The wallpaper is compared only when per-desktop wallpapers can be set, the desktop
-/// windows paint them, and the desktop has a configured picture of its own.
+/// The wallpaper is compared only when per-desktop wallpapers can be set, the configuration
+/// paints them, and the desktop has a configured picture of its own.
 /// </summary>
 internal sealed class ImposedDesktopConfiguration
 {
@@ -53,6 +53,6 @@ internal sealed class ImposedDesktopConfiguration
 
     private bool WroteWallpaperToWindowsAt(int position) =>
         _capabilities.CanSetPerDesktopWallpaper &&
-        _painter == WallpaperPainter.DesktopWindows &&
+        _painter == WallpaperPainter.Configuration &&
         _desktops[position].Wallpaper != null;
 }
