@@ -11,9 +11,9 @@ using SkiaSharp;
 namespace Quaviren.Tests.Wallpapers;
 
 /// <summary>
-/// The rules of a wallpaper's pixels: where each fit puts the picture on a monitor's surface, and how the disk cache
-/// names, finds and ages the rendered pixels, and how the machine's background is re-read. (Decoding a picture goes through WinRT, which only Windows has, so these
-/// read only what is planned and what is cached.)
+/// The rules of a wallpaper's pixels: where each fit puts the picture on a monitor's surface, how the disk cache
+/// names, finds and ages the rendered pixels, and how the machine's background is re-read. (Decoding a picture goes
+/// through WinRT, which only Windows has, so these read only what is planned and what is cached.)
 /// </summary>
 public sealed class WallpaperRulesTests : IDisposable
 {
